@@ -1,0 +1,437 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.Sqlite;
+using IxriRa.Core.Auth;
+
+namespace IxriRa.Sandbox
+{
+internal partial class Program
+{
+	private sealed partial class ApiContext
+	{
+		internal async Task<IResult> RunRemoteAccessDiagnostics(HttpContext ctx)
+		{
+			if (!Program.awm(ctx))
+			{
+				return Results.StatusCode(403);
+			}
+			Program.jw report = default(Program.jw);
+			report.steps = new List<object>();
+			string firm = bma("headscale_role") ?? "";
+			bool isHost = firm == "server" || (bma("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true";
+			Program.awr("key_present", Program.InternalKeyIsFallback ? "fail" : "ok", Program.InternalKeyIsFallback ? "This build has no licensing key (InternalKey) — enrollment cannot succeed. Update the app. [DA-KEY-MISSING]" : "", ref report);
+			bool adminConfigured = !string.IsNullOrWhiteSpace(adminUrl);
+			Program.awr("admin_configured", adminConfigured ? "ok" : "fail", adminConfigured ? "" : "No activation-service URL is configured in this build.", ref report);
+			bool keyAccepted = false;
+			if (!adminConfigured)
+			{
+				Program.awr("admin_reachable", "skip", "", ref report);
+				Program.awr("key_accepted", "skip", "", ref report);
+			}
+			else
+			{
+				try
+				{
+					using HttpClient http = adminHttp.CreateClient("admin-api");
+					http.Timeout = TimeSpan.FromSeconds(8.0);
+					using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, adminUrl.TrimEnd('/') + "/api/headscale/key-check");
+					req.Headers.TryAddWithoutValidation("X-Submission-Key", internalKey);
+					HttpResponseMessage resp = await http.SendAsync(req);
+					Program.awr("admin_reachable", "ok", "", ref report);
+					switch ((int)resp.StatusCode)
+					{
+					case 204:
+						Program.awr("key_accepted", "ok", "", ref report);
+						keyAccepted = true;
+						break;
+					case 401:
+					case 403:
+						Program.awr("key_accepted", "fail", Program.InternalKeyIsFallback ? "Rejected because this build has no licensing key — update the app. [DA-KEY-MISSING]" : $"The activation service rejected this app's key — update the app or contact support. [DA-KEY-{(int)resp.StatusCode}]", ref report);
+						break;
+					case 404:
+						Program.awr("key_accepted", "warn", "The activation service is older than this app and cannot verify the key here — enrollment may still work.", ref report);
+						break;
+					case 429:
+						Program.awr("key_accepted", "warn", "Too many checks — wait 15 minutes and run the test again. [DA-RATE-429]", ref report);
+						break;
+					default:
+						Program.awr("key_accepted", "warn", $"Unexpected response from the activation service (HTTP {(int)resp.StatusCode}).", ref report);
+						break;
+					}
+				}
+				catch (Exception ex)
+				{
+					Program.SLog("[DIAG] admin probe failed: (" + ex.GetType().Name + ") " + ex.Message);
+					Program.awr("admin_reachable", "fail", "Could not reach the activation service — check this computer's internet connection.", ref report);
+					Program.awr("key_accepted", "skip", "", ref report);
+				}
+			}
+			if (!keyAccepted)
+			{
+				Program.awr("control_server", "skip", "", ref report);
+			}
+			else
+			{
+				try
+				{
+					using HttpClient http = adminHttp.CreateClient("admin-api");
+					http.Timeout = TimeSpan.FromSeconds(20.0);
+					using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, adminUrl.TrimEnd('/') + "/api/headscale/control-check");
+					req.Headers.TryAddWithoutValidation("X-Submission-Key", internalKey);
+					HttpResponseMessage resp = await http.SendAsync(req);
+					int code = (int)resp.StatusCode;
+					if (code == 204)
+					{
+						Program.awr("control_server", "ok", "", ref report);
+					}
+					else if (code == 404)
+					{
+						Program.awr("control_server", "warn", "The activation service is older than this app and cannot check the VPN control server here — enrollment may still work.", ref report);
+					}
+					else if (code == 429)
+					{
+						Program.awr("control_server", "warn", "Too many checks — wait 15 minutes and run the test again. [DA-RATE-429]", ref report);
+					}
+					else
+					{
+						string detail = "";
+						try
+						{
+							using (JsonDocument jsonDocument = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(), default(JsonDocumentOptions)))
+							{
+								if (jsonDocument.RootElement.TryGetProperty("error", out JsonElement value))
+								{
+									detail = value.GetString() ?? "";
+								}
+							}
+						}
+						catch
+						{
+						}
+						Program.awr("control_server", "fail", string.IsNullOrWhiteSpace(detail) ? $"The activation service cannot reach the VPN control server (HTTP {code}) — enrollment will fail until that is fixed. [DA-HS-CTRL]" : detail, ref report);
+					}
+				}
+				catch (Exception ex2)
+				{
+					Program.SLog("[DIAG] control-check failed: (" + ex2.GetType().Name + ") " + ex2.Message);
+					Program.awr("control_server", "warn", "Could not check the VPN control server — the activation service did not answer in time.", ref report);
+				}
+			}
+			bool present = HeadscaleService.IsInstalled();
+			Program.awr("tailscale_installed", present ? "ok" : "fail", present ? "" : "Install Tailscale from tailscale.com/download, then run the test again.", ref report);
+			if (!present)
+			{
+				Program.awr("tailscale_running", "skip", "", ref report);
+			}
+			else
+			{
+				bool connected = await HeadscaleService.IsConnectedAsync(default(CancellationToken));
+				if (!connected)
+				{
+					Program.awr("tailscale_running", string.IsNullOrEmpty(firm) ? "warn" : "fail", string.IsNullOrEmpty(firm) ? "Tailscale is installed but not connected — normal before the first enrollment." : "Tailscale is not connected — open Tailscale, or re-enroll in Settings → Remote access.", ref report);
+				}
+				else
+				{
+					string controlUrl = await HeadscaleService.GetControlUrlAsync(default(CancellationToken));
+					string expectedLoginServer = bma("headscale_login_server") ?? "";
+					string actual = Uri.TryCreate(controlUrl ?? "", UriKind.Absolute, out Uri? actualUri) ? actualUri.Host : "";
+					string expected = Uri.TryCreate(expectedLoginServer, UriKind.Absolute, out Uri? expectedUri) ? expectedUri.Host : "";
+					bool otherTailnet = actual.Length > 0 && expected.Length > 0 && !string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
+					Program.awr("tailscale_running", otherTailnet ? "warn" : "ok", otherTailnet ? $"Connected to {actual}, but this licence enrolls against {expected} — this computer is on a different tailnet and cannot reach the office computer. Re-enroll in Settings → Remote access." : (string.IsNullOrWhiteSpace(controlUrl) ? "" : ("Connected to " + controlUrl + ".")), ref report);
+				}
+			}
+			if (isHost)
+			{
+				string tailnetIp = Program.FindTailnetIPv4();
+				Program.awr("host_tailnet_ip", (tailnetIp != null) ? "ok" : "fail", tailnetIp ?? "No tailnet address (100.64.0.0/10) — Tailscale is not connected, so devices cannot reach this host.", ref report);
+				bool firewallOk = Program.HostFirewallRuleExists();
+				Program.awr("host_firewall", firewallOk ? "ok" : "fail", firewallOk ? "" : $"The inbound firewall rule is missing — devices cannot reach port {backendPort}. Re-enroll this computer as the Server.", ref report);
+			}
+			else if (firm == "device")
+			{
+				string hostIp = bma("headscale_server_ip") ?? "";
+				int hostPort = ((!int.TryParse(bma("headscale_server_port"), out int storedPort) || storedPort <= 0) ? 7474 : storedPort);
+				if (string.IsNullOrWhiteSpace(hostIp))
+				{
+					Program.awr("host_reachable", "warn", "No host address stored yet — connect this device first.", ref report);
+				}
+				else
+				{
+					try
+					{
+						using HttpClient http = new HttpClient
+						{
+							Timeout = TimeSpan.FromSeconds(3.0)
+						};
+						HttpResponseMessage health = await http.GetAsync($"http://{hostIp}:{hostPort}/api/health");
+						Program.awr("host_reachable", health.IsSuccessStatusCode ? "ok" : "fail", health.IsSuccessStatusCode ? $"{hostIp}:{hostPort}" : $"Host {hostIp}:{hostPort} answered HTTP {(int)health.StatusCode}.", ref report);
+					}
+					catch
+					{
+						Program.awr("host_reachable", "fail", $"Host {hostIp}:{hostPort} is not answering — make sure DynamicAdvocate is running on the host and its firewall allows inbound port {hostPort}.", ref report);
+					}
+				}
+			}
+			return Results.Ok<fa<string, List<object>>>(new fa<string, List<object>>(isHost ? "server" : firm, report.steps));
+		}
+
+		internal async Task<IResult> ForwardSeatRequest(string path, object payload)
+		{
+			if (string.IsNullOrWhiteSpace(adminUrl))
+			{
+				return Results.Json<z<string>>(new z<string>("Licensing service is not configured."), statusCode: 503);
+			}
+			try
+			{
+				using HttpClient http = adminHttp.CreateClient("admin-api");
+				using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Post, adminUrl.TrimEnd('/') + path);
+				req.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
+				req.Content = new StringContent(JsonSerializer.Serialize<object>(payload), Encoding.UTF8, "application/json");
+				using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(15.0));
+				HttpResponseMessage resp = await http.SendAsync(req, cts.Token);
+				string body = await resp.Content.ReadAsStringAsync(cts.Token);
+				Program.SLog($"[SEAT] {path} → HTTP {(int)resp.StatusCode}");
+				return Results.Content(string.IsNullOrWhiteSpace(body) ? "{}" : body, "application/json", Encoding.UTF8, (int)resp.StatusCode);
+			}
+			catch (Exception ex)
+			{
+				Program.SLog($"[SEAT] {path} failed ({ex.GetType().Name}): {ex.Message}");
+				return Results.Json<z<string>>(new z<string>("Could not reach the licensing service."), statusCode: 503);
+			}
+		}
+
+		internal string GetFirmLoginCode(int? userId)
+		{
+			string stored = bma("headscale_login_code") ?? "";
+			if (!string.IsNullOrWhiteSpace(stored))
+			{
+				return stored;
+			}
+			if (!userId.HasValue)
+			{
+				return "";
+			}
+			try
+			{
+				using SqliteConnection conn = Program.OpenDb(dbPath);
+				using SqliteCommand cmd = conn.CreateCommand();
+				cmd.CommandText = "SELECT LoginCode FROM Companies WHERE Id = (SELECT CompanyId FROM Users WHERE Id = @uid) LIMIT 1";
+				cmd.Parameters.AddWithValue("@uid", userId.Value);
+				return cmd.ExecuteScalar() as string ?? "";
+			}
+			catch (Exception ex)
+			{
+				Program.SLog("[HEADSCALE] login-code lookup failed (" + ex.GetType().Name + "): " + ex.Message);
+				return "";
+			}
+		}
+
+		internal async Task<IResult> ActivateCode(HttpContext ctx)
+		{
+			int? userId = Program.awl(ctx);
+			if (!userId.HasValue)
+			{
+				return Results.Unauthorized();
+			}
+			if (string.IsNullOrWhiteSpace(adminUrl))
+			{
+				return Results.Ok<fr<bool, bool, string>>(new fr<bool, bool, string>(false, true, "Activation is not yet available."));
+			}
+			string code;
+			try
+			{
+				code = (await Program.ParseBodyAsync(ctx)).GetProperty("code").GetString() ?? "";
+			}
+			catch
+			{
+				return Results.BadRequest<z<string>>(new z<string>("Invalid request body."));
+			}
+			if (string.IsNullOrWhiteSpace(code))
+			{
+				return Results.BadRequest<z<string>>(new z<string>("Activation code is required."));
+			}
+			string firmLoginCode = "";
+			try
+			{
+				using (SqliteConnection conn = Program.OpenDb(dbPath))
+				{
+					using SqliteCommand cmd = conn.CreateCommand();
+					cmd.CommandText = "SELECT LoginCode FROM Companies WHERE Id = (SELECT CompanyId FROM Users WHERE Id = @uid) LIMIT 1";
+					cmd.Parameters.AddWithValue("@uid", userId.Value);
+					firmLoginCode = cmd.ExecuteScalar() as string ?? "";
+				}
+			}
+			catch (Exception ex)
+			{
+				Program.SLog("[HEADSCALE] activate: login-code lookup failed (" + ex.GetType().Name + "): " + ex.Message);
+			}
+			try
+			{
+				using HttpClient http = adminHttp.CreateClient("admin-api");
+				http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+				var payload = new
+				{
+					code = code,
+					loginCode = firmLoginCode
+				};
+				string s = JsonSerializer.Serialize(payload);
+				using StringContent content = new StringContent(s, Encoding.UTF8, "application/json");
+				HttpResponseMessage resp = await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/validate-code", content);
+				string body = await resp.Content.ReadAsStringAsync();
+				if (!resp.IsSuccessStatusCode)
+				{
+					string msg = Program.AdminErrorMessage((int)resp.StatusCode, body, "Invalid activation code.");
+					Program.SLog($"[HEADSCALE] activate failed (HTTP {(int)resp.StatusCode}): {msg}");
+					return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, msg));
+				}
+				using (JsonDocument jsonDocument = JsonDocument.Parse(body, default(JsonDocumentOptions)))
+				{
+					JsonElement rootElement = jsonDocument.RootElement;
+					if (!rootElement.TryGetProperty("valid", out JsonElement valid) || valid.ValueKind != JsonValueKind.True)
+					{
+						string reason = rootElement.TryGetProperty("error", out JsonElement error) && !string.IsNullOrWhiteSpace(error.GetString()) ? error.GetString() : "Invalid activation code.";
+						Program.SLog("[HEADSCALE] activate rejected: " + reason);
+						return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, reason));
+					}
+					bmb("headscale_activation_code", code);
+					if (!string.IsNullOrWhiteSpace(firmLoginCode))
+					{
+						bmb("headscale_login_code", firmLoginCode);
+					}
+					string plan = rootElement.TryGetProperty("plan", out JsonElement planElement) ? planElement.GetString() : "";
+					int maxDevices = (rootElement.TryGetProperty("maxDevices", out JsonElement maxDevicesElement) ? maxDevicesElement.GetInt32() : 1);
+					string firmName = rootElement.TryGetProperty("firmName", out JsonElement firmNameElement) ? firmNameElement.GetString() : "";
+					Program.SLog($"[HEADSCALE] Code activated — plan={plan} maxDevices={maxDevices} firm={firmName}");
+					return Results.Ok<ft<bool, string, int, string>>(new ft<bool, string, int, string>(true, plan, maxDevices, firmName));
+				}
+			}
+			catch (Exception ex2)
+			{
+				Program.SLog("[HEADSCALE] activate error: (" + ex2.GetType().Name + ") " + ex2.Message);
+				return Results.Problem("Could not reach activation service. Check your internet connection.");
+			}
+		}
+
+		internal async Task<IResult> EnrollServer(HttpContext ctx)
+		{
+			int? userId = Program.awl(ctx);
+			if (!userId.HasValue)
+			{
+				return Results.Unauthorized();
+			}
+			if (!Program.awm(ctx))
+			{
+				return Results.StatusCode(403);
+			}
+			if (string.IsNullOrWhiteSpace(adminUrl))
+			{
+				return Results.Ok<fr<bool, bool, string>>(new fr<bool, bool, string>(false, true, "Enrollment is not yet available."));
+			}
+			string code = bma("headscale_activation_code") ?? "";
+			if (string.IsNullOrWhiteSpace(code))
+			{
+				return Results.BadRequest<z<string>>(new z<string>("Activate a license code first."));
+			}
+			if (!HeadscaleService.IsInstalled())
+			{
+				return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, "Tailscale is not installed on this machine."));
+			}
+			string firmLoginCode = GetFirmLoginCode(userId);
+			string loginServer;
+			string authKey;
+			try
+			{
+				using HttpClient http = adminHttp.CreateClient("admin-api");
+				http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+				var payload = new
+				{
+					code = code,
+					loginCode = firmLoginCode,
+					machineName = Environment.MachineName
+				};
+				string s = JsonSerializer.Serialize(payload);
+				using StringContent content = new StringContent(s, Encoding.UTF8, "application/json");
+				HttpResponseMessage resp = await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/enroll-server", content);
+				string body = await resp.Content.ReadAsStringAsync();
+				if (!resp.IsSuccessStatusCode)
+				{
+					string msg = Program.AdminErrorMessage((int)resp.StatusCode, body, "Server enrollment failed.");
+					Program.SLog($"[HEADSCALE] enroll-server admin error (HTTP {(int)resp.StatusCode}): {msg}");
+					return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, msg));
+				}
+				using (JsonDocument jsonDocument = JsonDocument.Parse(body, default(JsonDocumentOptions)))
+				{
+					JsonElement root = jsonDocument.RootElement;
+					authKey = ((!root.TryGetProperty("authKey", out JsonElement element)) ? "" : (element.GetString() ?? ""));
+					loginServer = ((!root.TryGetProperty("loginServer", out JsonElement element2)) ? "" : (element2.GetString() ?? ""));
+					if (string.IsNullOrWhiteSpace(authKey) || string.IsNullOrWhiteSpace(loginServer))
+					{
+						return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, "Admin service returned incomplete enrollment data."));
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Program.SLog("[HEADSCALE] enroll-server step1 error: (" + ex.GetType().Name + ") " + ex.Message);
+				return Results.Problem("Could not reach admin service.");
+			}
+			string hostName = ("da-server-" + Environment.MachineName).ToLowerInvariant();
+			var (enrolled, enrollError) = await HeadscaleService.EnrollAsync(loginServer, authKey, hostName, default(CancellationToken));
+			if (!enrolled)
+			{
+				Program.SLog("[HEADSCALE] enroll-server tailscale up failed: " + enrollError);
+				return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, "Tailscale enrollment failed: " + enrollError));
+			}
+			bool firewallOk = Program.EnsureHostFirewallRule(backendPort);
+			if (!firewallOk)
+			{
+				Program.SLog($"[HEADSCALE] enroll-server: firewall rule NOT configured (UAC declined?) — devices cannot reach port {backendPort} until it is allowed manually.");
+			}
+			await Task.Delay(2000);
+			TailscaleStatus? tailscaleStatus = await HeadscaleService.GetStatusAsync(default(CancellationToken));
+			string selfIp = (tailscaleStatus?.Self?.TailscaleIPs?.Length > 0) ? tailscaleStatus.Self.TailscaleIPs[0] : "";
+			bmb("headscale_role", "server");
+			bmb("headscale_login_server", loginServer);
+			if (!string.IsNullOrWhiteSpace(firmLoginCode))
+			{
+				bmb("headscale_login_code", firmLoginCode);
+			}
+			if (!string.IsNullOrWhiteSpace(selfIp))
+			{
+				bmb("headscale_server_ip", selfIp);
+			}
+			bmb("tailscale_host_mode", "true");
+			if (!string.IsNullOrWhiteSpace(selfIp))
+			{
+				try
+				{
+					using HttpClient http = adminHttp.CreateClient("admin-api");
+					http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+					var registration = new
+					{
+						code = code,
+						loginCode = firmLoginCode,
+						tailnetIp = selfIp,
+						port = backendPort
+					};
+					string s = JsonSerializer.Serialize(registration);
+					using StringContent content = new StringContent(s, Encoding.UTF8, "application/json");
+					await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/register-server-ip", content);
+				}
+				catch (Exception ex2)
+				{
+					Program.SLog("[HEADSCALE] register-server-ip warning: (" + ex2.GetType().Name + ") " + ex2.Message);
+				}
+			}
+			Program.SLog($"[HEADSCALE] Server enrolled — selfIp={selfIp} hostMode=true firewallOk={firewallOk}");
+			return Results.Ok<fv<bool, string, string, bool, bool>>(new fv<bool, string, string, bool, bool>(true, selfIp, loginServer, true, firewallOk));
+		}
+	}
+}
+}
