@@ -16,39 +16,118 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using IxriRa.Core;
+using Velopack;
 
 namespace IxriRa.Sandbox
 {
     internal partial class Program
     {
+        // ── Shared state: Main sets it once, the route handlers and background loops read it ──
+        static bool launchedHidden;
+        static List<string> bindAddresses = new List<string>();
+        static string dbPath = "";
+        static SemaphoreSlim updateCheckSem = new SemaphoreSlim(1, 1);
+        static SemaphoreSlim applySem = new SemaphoreSlim(1, 1);
+        static string appFolder = "";
+        static Microsoft.IdentityModel.Tokens.SymmetricSecurityKey jwtKey = null!;
+        static System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler jwtHandler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler { MapInboundClaims = false };
+        static Microsoft.IdentityModel.Tokens.TokenValidationParameters partialTvp = null!;
+        static IxriRa.Core.Auth.EncryptionService encSvc = null!;
+        static IxriRa.Core.Auth.TotpService totpSvc = null!;
+        static ConcurrentDictionary<int, long> userTokenVersions = new ConcurrentDictionary<int, long>();
+        static ConcurrentDictionary<int, DateTime> disabledCompanies = new ConcurrentDictionary<int, DateTime>();
+        static ConcurrentDictionary<int, (string N, string P, string L, string Cat, string T)> docMetaCache = new();
+        static string adminUrl = "";
+        static IHttpClientFactory? adminHttp;
+        static string adminSubmitKey = "";
+        static int backendPort = 7891;
+        static ConcurrentDictionary<int, List<(float[] Vector, string Path)>> embeddingCache = new();
+        static HashSet<string> openByPathAllowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        static SemaphoreSlim ingestSem = new SemaphoreSlim(1, 1);
+        static string AppVersion = "";
+        static string ReleasesRepo = "";
+        static string releasesUrl = "";
+        static string GithubToken = "";
+        static bool updateDownloaded;
+        static string updateCheckStatus = "";
+        static string? pendingVersion;
+        static bool pendingMandatory;
+        static int updateFailCount;
+        static long _lastManualCheckTicks;
+        static string? _sessionLogPath;
+        static readonly object _logLock = new object();
+        static int _slogWriteCount;
+        const long SlogMaxBytes = 8 * 1024 * 1024;
+        const int SlogKeepBytes = 2 * 1024 * 1024;
+        static CancellationTokenSource _autoBackupCts = new CancellationTokenSource();
+        static CancellationTokenSource _backupCopyCts = new CancellationTokenSource();
+
+        // ── One instance of each handler class; Main maps their methods ──
+        static readonly AppState appState = new AppState();
+        static readonly ServerState serverState = new ServerState();
+        static readonly ik ikState = new ik();
+        static readonly ServerScope serverScope = new ServerScope();
+        static readonly EndpointHandlers endpointHandlers = new EndpointHandlers();
+        static readonly ApiContext apiContext = new ApiContext();
+        static readonly ApiEndpoints apiEndpoints = new ApiEndpoints();
+
+        [STAThread]
         static void Main(string[] args)
         {
-            bool launchedHidden = args.Contains("--hidden");
+            VelopackApp.Build().Run();
 
-            var bindAddresses = new List<string>();
+            launchedHidden = args.Contains("--hidden") || args.Contains("--tray");
+
             string[] corsOrigins = Array.Empty<string>();
 
             try
             {
-                string dbPath = AppPaths.DatabasePath;
+                dbPath = AppPaths.DbPath;
 
-                SemaphoreSlim updateCheckSem = new SemaphoreSlim(1, 1);
-                SemaphoreSlim applySem = new SemaphoreSlim(1, 1);
-                string appFolder = AppPaths.AppDataRoot;
+                appFolder = AppPaths.AppFolder;
+                AppPaths.EnsureDirectories();
+                Directory.CreateDirectory(Path.Combine(appFolder, "logs"));
+                _sessionLogPath = Path.Combine(appFolder, "logs", $"session_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+                SLog($"[STARTUP] STEP 0 - session log, data folder {appFolder}");
+
+                string resetManifest = Path.Combine(Path.GetTempPath(), "dynamicadvocate_reset.json");
+                if (File.Exists(resetManifest))
+                {
+                    PerformInstallationReset(resetManifest);
+                    AppPaths.EnsureDirectories();
+                }
+                SweepCrashLeftovers();
+
+                Console.WriteLine("[STARTUP] STEP 1 - Checking database...");
+                DatabaseGuardian.EnsureHealthy(dbPath, SLog);
+                Console.WriteLine("[STARTUP] STEP 2 - Creating and migrating database...");
+                new DatabaseManager(dbPath).InitializeDatabase();
+                DatabaseGuardian.EnsureMigrated(dbPath, SLog);
+
+                if (!File.Exists(AppPaths.ServerKeyPath))
+                {
+                    IxriRa.Core.Auth.EncryptionService.WriteKeyFile(AppPaths.ServerKeyPath, System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+                }
+                encSvc = new IxriRa.Core.Auth.EncryptionService(File.ReadAllBytes(AppPaths.ServerKeyPath));
 
                 Console.WriteLine("[STARTUP] STEP 3 - Building web server...");
                 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
                 {
+                    Args = args,
                     WebRootPath = Path.Combine(AppContext.BaseDirectory, "wwwroot")
                 });
+
+                backendPort = builder.Configuration.GetValue<int>("Kestrel:Endpoints:Http:Port", builder.Configuration.GetValue<int>("IXRIRA_PORT", 7891));
+                bindAddresses.Add("127.0.0.1");
+                corsOrigins = new[] { $"http://127.0.0.1:{backendPort}", $"http://localhost:{backendPort}" };
 
                 builder.WebHost.ConfigureKestrel(serverOptions =>
                 {
                     serverOptions.AddServerHeader = false;  // suppress "Server: Kestrel" detection response header
                     foreach (var ip in bindAddresses)
                     {
-                        Console.WriteLine($"[STARTUP] Binding to http://{ip}:7891");
-                        serverOptions.Listen(System.Net.IPAddress.Parse(ip), 7891);
+                        Console.WriteLine($"[STARTUP] Binding to http://{ip}:{backendPort}");
+                        serverOptions.Listen(System.Net.IPAddress.Parse(ip), backendPort);
                     }
                 });
 
@@ -64,7 +143,7 @@ namespace IxriRa.Sandbox
                 });
 
                 string jwtSecret = System.Security.Cryptography.RandomNumberGenerator.GetHexString(64);
-                var jwtKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(jwtSecret));
+                jwtKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(jwtSecret));
 
                 builder.Services.AddAuthentication(options =>
                 {
@@ -83,9 +162,16 @@ namespace IxriRa.Sandbox
                     };
                 });
 
+                builder.Services.AddAuthorization();
+                builder.Services.AddHttpClient("admin-api", c => c.Timeout = TimeSpan.FromSeconds(15));
+                builder.Services.AddHttpClient("release-notes", c => c.DefaultRequestHeaders.UserAgent.ParseAdd("DynamicAdvocate/1.0"));
+                builder.Services.AddHttpClient("ollama", c => c.Timeout = TimeSpan.FromMinutes(5));
+                builder.Services.AddHttpClient("ollama-search", c => c.Timeout = TimeSpan.FromSeconds(30));
+
                 builder.Logging.ClearProviders();
 
                 var app = builder.Build();
+                app.UseCors("AllowVueApp");
 
                 // ── Paths reachable without a Bearer token ──
                 var publicAuthPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -100,7 +186,6 @@ namespace IxriRa.Sandbox
                     "/api/auth/check-first-run"
                 };
 
-                var jwtHandler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
 
                 // Create once, reused in every request
                 var fullTvp = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
@@ -113,16 +198,7 @@ namespace IxriRa.Sandbox
                     ClockSkew                = TimeSpan.FromSeconds(30)
                 };
 
-                var encSvc   = new IxriRa.Core.Auth.EncryptionService(jwtKey.Key);
-                var totpSvc  = new IxriRa.Core.Auth.TotpService(encSvc);
-
-                // ── Revoked sessions and disabled companies ──
-                var userTokenVersions = new ConcurrentDictionary<int, long>();
-                var disabledCompanies = new ConcurrentDictionary<int, DateTime>();
-
-                // ── Document metadata cache ──
-                // Caches FileName + FilePath + LastModified + Category + ExtractedText per document ID.
-                var docMetaCache         = new ConcurrentDictionary<int, (string N, string P, string L, string Cat, string T)>();
+                totpSvc  = new IxriRa.Core.Auth.TotpService(encSvc);
 
                 Action<int, string> updateCachedCategory = (id, category) =>
                 {
@@ -168,7 +244,7 @@ namespace IxriRa.Sandbox
                     m.Contains("minilm") ||
                     m.StartsWith("slavicbert", StringComparison.OrdinalIgnoreCase);
 
-                var partialTvp = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
+                partialTvp = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
                 {
                     ValidateIssuerSigningKey = true,
                     IssuerSigningKey         = jwtKey,
@@ -178,25 +254,12 @@ namespace IxriRa.Sandbox
                     ClockSkew                = TimeSpan.FromSeconds(30)
                 };
 
-                string adminUrl;
-                IHttpClientFactory? adminHttp;
-
-                int backendPort  = builder.Configuration.GetValue<int>("Kestrel:Endpoints:Http:Port", 7891);
-
-                var embeddingCache = new ConcurrentDictionary<int, List<(float[] Vector, string Path)>>();
-
-                var openByPathAllowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-                // ── Concurrency guard: exactly one ingest run may execute at a time ──
-                var ingestSem = new SemaphoreSlim(1, 1);
-
-                string AppVersion = IxriRa.Core.AppPaths.RegistryAppVersion;
-                string ReleasesRepo = "example-owner/example-releases";
-                string releasesUrl = $"https://api.github.com/repos/{ReleasesRepo}/releases/latest";
-                string GithubToken = Environment.GetEnvironmentVariable("IXRIRA_GITHUB_TOKEN") ?? "";
-                adminUrl = $"http://{AppPaths.AdminServer}:{AppPaths.AdminPort}/api/admin/building/verify-update-status";
-                adminHttp = null;
-                bool updateDownloaded = false;
+                AppVersion = IxriRa.Core.AppPaths.RegistryAppVersion;
+                ReleasesRepo = "example-owner/example-releases";
+                releasesUrl = $"https://api.github.com/repos/{ReleasesRepo}/releases/latest";
+                GithubToken = Environment.GetEnvironmentVariable("IXRIRA_GITHUB_TOKEN") ?? "";
+                adminUrl = $"http://{AppPaths.AdminServer}:{AppPaths.AdminPort}";
+                adminHttp = app.Services.GetRequiredService<IHttpClientFactory>();
 
                 // ── Document link check ──
                 _ = Task.Run(() =>
@@ -626,6 +689,21 @@ namespace IxriRa.Sandbox
                     return Results.Ok(new { sentVia });
                 });
 
+                // ── Sign-in ──
+                MapLoginEndpoints(app);
+
+                // ── Team, owner, account and settings ──
+
+                // ── Clients, case files, tasks, events, time entries, invoices, import, export, support ──
+
+                // ── Documents ──
+
+                // ── Backups ──
+
+                // ── Updates, device heartbeat, licence ──
+
+                // ── Remote access ──
+
                 app.Lifetime.ApplicationStopping.Register(() => {
                     System.Console.WriteLine("[SHUTDOWN] Application stopping — cancelling background tasks…");
                     _autoBackupCts.Cancel();
@@ -648,6 +726,17 @@ namespace IxriRa.Sandbox
                         System.Windows.Forms.MessageBoxIcon.Error);
                     System.Windows.Forms.Application.Exit();
                 };
+
+                // ── Background work ──
+
+                Console.WriteLine("[STARTUP] STEP 4 - Starting web server...");
+                app.StartAsync().GetAwaiter().GetResult();
+                SLog($"[STARTUP] STEP 5 - Listening on {string.Join(", ", bindAddresses)}:{backendPort}");
+
+                System.Windows.Forms.Application.Run(new DesktopWindow($"http://127.0.0.1:{backendPort}/", launchedHidden));
+
+                SLog("[SHUTDOWN] Window closed — stopping web server.");
+                app.StopAsync().GetAwaiter().GetResult();
             }
             catch (Exception globalEx)
             {

@@ -33,10 +33,8 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using Microsoft.Extensions.Primitives;
 using NuGet.Versioning;
-using IxriRa.Collectors;
 using IxriRa.Core;
 using IxriRa.Core.Auth;
-using IxriRa.Core.Diagnostics;
 
 namespace IxriRa.Sandbox;
 

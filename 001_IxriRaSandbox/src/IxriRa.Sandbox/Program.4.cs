@@ -8,9 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using IxriRa.Core;
-using IxriRa.Core.Models;
-using IxriRa.Core.Data;
-using IxriRa.Core.Engines;
 
 namespace IxriRa.Sandbox;
 

@@ -554,4 +554,85 @@ internal partial class Program
             return _diskEncStatus;
         }
     }
+
+    // ── Caller identity, shared by every route family ──
+
+    /// <summary>The signed-in user's id from the bearer token's "sub" claim; null when there is none.</summary>
+    internal static int? GetUserId(HttpContext ctx)
+    {
+        return int.TryParse(ctx.User.FindFirstValue("sub"), out int id) ? id : null;
+    }
+
+    /// <summary>The caller when they are the owner of their firm, else null (the route answers 403).</summary>
+    internal static (int userId, int companyId)? RequireOwner(HttpContext ctx, SqliteConnection conn)
+    {
+        int? userId = GetUserId(ctx);
+        if (userId is null) return null;
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT CompanyId FROM Users WHERE Id = @id AND IsOwner = 1";
+        cmd.Parameters.AddWithValue("@id", userId.Value);
+        return cmd.ExecuteScalar() is long companyId ? (userId.Value, (int)companyId) : null;
+    }
+
+    /// <summary>True when the request comes from this machine (loopback).</summary>
+    internal static bool IsLocalCaller(HttpContext ctx) => LocalRequestGuard.IsLoopback(ctx.Connection.RemoteIpAddress);
+
+    /// <summary>
+    /// The one session-token issuer. Signs with the server's JWT key and writes the claims the bearer
+    /// middleware reads: sub, company_id, step (partial | full), tv (Users.TokenVersion), is_owner, remember_device.
+    /// </summary>
+    internal static string GenerateJwt(int userId, int companyId, string username, string step, TimeSpan expiry,
+                                       bool rememberDevice = false, bool isOwner = false)
+    {
+        long tokenVersion = 0;
+        try
+        {
+            using var conn = OpenDb(dbPath);
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT TokenVersion FROM Users WHERE Id = @id";
+            cmd.Parameters.AddWithValue("@id", userId);
+            tokenVersion = cmd.ExecuteScalar() is long v ? v : 0;
+        }
+        catch (Exception ex) { SLog("[AUTH] TokenVersion read failed: " + ex.Message); }
+
+        var claims = new List<Claim>
+        {
+            new("sub", userId.ToString()),
+            new("company_id", companyId.ToString()),
+            new("username", username),
+            new("step", step),
+            new("tv", tokenVersion.ToString())
+        };
+        if (isOwner) claims.Add(new Claim("is_owner", "1"));
+        if (rememberDevice) claims.Add(new Claim("remember_device", "1"));
+
+        var token = new JwtSecurityToken(
+            claims: claims,
+            expires: DateTime.UtcNow.Add(expiry),
+            signingCredentials: new SigningCredentials(jwtKey, SecurityAlgorithms.HmacSha256));
+        return jwtHandler.WriteToken(token);
+    }
+
+    // ── Failed-attempt limiter (login, 2FA, device renewal) ──
+    private static readonly ConcurrentDictionary<string, (int, DateTime)> _attempts = new();
+
+    /// <summary>True while <paramref name="key"/> is blocked; <paramref name="reset"/> clears it after a success.</summary>
+    internal static bool IsRateLimited(string key, bool reset = false)
+    {
+        if (reset)
+        {
+            _attempts.TryRemove(key, out _);
+            return false;
+        }
+        var check = new LoginAttemptUpdate { success = true, now = DateTime.UtcNow };
+        if (!_attempts.TryGetValue(key, out var entry)) return false;
+        check.UpdateEntry(key, entry);
+        return check.blocked;
+    }
+
+    internal static void RecordAttempt(string key, bool success)
+    {
+        var update = new LoginAttemptUpdate { success = success, now = DateTime.UtcNow };
+        _attempts.AddOrUpdate(key, update.AddEntry, update.UpdateEntry);
+    }
 }

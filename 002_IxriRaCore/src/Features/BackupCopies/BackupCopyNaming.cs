@@ -18,6 +18,12 @@ public static class BackupCopyNaming
 
     public static DateTime? TryParse(string? fileName) => Parse(Final, fileName);
 
+    /// <summary>True for a finished copy this feature wrote.</summary>
+    public static bool IsOurs(string? fileName) => Final.IsMatch(fileName ?? "");
+
+    /// <summary>True for a copy of ours still being written (or left behind by a crash).</summary>
+    public static bool IsOurPartial(string? fileName) => Partial.IsMatch(fileName ?? "");
+
     private static DateTime? Parse(Regex rx, string? fileName)
     {
         var m = rx.Match(fileName ?? "");

@@ -9,6 +9,13 @@ using System.Text;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Net.Http.Headers;
 
+namespace IxriRa.Sandbox;
+
+internal partial class Program
+{
+// Sign-in routes: password, TOTP, remember-device renewal, licence switch and authenticator setup.
+static void MapLoginEndpoints(WebApplication app)
+{
 // POST /api/login
 app.MapPost("/api/login", async (HttpContext ctx) =>
 {
@@ -653,3 +660,5 @@ app.MapPost("/api/2fa/setup-authenticator/confirm", async (HttpContext ctx) =>
 
     return Results.Ok(new { message = "Authenticator app linked successfully." });
 });
+}
+}

@@ -19,12 +19,10 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.StaticFiles;
 using IxriRa.Core.Auth;
-using IxriRa.Core.Gallery;
 using IxriRa.Sandbox;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.Extensions.DependencyInjection;
-using IxriRa.Core.Cloud;
 
 namespace IxriRa.Sandbox
 {
