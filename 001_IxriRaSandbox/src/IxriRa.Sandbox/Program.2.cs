@@ -695,10 +695,29 @@ namespace IxriRa.Sandbox
                 // ── Team, owner, account and settings ──
 
                 // ── Clients, case files, tasks, events, time entries, invoices, import, export, support ──
+                TaskClientEventRoutes.Map(app, dbPath);
+                TimeEntryRoutes.Map(app, dbPath);
+                InvoiceRoutes.Map(app, dbPath);
+                EInvoiceRoutes.Map(app, dbPath);
+                ImportRoutes.Map(app, dbPath, appFolder);
+                ExportRoutes.Map(app, dbPath, AppVersion);
+                // Support attachments live beside the data: {appFolder}/support/{suggestions|bug-reports}/{timestamp}/
+                // (Map also starts the relay loop that sends queued reports to the admin server)
+                SupportRoutes.Map(app, dbPath, Path.Combine(appFolder, "support"), adminHttp!, adminUrl,
+                                  adminSubmitKey, _sessionLogPath ?? "", AppVersion);
 
                 // ── Documents ──
 
                 // ── Backups ──
+                app.MapPost("/api/backup", HandleBackupSave);
+                app.MapPost("/api/backup/passphrase", HandleSetBackupPassphrase);
+                app.MapGet("/api/backup/auto-settings", HandleGetBackupSettings);
+                app.MapPut("/api/backup/auto-settings", HandlePutBackupSettings);
+                app.MapGet("/api/backup/copy", HandleGetBackupCopyStatus);
+                app.MapPut("/api/backup/copy", HandlePostBackupCopy);
+                app.MapPost("/api/backup/copy/run", HandleBackupCopyRunNow);
+                app.MapPost("/api/backup/restore", HandleBackupRestore);
+                app.MapPost("/api/backup/restore-file", HandleBackupRestoreFile);
 
                 // ── Updates, device heartbeat, licence ──
 
@@ -728,12 +747,18 @@ namespace IxriRa.Sandbox
                 };
 
                 // ── Background work ──
+                RestartAutoBackupTimer(dbPath, appFolder);
+                _ = Task.Run(() => RunBackupCopyLoopAsync(dbPath, appFolder, encSvc, _backupCopyCts.Token));
 
                 Console.WriteLine("[STARTUP] STEP 4 - Starting web server...");
                 app.StartAsync().GetAwaiter().GetResult();
                 SLog($"[STARTUP] STEP 5 - Listening on {string.Join(", ", bindAddresses)}:{backendPort}");
 
-                System.Windows.Forms.Application.Run(new DesktopWindow($"http://127.0.0.1:{backendPort}/", launchedHidden));
+                using (var window = new DesktopWindow($"http://127.0.0.1:{backendPort}/", launchedHidden,
+                           () => appState.TryApplyScheduledUpdateGuarded(Array.Empty<string>())))
+                {
+                    System.Windows.Forms.Application.Run(window);
+                }
 
                 SLog("[SHUTDOWN] Window closed — stopping web server.");
                 app.StopAsync().GetAwaiter().GetResult();
