@@ -85,6 +85,27 @@ internal partial class Program
         }
 
 
+        // The admin server's release-notes answer: JSON with the markdown under "notes" (or
+        // "markdown"/"body"), or the markdown itself. Null when there is none.
+        static string? awd(string json)
+        {
+            string? md = json;
+            try
+            {
+                using var doc = JsonDocument.Parse(json);
+                var root = doc.RootElement;
+                md = null;
+                if (root.ValueKind == JsonValueKind.Object)
+                    foreach (var name in new[] { "notes", "markdown", "body" })
+                        if (root.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.String) { md = el.GetString(); break; }
+            }
+            catch (JsonException) { /* plain markdown */ }
+            return string.IsNullOrWhiteSpace(md) ? null : md;
+        }
+
+        // Where bir() keeps the discovered admin endpoint for the next start.
+        internal static string adminEndpointCache => Path.Combine(appFolder, "admin-endpoint.txt");
+
         // Reports whether this is the first run after an update (until the changelog is marked as seen)
         internal async Task<IResult> bio()
         {

@@ -29,7 +29,7 @@ internal partial class Program
         app.MapPost("/team/transfer-owner/{id:int}", async (int id, HttpContext ctx) =>
         {
             using var conn = OpenDb(dbPath);
-            var owner = GetOwnerScope(ctx, conn);
+            var owner = RequireOwner(ctx, conn);
             if (!owner.HasValue) return Results.Json(new { message = "Owner access required." }, statusCode: 403);
             var (callerId, companyId) = owner.Value;
 
@@ -123,47 +123,17 @@ internal partial class Program
                 tx.Commit();
             }
 
-            var token = stepDown ? IssueRefreshedToken(ctx, callerId, companyId, false) : null;
+            var token = stepDown ? GenerateJwt(callerId, companyId, ctx.User.FindFirstValue("username") ?? "", "full", TimeSpan.FromHours(8), false, false) : null;
             SLog($"[TEAM] Ownership transfer #{transferId}: user {callerId} -> user {id} "
                 + (stepDown ? "(handover — caller stepped down)" : "(promotion — caller remains owner)"));
             return Results.Ok(new { id, transferId, steppedDown = stepDown, name = targetName, token });
         }).RequireAuthorization();
 
-        async Task<(int Status, string Body)> PostToAdminAsync(string path, object payload)
-        {
-            if (string.IsNullOrWhiteSpace(adminUrl)) return (503, "");
-            try
-            {
-                using var http = adminHttp.CreateClient("admin-api");
-                using var req = new HttpRequestMessage(HttpMethod.Post, adminUrl.TrimEnd('/') + path);
-                req.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
-                req.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-                var resp = await http.SendAsync(req, cts.Token);
-                var text = await resp.Content.ReadAsStringAsync(cts.Token);
-                SLog($"[OWNCLAIM] {path} → HTTP {(int)resp.StatusCode}");
-                return ((int)resp.StatusCode, text);
-            }
-            catch (Exception ex)
-            {
-                SLog($"[OWNCLAIM] {path} failed ({ex.GetType().Name}): {ex.Message}");
-                return (503, "");
-            }
-        }
-
-        string UserName(SqliteConnection conn, int userId)
-        {
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT FullNameEncrypted FROM Users WHERE Id = @id";
-            cmd.Parameters.AddWithValue("@id", userId);
-            return encSvc.Decrypt(cmd.ExecuteScalar() as string ?? "", "UserData");
-        }
-
         // ── Team → ownership history ─────────────────────────────────
         app.MapGet("/team/owner-transfers", (HttpContext ctx) =>
         {
             using var conn = OpenDb(dbPath);
-            var owner = GetOwnerScope(ctx, conn);
+            var owner = RequireOwner(ctx, conn);
             if (!owner.HasValue) return Results.Json(new { message = "Owner access required." }, statusCode: 403);
             var transfers = new List<object>();
             using var cmd = conn.CreateCommand();
@@ -193,7 +163,7 @@ internal partial class Program
         // ── Team → ownership notices for the signed-in user ──────────
         app.MapGet("/team/owner-notices", (HttpContext ctx) =>
         {
-            var userId = GetCurrentUserId(ctx);
+            var userId = GetUserId(ctx);
             if (!userId.HasValue) return Results.Unauthorized();
             using var conn = OpenDb(dbPath);
 
@@ -246,13 +216,13 @@ internal partial class Program
 
             // A session whose owner claim no longer matches the database gets a fresh token.
             var claimsOwner = ctx.User.FindFirstValue("is_owner") == "1";
-            var token = claimsOwner != isOwner ? IssueRefreshedToken(ctx, userId.Value, companyId, isOwner) : null;
+            var token = claimsOwner != isOwner ? GenerateJwt(userId.Value, companyId, ctx.User.FindFirstValue("username") ?? "", "full", TimeSpan.FromHours(8), false, isOwner) : null;
             return Results.Ok(new { notices, isOwner, token });
         }).RequireAuthorization();
 
         app.MapPost("/team/owner-notices/acknowledge", (HttpContext ctx) =>
         {
-            var userId = GetCurrentUserId(ctx);
+            var userId = GetUserId(ctx);
             if (!userId.HasValue) return Results.Unauthorized();
             using var conn = OpenDb(dbPath);
             using var cmd = conn.CreateCommand();
@@ -267,9 +237,9 @@ internal partial class Program
         app.MapPost("/settings/reset-installation", async (HttpContext ctx) =>
         {
             using var conn = OpenDb(dbPath);
-            var owner = GetOwnerScope(ctx, conn);
+            var owner = RequireOwner(ctx, conn);
             if (!owner.HasValue) return Results.Json(new { message = "Owner access required." }, statusCode: 403);
-            if (!IsHostMachineRequest(ctx))
+            if (!IsLocalCaller(ctx))
                 return Results.Json(new { message = "This action is only available on the host machine." }, statusCode: 403);
 
             var body = await ParseBodyAsync(ctx);
@@ -389,4 +359,49 @@ internal partial class Program
             catch (Exception ex) { SLog("[SETTINGS/SIG] GET error: " + ex.Message); return Results.Ok(new { dataUrl = "" }); }
         }).RequireAuthorization();
     }
+
+    // POST to the vendor's admin/licensing service (owner claim); 503 when it cannot be reached.
+    internal static async Task<(int Status, string Body)> PostToAdminAsync(string path, object payload)
+    {
+        if (string.IsNullOrWhiteSpace(adminUrl)) return (503, "");
+        try
+        {
+            using var http = adminHttp!.CreateClient("admin-api");
+            using var req = new HttpRequestMessage(HttpMethod.Post, adminUrl.TrimEnd('/') + path);
+            req.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
+            req.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var resp = await http.SendAsync(req, cts.Token);
+            var text = await resp.Content.ReadAsStringAsync(cts.Token);
+            SLog($"[OWNCLAIM] {path} → HTTP {(int)resp.StatusCode}");
+            return ((int)resp.StatusCode, text);
+        }
+        catch (Exception ex)
+        {
+            SLog($"[OWNCLAIM] {path} failed ({ex.GetType().Name}): {ex.Message}");
+            return (503, "");
+        }
+    }
+
+    internal static string UserName(SqliteConnection conn, int userId)
+    {
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT FullNameEncrypted FROM Users WHERE Id = @id";
+        cmd.Parameters.AddWithValue("@id", userId);
+        return encSvc.Decrypt(cmd.ExecuteScalar() as string ?? "", "UserData");
+    }
+}
+
+
+internal static class OwnerAccessRouteExtensions
+{
+    // Owner-only route: a signed-in caller who owns their firm; anyone else gets 403.
+    internal static RouteHandlerBuilder RequireOwnerAccess(this RouteHandlerBuilder builder) =>
+        builder.RequireAuthorization().AddEndpointFilter(async (efc, next) =>
+        {
+            using var conn = Program.OpenDb(AppPaths.DbPath);
+            return Program.RequireOwner(efc.HttpContext, conn) is null
+                ? Results.Json(new { message = "Owner access required." }, statusCode: 403)
+                : await next(efc);
+        });
 }

@@ -34,9 +34,14 @@ public sealed class ServerFixture : IAsyncLifetime
     public HttpClient Client { get; private set; } = null!;
     public Process? Server { get; private set; }
     public Dictionary<string, string> ExtraEnvironment { get; } = new();
+    /// <summary>The server's own temp folder (its TMPDIR), e.g. for the installation-reset manifest.</summary>
+    public string TempFolder => Path.Combine(_root, "tmp");
 
     private Process? _admin;
     private readonly string _root;
+
+    /// <summary>False: start on an empty data folder, as on a new installation.</summary>
+    public bool SeedCompany { get; init; } = true;
 
     public ServerFixture()
     {
@@ -46,7 +51,8 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Seed();
+        Directory.CreateDirectory(TempFolder);
+        if (SeedCompany) Seed();
         AdminPort = FreePort();
         _admin = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(RepoRoot, "stubs", "admin", "admin_stub.py")}\" {AdminPort}")
         {
@@ -78,6 +84,7 @@ public sealed class ServerFixture : IAsyncLifetime
         psi.Environment["IXRIRA_ADMIN_SERVER"] = "127.0.0.1";
         psi.Environment["IXRIRA_ADMIN_PORT"] = AdminPort.ToString();
         psi.Environment["TESSDATA_PREFIX"] = TessdataPath;
+        psi.Environment["TMPDIR"] = TempFolder;
         foreach (var kv in ExtraEnvironment) psi.Environment[kv.Key] = kv.Value;
         var log = new StreamWriter(Path.Combine(_root, $"server-{Port}.log")) { AutoFlush = true };
         Server = Process.Start(psi)!;

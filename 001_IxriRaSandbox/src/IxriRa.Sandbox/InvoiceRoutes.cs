@@ -157,7 +157,7 @@ internal static class InvoiceRoutes
                     {
                         double qty   = it.TryGetProperty("quantity",  out var pq)  ? pq.GetDouble()  : 0;
                         double price = it.TryGetProperty("unitPrice", out var pup) ? pup.GetDouble() : 0;
-                        double dph   = it.TryGetProperty("dphRate",   out var pd)  ? pd.GetDouble()  : 0;
+                        double dph   = it.TryGetProperty("dphRate",   out var pd) && pd.ValueKind == JsonValueKind.Number ? pd.GetDouble() : 0;
                         total += qty * price * (1 + dph / 100.0);
                     }
                 }
@@ -216,9 +216,10 @@ internal static class InvoiceRoutes
             try
             {
                 string payload = body.GetRawText();
-                string dateIssued = "", dateDue = "", vs = "", status = "Neuhradená";
+                string invoiceNumber = "", dateIssued = "", dateDue = "", vs = "", status = "Neuhradená";
                 if (body.TryGetProperty("meta", out var meta))
                 {
+                    if (meta.TryGetProperty("number", out var pn)) invoiceNumber = pn.GetString() ?? "";
                     if (meta.TryGetProperty("dateIssued", out var pdi)) dateIssued = pdi.GetString() ?? "";
                     if (meta.TryGetProperty("dateDue", out var pdd)) dateDue = pdd.GetString() ?? "";
                     if (meta.TryGetProperty("vs", out var pvs)) vs = pvs.GetString() ?? "";
@@ -233,7 +234,7 @@ internal static class InvoiceRoutes
                     {
                         double qty   = it.TryGetProperty("quantity",  out var pq)  ? pq.GetDouble()  : 0;
                         double price = it.TryGetProperty("unitPrice", out var pup) ? pup.GetDouble() : 0;
-                        double dph   = it.TryGetProperty("dphRate",   out var pd)  ? pd.GetDouble()  : 0;
+                        double dph   = it.TryGetProperty("dphRate",   out var pd) && pd.ValueKind == JsonValueKind.Number ? pd.GetDouble() : 0;
                         total += qty * price * (1 + dph / 100.0);
                     }
                 }
@@ -262,11 +263,12 @@ internal static class InvoiceRoutes
                 upd.Transaction = tx;
                 upd.CommandText = @"
                         UPDATE Invoices
-                        SET ClientId=@cid, Amount=@amount, Items=@items, Vs=@vs,
+                        SET ClientId=@cid, InvoiceNumber=@num, Amount=@amount, Items=@items, Vs=@vs,
                             IsPaid=@paid, IssueDate=@issued, DueDate=@due, Payload=@payload
                         WHERE Id=@id";
                 upd.Parameters.AddWithValue("@id", id);
                 upd.Parameters.AddWithValue("@cid", (object?)clientId ?? System.DBNull.Value);
+                upd.Parameters.AddWithValue("@num", invoiceNumber);
                 upd.Parameters.AddWithValue("@amount", Math.Round(total, 2));
                 upd.Parameters.AddWithValue("@items", itemCount);
                 upd.Parameters.AddWithValue("@vs", vs);
@@ -292,7 +294,9 @@ internal static class InvoiceRoutes
                 using var conn = new SqliteConnection("Data Source=" + dbPath);
                 conn.Open();
                 using var cmd = conn.CreateCommand();
-                cmd.CommandText = "DELETE FROM Invoices WHERE Id = @id";
+                // its time entries go back to unbilled, so they can be invoiced again
+                cmd.CommandText = "UPDATE TimeEntries SET Billed=0, InvoiceId=NULL WHERE InvoiceId = @id; " +
+                                  "DELETE FROM Invoices WHERE Id = @id";
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.ExecuteNonQuery();
                 return Results.Ok();

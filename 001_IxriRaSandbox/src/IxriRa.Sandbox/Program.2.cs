@@ -178,12 +178,22 @@ namespace IxriRa.Sandbox
                 {
                     "/api/auth/login/step1",
                     "/api/auth/login/step2",
+                    "/api/login",
+                    "/api/login/totp/verify",
+                    "/api/auth/device-renew",
                     "/api/auth/update/check",
                     "/api/auth/update/install",
                     "/api/auth/db/downloads",
                     "/api/auth/company/check",
                     "/api/query/search-docs",
-                    "/api/auth/check-first-run"
+                    "/api/auth/check-first-run",
+                    "/api/device/connect",
+                    "/api/device/precheck",
+                    "/api/device/seats",
+                    "/api/device/release",
+                    "/api/sandbox/headscale/status",
+                    "/api/health",
+                    "/api/auth/verify-backup-code"
                 };
 
 
@@ -344,6 +354,10 @@ namespace IxriRa.Sandbox
                     }
                     await next(ctx);
                 });
+
+                // ── Read-only gate: once the paid period and its grace are over, mutating routes not on its list get 423 ──
+                ReadOnlyMode.Load(dbPath);
+                ReadOnlyMode.UseGate(app);
 
                 // ── Backups: list automatic and manual backup files ──
                 app.MapGet("/api/backup/list", (HttpContext ctx) =>
@@ -693,6 +707,25 @@ namespace IxriRa.Sandbox
                 MapLoginEndpoints(app);
 
                 // ── Team, owner, account and settings ──
+                MapTeamEndpoints(app, dbPath, encSvc, userTokenVersions);
+                RegisterOwnerAndSettingsEndpoints(app, adminUrl, adminSubmitKey, encSvc);
+                // (Delegate): a Task<IResult>(HttpContext) method group would otherwise bind as a RequestDelegate and drop its result
+                app.MapPost("/api/team/users/{id:int}/role", serverScope.ChangeRoleAsync);
+                app.MapPost("/api/team/claim-ownership/request", (Delegate)serverScope.RequestOwnerClaimAsync);
+                app.MapPost("/api/team/claim-ownership", (Delegate)serverScope.VerifyOwnerClaimAsync);
+                app.MapPost("/api/auth/backup-codes/generate", (Delegate)endpointHandlers.GenerateBackupCodesAsync);
+                app.MapGet("/api/auth/backup-codes/status", endpointHandlers.GetBackupCodesStatus);
+                app.MapPost("/api/auth/verify-backup-code", (Delegate)endpointHandlers.VerifyBackupCodeAsync);
+                app.MapPost("/api/settings/signature-image", (Delegate)endpointHandlers.SaveSignatureImageAsync);
+                app.MapDelete("/api/settings/signature-image", endpointHandlers.ClearSignatureImage);
+                app.MapGet("/api/settings/gcal-credentials", endpointHandlers.GetGoogleCalendarCredentials);
+                app.MapPost("/api/settings/gcal-credentials", (Delegate)endpointHandlers.SaveGoogleCalendarCredentialsAsync);
+                app.MapGet("/api/settings/gcal-token", endpointHandlers.GetGoogleCalendarToken);
+                app.MapPost("/api/settings/gcal-token", (Delegate)endpointHandlers.SaveGoogleCalendarTokenAsync);
+                app.MapGet("/api/settings/smtp", endpointHandlers.GetSmtpSettings);
+                app.MapPut("/api/settings/smtp", (Delegate)endpointHandlers.SaveSmtpSettingsAsync);
+                app.MapPost("/api/settings/smtp/test", (Delegate)endpointHandlers.TestSmtpConnectionAsync);
+                app.MapPost("/api/settings/deadline-alert-days", (Delegate)appState.SaveDeadlineAlertDays);
 
                 // ── Clients, case files, tasks, events, time entries, invoices, import, export, support ──
                 TaskClientEventRoutes.Map(app, dbPath);
@@ -707,21 +740,68 @@ namespace IxriRa.Sandbox
                                   adminSubmitKey, _sessionLogPath ?? "", AppVersion);
 
                 // ── Documents ──
+                // Open by path: the document types search and the folder listing return, and .asice containers.
+                openByPathAllowed.UnionWith(new[] { ".pdf", ".docx", ".doc", ".txt", ".odt", ".xlsx", ".xls", ".asice" });
+                MapSearchEndpoints(app, dbPath, docMetaCache, embeddingCache);
+                app.MapGet("/api/documents", (string? path) => ikState.bis(path ?? ""));
+                app.MapPost("/api/ingest", (Delegate)serverState.IngestFolderAsync);
+                app.MapPost("/api/documents/embed", serverState.EmbedMissingAsync);
+                app.MapPost("/api/documents/{id}/open", serverState.OpenDocument);
+                app.MapPost("/api/documents/open-by-path", (Delegate)serverState.OpenByPathAsync);
+                app.MapPost("/api/documents/add-files", (Delegate)serverState.AddFilesAsync);
+                app.MapGet("/api/recent-files", endpointHandlers.LsRec);
+                app.MapPost("/api/documents/{id}/ocr", endpointHandlers.OcrDoc);
+                app.MapPost("/api/documents/{id}/re-extract", endpointHandlers.ReExt);
+                app.MapGet("/api/system/documents/links", endpointHandlers.DocLinksEnsure);
+                app.MapPost("/api/system/documents/relink", (Delegate)endpointHandlers.DocLinksRelink);
+                app.MapPost("/api/system/repair", endpointHandlers.Repair);
+                app.MapGet("/api/health", endpointHandlers.Health);
 
                 // ── Backups ──
-                app.MapPost("/api/backup", HandleBackupSave);
-                app.MapPost("/api/backup/passphrase", HandleSetBackupPassphrase);
+                // (block lambdas: a bare Task<IResult> method group binds to RequestDelegate and the result is dropped)
+                app.MapPost("/api/backup", async (HttpContext ctx) => { return await HandleBackupSave(ctx); });
+                app.MapPost("/api/backup/passphrase", async (HttpContext ctx) => { return await HandleSetBackupPassphrase(ctx); });
                 app.MapGet("/api/backup/auto-settings", HandleGetBackupSettings);
-                app.MapPut("/api/backup/auto-settings", HandlePutBackupSettings);
+                app.MapPut("/api/backup/auto-settings", async (HttpContext ctx) => { return await HandlePutBackupSettings(ctx); });
                 app.MapGet("/api/backup/copy", HandleGetBackupCopyStatus);
-                app.MapPut("/api/backup/copy", HandlePostBackupCopy);
-                app.MapPost("/api/backup/copy/run", HandleBackupCopyRunNow);
-                app.MapPost("/api/backup/restore", HandleBackupRestore);
-                app.MapPost("/api/backup/restore-file", HandleBackupRestoreFile);
+                app.MapPut("/api/backup/copy", async (HttpContext ctx) => { return await HandlePostBackupCopy(ctx); });
+                app.MapPost("/api/backup/copy/run", async (HttpContext ctx) => { return await HandleBackupCopyRunNow(ctx); });
+                app.MapPost("/api/backup/restore", async (HttpContext ctx) => { return await HandleBackupRestore(ctx); });
+                app.MapPost("/api/backup/restore-file", async (HttpContext ctx) => { return await HandleBackupRestoreFile(ctx); });
 
                 // ── Updates, device heartbeat, licence ──
+                app.MapGet("/api/update/status", appState.GetUpdateStatus);
+                app.MapPost("/api/update/check", appState.CheckForUpdateNow);
+                app.MapPost("/api/update/defer", appState.DeferUpdate);
+                app.MapPost("/api/update/timing", (Delegate)appState.SetUpdateTiming);
+                app.MapPost("/api/update/apply", (Delegate)appState.ApplyUpdate);
+                app.MapGet("/api/update/just-updated", ikState.bio);
+                app.MapPost("/api/update/changelog-acknowledged", ikState.bip);
+                app.MapGet("/api/licence/status", GetLicenceStatusView);
+                app.MapPost("/api/licence/refresh", serverScope.RefreshLicenceNowAsync);
+                app.MapPost("/api/licence/add-advocate", (Delegate)AddAdvocateSeatAsync);
 
                 // ── Remote access ──
+                app.MapPost("/api/auth/headscale/activate", async (HttpContext ctx) => await apiContext.ActivateCode(ctx));
+                app.MapPost("/api/auth/headscale/enroll-server", async (HttpContext ctx) => await apiContext.EnrollServer(ctx));
+                app.MapPost("/api/auth/headscale/enroll-device", async (HttpContext ctx) => await EnrollDeviceAsync(ctx));
+                app.MapPost("/api/auth/headscale/unenroll", async (HttpContext ctx) => await UnenrollDeviceAsync(ctx));
+                app.MapPost("/api/auth/tailscale/host-mode", async (HttpContext ctx) => await endpointHandlers.SetTailscaleHostModeAsync(ctx));
+                app.MapGet("/api/auth/headscale/diagnostics", async (HttpContext ctx) => await apiContext.RunRemoteAccessDiagnostics(ctx));
+                app.MapGet("/api/auth/headscale/info", async (HttpContext ctx) => await endpointHandlers.GetHeadscaleInfoAsync(ctx));
+                app.MapGet("/api/sandbox/headscale/status", async (HttpContext ctx) => await endpointHandlers.GetHeadscaleStatusAsync(ctx));
+                app.MapPost("/api/device/connect", async (HttpContext ctx) => await apiEndpoints.ConnectDeviceAsync(ctx));
+                app.MapPost("/api/device/precheck", async (HttpContext ctx) => await apiEndpoints.PrecheckDeviceAsync(ctx));
+                foreach (string seatPath in new[] { "/api/device/seats", "/api/device/release" })
+                {
+                    app.MapPost(seatPath, async (HttpContext ctx) =>
+                    {
+                        JsonElement body;
+                        try { body = await ParseBodyAsync(ctx); }
+                        catch { return Results.BadRequest(new { error = "Invalid request body." }); }
+                        return await apiContext.ForwardSeatRequest(seatPath, body);
+                    });
+                }
 
                 app.Lifetime.ApplicationStopping.Register(() => {
                     System.Console.WriteLine("[SHUTDOWN] Application stopping — cancelling background tasks…");
@@ -747,8 +827,42 @@ namespace IxriRa.Sandbox
                 };
 
                 // ── Background work ──
+                // Updates, device heartbeat, licence: the admin endpoint found last time, then discovery;
+                // the scheduled apply at launch; the heartbeat at start-up and every 15 min; an update check every 6 h.
+                try
+                {
+                    string cachedAdmin = File.Exists(ik.adminEndpointCache) ? File.ReadAllText(ik.adminEndpointCache).Trim() : "";
+                    if (cachedAdmin.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) adminUrl = cachedAdmin;
+                }
+                catch (Exception ex) { SLog("[ADMIN] Cached admin endpoint unreadable: " + ex.Message); }
+                _ = Task.Run(() => appState.TryApplyScheduledUpdate(UpdateTrigger.Launch, Array.Empty<string>()));
+                _ = Task.Run(async () =>
+                {
+                    await ikState.bir();
+                    using var hbTimer = new PeriodicTimer(TimeSpan.FromMinutes(15));
+                    try { do await SendHeartbeatAsync(); while (await hbTimer.WaitForNextTickAsync(app.Lifetime.ApplicationStopping)); }
+                    catch (OperationCanceledException) { }
+                });
+                _ = Task.Run(async () =>
+                {
+                    using var checkTimer = new PeriodicTimer(TimeSpan.FromHours(6));
+                    try { do await appState.DoUpdateCheck(); while (await checkTimer.WaitForNextTickAsync(app.Lifetime.ApplicationStopping)); }
+                    catch (OperationCanceledException) { }
+                });
                 RestartAutoBackupTimer(dbPath, appFolder);
                 _ = Task.Run(() => RunBackupCopyLoopAsync(dbPath, appFolder, encSvc, _backupCopyCts.Token));
+                // Documents: background OCR results refresh the document cache; the caches are loaded from the
+                // database, then the documents folder is ingested (one ingest at a time; scans wait for OCR).
+                DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
+                _ = Task.Run(() =>
+                {
+                    LoadDocumentCaches();
+                    string? documentsFolder = appState.LoadSetting("documents_folder");
+                    if (string.IsNullOrWhiteSpace(documentsFolder) || !Directory.Exists(documentsFolder)) return;
+                    ingestSem.Wait();
+                    try { new BackgroundIngestion { ingestionPath = documentsFolder }.Run(); }
+                    finally { ingestSem.Release(); }
+                });
 
                 Console.WriteLine("[STARTUP] STEP 4 - Starting web server...");
                 app.StartAsync().GetAwaiter().GetResult();

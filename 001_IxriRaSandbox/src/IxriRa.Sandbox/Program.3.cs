@@ -88,6 +88,46 @@ internal partial class Program
             catch (Exception ex) { SLog($"[UPDATE] Could not persist {key}: {ex.Message}"); }
         }
 
+        internal Task<string?> FetchReleaseNotes(string? version) => ikState.bin(version);
+
+        static int DeferralCount(string db)
+        {
+            try
+            {
+                using var conn = OpenDb(db);
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT Value FROM AppSettings WHERE Key = 'update_deferral_count'";
+                return int.TryParse(cmd.ExecuteScalar() as string, out var n) ? n : 0;
+            }
+            catch { return 0; }
+        }
+
+        /// <summary>At least 1 GB free on the install drive; a drive that cannot be read skips the check.</summary>
+        internal bool HasDiskSpaceForUpdate(out long freeMb)
+        {
+            freeMb = -1;
+            try
+            {
+                var drive = new DriveInfo(Path.GetPathRoot(AppContext.BaseDirectory));
+                freeMb = drive.AvailableFreeSpace / (1024L * 1024);
+                return drive.AvailableFreeSpace >= 1024L * 1024 * 1024;
+            }
+            catch (Exception ex)
+            {
+                SLog($"[UPDATE] Disk-space preflight skipped ({ex.GetType().Name}): {ex.Message}");
+                return true;
+            }
+        }
+
+        /// <summary>Last line before Velopack tears the process down for the restart.</summary>
+        internal void MarkRestartingForUpdate()
+        {
+            SLog($"[UPDATE] Restarting for v{pendingVersion} — the process ends now.");
+        }
+
+        /// <summary>The signed-in user's id when the request comes from this machine, else null.</summary>
+        internal int? AuthorizeLocalCaller(HttpContext ctx) => IsLocalCaller(ctx) ? GetUserId(ctx) : null;
+
         /// <summary>Timestamp for the update schedule, written and read back through the
         /// same UTC convention.</summary>
         internal DateTime? LoadInstant(string key) => UpdateScheduling.ParseInstant(LoadSetting(key));
@@ -340,13 +380,13 @@ internal partial class Program
 
             // Recheck once staging completes so the staged package is picked up without
             // waiting for another trigger.
-            TryApplyScheduledUpdate(UpdateTrigger.Background, Array.Empty<string>());
+            TryApplyScheduledUpdate(UpdateTrigger.Staged, Array.Empty<string>());
         }
 
         /// <summary>True when the update restart should come back in the tray.</summary>
         internal bool IsWindowHiddenForUpdate(UpdateTrigger trigger)
         {
-            if (trigger == UpdateTrigger.Wake) return true;
+            if (trigger == UpdateTrigger.TrayMinimise) return true;
             if (DesktopWindow.WindowExists) return DesktopWindow.IsHiddenToTray;
             return launchedHidden; // hidden at launch, window not created yet — still "hidden to tray"
         }
@@ -406,7 +446,7 @@ internal partial class Program
                 {
                     var pendingVersionStr = pending.Version.ToString();
                     var priorStamp = LoadSetting("update_launch_attempt");
-                    if (UpdateScheduling.LaunchAttemptBlocks(priorStamp, pendingVersionStr, now, ref priorAttempt))
+                    if (UpdateScheduling.LaunchAttemptBlocks(priorStamp, pendingVersionStr, now, out priorAttempt))
                     {
                         SLog($"[UPDATE] Launch-apply for v{pendingVersionStr} was already attempted at " +
                              $"{UpdateScheduling.FormatInstant(priorAttempt)} and we are still on the old version " +
@@ -440,7 +480,7 @@ internal partial class Program
         /// <summary>Guard-checked wrapper: the apply runs entirely off the UI thread and is a
         /// no-op while any guard says no.</summary>
         internal Task<bool> TryApplyScheduledUpdateGuarded(IReadOnlyList<string> uiBlockers) =>
-            Task.Run(() => TryApplyScheduledUpdate(UpdateTrigger.Background, uiBlockers));
+            Task.Run(() => TryApplyScheduledUpdate(UpdateTrigger.TrayMinimise, uiBlockers));
 
         /// <summary>UI view of the persisted update state — what the banner renders from.</summary>
         internal object UpdateScheduleStateForUi()
@@ -511,8 +551,8 @@ internal partial class Program
 
             // Switching to "later-today" while a staged update is pending applies it on the
             // spot (guards permitting).
-            if (timing == UpdateTiming.LaterToday)
-                _ = Task.Run(() => TryApplyScheduledUpdate(UpdateTrigger.Background, Array.Empty<string>()));
+            if (timing == UpdateTiming.Immediate)
+                _ = Task.Run(() => TryApplyScheduledUpdate(UpdateTrigger.Staged, Array.Empty<string>()));
 
             return Results.Ok(UpdateScheduleStateForUi());
         }

@@ -448,4 +448,80 @@ internal partial class Program
             }
         });
     }
+
+    // The text without accents ("Návrh žaloby" → "Navrh zaloby"), for accent-blind name and LIKE matching.
+    private static string StripDiacritics(string s)
+    {
+        if (string.IsNullOrEmpty(s)) return s ?? "";
+        var sb = new System.Text.StringBuilder(s.Length);
+        foreach (var c in s.Normalize(System.Text.NormalizationForm.FormD))
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                sb.Append(c);
+        return sb.ToString().Normalize(System.Text.NormalizationForm.FormC);
+    }
+
+    // About `len` characters of the text around the first hit of the query (case and accents ignored),
+    // or the start of the text when nothing matches.
+    private static string BuildSnippet(string text, string q, int len) => BuildSnippetMulti(text, new[] { q }, len);
+
+    private static string BuildSnippetMulti(string text, string[] keywords, int len)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return "";
+        // Fold char by char so positions in the folded text are positions in the original.
+        var folded = new string(text.Select(c => char.IsSurrogate(c) ? c : c.ToString().Normalize(System.Text.NormalizationForm.FormD)[0]).ToArray());
+        int hit = keywords.Select(k => StripDiacritics((k ?? "").Trim().Trim('"')))
+            .Where(k => k.Length > 0)
+            .Select(k => folded.IndexOf(k, StringComparison.OrdinalIgnoreCase))
+            .Where(i => i >= 0)
+            .DefaultIfEmpty(0).Min();
+        int start = Math.Max(0, Math.Min(hit - len / 2, text.Length - len));
+        int end = Math.Min(text.Length, start + len);
+        var snippet = System.Text.RegularExpressions.Regex.Replace(text[start..end], @"\s+", " ").Trim();
+        return (start > 0 ? "…" : "") + snippet + (end < text.Length ? "…" : "");
+    }
+
+    // Id for a file that is not in the database (file-name scan, folder listing): the same path always
+    // gets the same id, in every run, and it is negative so it never collides with a Documents.Id.
+    private static int StablePathId(string path)
+    {
+        uint h = 2166136261;
+        foreach (var c in (path ?? "").ToLowerInvariant()) { h ^= c; h *= 16777619; }
+        return (int)(h | 0x80000000);
+    }
+
+    // Keeps a document query inside the configured document folders (AppSettings documents_folder and
+    // extra_paths): the stored path must lie under one of them, and may not climb out of it with "..".
+    // With no folder configured nothing is restricted.
+    private static class PathTraversalProtection
+    {
+        internal readonly record struct PathPredicate(string Sql);
+
+        internal static PathPredicate BuildPathPredicate(SqliteCommand cmd, string column, string prefix)
+        {
+            var roots = new List<string>();
+            using (var rootCmd = cmd.Connection!.CreateCommand())
+            {
+                rootCmd.CommandText = "SELECT Key, Value FROM AppSettings WHERE Key IN ('documents_folder','extra_paths')";
+                using var r = rootCmd.ExecuteReader();
+                while (r.Read())
+                {
+                    var v = r.IsDBNull(1) ? "" : r.GetString(1);
+                    if (r.GetString(0) == "documents_folder") roots.Add(v);
+                    else try { roots.AddRange(System.Text.Json.JsonSerializer.Deserialize<string[]>(v) ?? Array.Empty<string>()); } catch { }
+                }
+            }
+            roots = roots.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p.TrimEnd('\\', '/')).ToList();
+            if (roots.Count == 0) return new PathPredicate("");
+
+            static string Esc(string s) => s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+            var clauses = roots.Select((root, i) =>
+            {
+                cmd.Parameters.AddWithValue($"@{prefix}{i}b", Esc(root) + "\\\\%");
+                cmd.Parameters.AddWithValue($"@{prefix}{i}s", Esc(root) + "/%");
+                return $"{column} LIKE @{prefix}{i}b ESCAPE '\\' OR {column} LIKE @{prefix}{i}s ESCAPE '\\'";
+            });
+            return new PathPredicate(" AND (" + string.Join(" OR ", clauses) + ")" +
+                $" AND {column} NOT LIKE '%\\..\\%' AND {column} NOT LIKE '%/../%'");
+        }
+    }
 }

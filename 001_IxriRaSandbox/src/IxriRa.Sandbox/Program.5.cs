@@ -24,7 +24,7 @@ internal partial class Program
         // ── /embed-missing: streams indexing progress as server-sent events ──────
         internal async Task EmbedMissingAsync(HttpContext ctx, IHostApplicationLifetime appLifetime, IHttpClientFactory hf)
         {
-            var sse = new SseWriter();
+            var sse = new EmbeddingEventSink();
             sse.ctx = ctx;
             sse.ctx.Response.ContentType = "text/event-stream";
             sse.ctx.Response.Headers["Cache-Control"] = "no-cache";
@@ -50,8 +50,8 @@ internal partial class Program
             {
                 try
                 {
-                    var run = new EmbedRun();
-                    run.Writer = sse;
+                    var run = new EmbeddingHeartbeat();
+                    run.sink = sse;
 
                     var toIndex = new List<(int Id, string Name)>();
                     using (var conn = new SqliteConnection("Data Source=" + dbPath))
@@ -94,11 +94,11 @@ internal partial class Program
                             countCmd.CommandText = "SELECT COUNT(DISTINCT DocumentId) FROM DocumentChunks WHERE Embedding IS NOT NULL";
                             alreadyIndexed = Convert.ToInt64(countCmd.ExecuteScalar() ?? 0L);
                         }
-                        await run.Writer.SendAsync(new { type = "done", indexed = alreadyIndexed, message = "Všetky dokumenty sú už zaindexované." });
+                        await run.sink.SendAsync(new { type = "done", indexed = alreadyIndexed, message = "Všetky dokumenty sú už zaindexované." });
                         return;
                     }
 
-                    await run.Writer.SendAsync(new { type = "phase", message = $"Dokumenty na indexovanie: {toIndex.Count}.", progress = 2 });
+                    await run.sink.SendAsync(new { type = "phase", message = $"Dokumenty na indexovanie: {toIndex.Count}.", progress = 2 });
 
                     HttpClient embedHttp = hf.CreateClient("ollama");
                     string embedModel = "";
@@ -111,7 +111,7 @@ internal partial class Program
                             SLog("[embed] Models available: " + string.Join(", ", models));
                         if (models.Count > 0 && string.IsNullOrEmpty(embedModel))
                         {
-                            await run.Writer.SendAsync(new { type = "error", message = "Nie je nainštalovaný embedding model. Stiahnite odporúčaný model v Nastaveniach → Technické detaily (sekcia Embedding model) a spustite indexovanie znova." });
+                            await run.sink.SendAsync(new { type = "error", message = "Nie je nainštalovaný embedding model. Stiahnite odporúčaný model v Nastaveniach → Technické detaily (sekcia Embedding model) a spustite indexovanie znova." });
                             return;
                         }
                     }
@@ -122,21 +122,21 @@ internal partial class Program
 
                     if (string.IsNullOrEmpty(embedModel))
                     {
-                        await run.Writer.SendAsync(new { type = "error", message = "Ollama nie je dostupná alebo nie je stiahnutý žiadny model. Skontrolujte AI v Nastaveniach → Technické detaily." });
+                        await run.sink.SendAsync(new { type = "error", message = "Ollama nie je dostupná alebo nie je stiahnutý žiadny model. Skontrolujte AI v Nastaveniach → Technické detaily." });
                         return;
                     }
 
-                    await run.Writer.SendAsync(new { type = "phase", message = "Model: " + embedModel, progress = 5 });
+                    await run.sink.SendAsync(new { type = "phase", message = "Model: " + embedModel, progress = 5 });
 
                     // Refuse to start when the machine is already short on physical memory.
                     var memStatus = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
-                    if (GlobalMemoryStatusEx(ref memStatus))
+                    if (OperatingSystem.IsWindows() && GlobalMemoryStatusEx(ref memStatus))
                     {
                         double freeGb = memStatus.ullAvailPhys / 1.073741824e+09;
                         SLog($"[embed] Available RAM before indexing: {freeGb:F1} GB");
                         if (freeGb < 2d)
                         {
-                            await run.Writer.SendAsync(new
+                            await run.sink.SendAsync(new
                             {
                                 type = "error",
                                 message = string.Concat($"Nedostatok operačnej pamäte — voľných iba {freeGb:F1} GB. ",
@@ -152,7 +152,7 @@ internal partial class Program
                     try
                     {
                         run.currentProgress = 5d;
-                        Task heartbeat = Task.Run(() => run.HeartbeatAsync());
+                        Task heartbeat = Task.Run(() => run.RunAsync());
                         MemoryDiagnosticsLogger embedLog = MemoryDiagnosticsLogger.Instance;
                         embedLog.Checkpoint("EMBED_LOOP_START", $"totalDocs={totalDocs}");
                         SLog($"[embed] Starting document loop ({totalDocs} docs)");
@@ -165,7 +165,7 @@ internal partial class Program
                                 embedLog.Sample("EMBED_DOC_START", $"[{di + 1}/{totalDocs}] {docName}");
                                 run.currentProgress = 5d + di * 92d / totalDocs;
 
-                                string docText;
+                                string docText, docPath;
                                 using (var conn = new SqliteConnection("Data Source=" + dbPath + ";Pooling=False"))
                                 {
                                     conn.Open();
@@ -174,6 +174,8 @@ internal partial class Program
                                     textCmd.Parameters.AddWithValue("@id", docId);
                                     object value = textCmd.ExecuteScalar();
                                     docText = value as string ?? value?.ToString() ?? "";
+                                    textCmd.CommandText = "SELECT COALESCE(FilePath,'') FROM Documents WHERE Id = @id";
+                                    docPath = textCmd.ExecuteScalar() as string ?? "";
                                 }
 
                                 if (string.IsNullOrWhiteSpace(docText))
@@ -182,7 +184,7 @@ internal partial class Program
                                     continue;
                                 }
 
-                                await run.Writer.SendAsync(new { type = "progress", message = $"[{di + 1}/{totalDocs}] {docName}", progress = (int)run.currentProgress });
+                                await run.sink.SendAsync(new { type = "progress", message = $"[{di + 1}/{totalDocs}] {docName}", progress = (int)run.currentProgress });
 
                                 List<string> chunks = ChunkText(docText, 1200, 150);
                                 var storedChunks = new List<(int Index, string Text, byte[]? Blob)>();
@@ -196,7 +198,7 @@ internal partial class Program
                                     long chunkMs = 0L;
                                     try
                                     {
-                                        using var cts = CancellationTokenSource.CreateLinkedTokenSource(run.Writer.ctx.RequestAborted, appLifetime.ApplicationStopping);
+                                        using var cts = CancellationTokenSource.CreateLinkedTokenSource(run.sink.ctx.RequestAborted, appLifetime.ApplicationStopping);
                                         cts.CancelAfter(TimeSpan.FromSeconds(120d));
                                         var swChunk = Stopwatch.StartNew();
                                         vec = await EmbedSingleAsync(embedHttp, "http://localhost:11434", embedModel, chunks[ci], cts.Token);
@@ -261,7 +263,7 @@ internal partial class Program
                                 }
                                 if (!docMetaCache.ContainsKey(docId))
                                 {
-                                    docMetaCache[docId] = (docName, "", DateTime.Now.ToString("dd. MM. yyyy"), "Nezaradené",
+                                    docMetaCache[docId] = (docName, docPath, DateTime.Now.ToString("dd. MM. yyyy"), "Nezaradené",
                                         docText.Length > 4000 ? docText.Substring(0, 4000) : docText);
                                 }
 
@@ -276,7 +278,7 @@ internal partial class Program
                         }
 
                         embedLog.Checkpoint("EMBED_LOOP_END", $"indexed={totalIndexed}/{totalDocs}");
-                        await run.Writer.SendAsync(new { type = "done", indexed = totalIndexed });
+                        await run.sink.SendAsync(new { type = "done", indexed = totalIndexed });
                     }
                     finally
                     {
@@ -515,7 +517,7 @@ internal partial class Program
                 if (!Directory.Exists(folder))
                     return Results.BadRequest(new { error = "Priečinok neexistuje: " + folder });
 
-                var orchestrator = new IngestionOrchestrator(OcrSchedule.Deferred);
+                var orchestrator = new IngestionOrchestrator(OcrSchedule.Background);
                 int saved = orchestrator.RunIngestion(folder);
                 int deferredOcr = orchestrator.LastDeferredOcrCount;
                 SLog($"[INGEST] {folder} → {saved} saved, {orchestrator.LastSkippedCount} unchanged, {deferredOcr} awaiting OCR");
@@ -530,6 +532,162 @@ internal partial class Program
             {
                 ingestSem.Release();
             }
+        }
+    }
+
+    // Fills the document caches from the database at start-up: docMetaCache (up to 10 000 documents;
+    // read by search, the document list and /api/health) and embeddingCache (the stored chunk vectors
+    // of up to 2 000 documents; without them search never ranks by embeddings after a restart).
+    private static void LoadDocumentCaches()
+    {
+        try
+        {
+            using var conn = OpenDb(dbPath);
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT Id, FileName, FilePath, LastModified, Category, SUBSTR(COALESCE(ExtractedText,''), 1, 4000) FROM Documents ORDER BY Id LIMIT 10000";
+                using var r = cmd.ExecuteReader();
+                while (r.Read())
+                {
+                    string lm = r.IsDBNull(3) ? "" : r.GetString(3);
+                    string text = r.GetString(5);
+                    docMetaCache[r.GetInt32(0)] = (r.IsDBNull(1) ? "Neznámy dokument" : r.GetString(1), r.IsDBNull(2) ? "" : r.GetString(2),
+                        DateTime.TryParse(lm, out var lmDt) ? lmDt.ToString("dd. MM. yyyy") : lm,
+                        r.IsDBNull(4) ? "Nezaradené" : r.GetString(4), DeferredOcrService.IsPendingText(text) ? "" : text);
+                }
+            }
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"SELECT DocumentId, ChunkText, Embedding FROM DocumentChunks
+                                    WHERE Embedding IS NOT NULL AND DocumentId IN (
+                                        SELECT DISTINCT DocumentId FROM DocumentChunks WHERE Embedding IS NOT NULL ORDER BY DocumentId LIMIT 2000)
+                                    ORDER BY DocumentId, ChunkIndex";
+                using var r = cmd.ExecuteReader();
+                while (r.Read())
+                    embeddingCache.GetOrAdd(r.GetInt32(0), _ => new List<(float[] Vector, string Path)>())
+                        .Add((BytesToFloats((byte[])r.GetValue(2)), r.GetString(1)));
+            }
+            SLog($"[STARTUP] Document caches loaded — {docMetaCache.Count} documents, {embeddingCache.Count} with embeddings");
+        }
+        catch (Exception ex)
+        {
+            SLog("[STARTUP] Document cache load failed: (" + ex.GetType().Name + ") " + ex.Message);
+        }
+    }
+
+    // Free physical memory (Windows only; callers check OperatingSystem.IsWindows() first).
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
+
+    // An .asice container is opened as the signed document inside it: the first .pdf/.docx/.txt
+    // outside META-INF/ is copied to a temporary folder and that copy is opened. Any other file,
+    // or a container without such a document, is opened as it is.
+    private static string ResolveAsiceInnerDocument(string filePath)
+    {
+        if (!filePath.EndsWith(".asice", StringComparison.OrdinalIgnoreCase)) return filePath;
+        try
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(filePath);
+            var entry = zip.Entries.FirstOrDefault(e =>
+                !e.FullName.StartsWith("META-INF/", StringComparison.OrdinalIgnoreCase) &&
+                new[] { ".pdf", ".docx", ".txt" }.Contains(Path.GetExtension(e.Name).ToLowerInvariant()));
+            if (entry == null) return filePath;
+            string dir = Path.Combine(Path.GetTempPath(), "ixrira-asice", StablePathId(filePath).ToString("x8"));
+            Directory.CreateDirectory(dir);
+            string target = Path.Combine(dir, Path.GetFileName(entry.Name));
+            System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, target, overwrite: true);
+            return target;
+        }
+        catch (Exception ex)
+        {
+            SLog("[OPEN] ASiC-E container could not be unpacked, opening it as is: " + ex.Message);
+            return filePath;
+        }
+    }
+
+    // Text from the UI shown in a file dialog: one line, no control characters, no '|' (the filter
+    // separator), at most 120 characters.
+    private static string SanitizeDialogText(string text)
+    {
+        var clean = new string((text ?? "").Where(c => !char.IsControl(c) && c != '|').ToArray()).Trim();
+        return clean.Length > 120 ? clean.Substring(0, 120) : clean;
+    }
+
+    // A folder path in one form for comparison: full path, no trailing separator; "" when empty or invalid.
+    private static string NormalizeFolderPath(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return "";
+        try { return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim())); }
+        catch { return path.Trim(); }
+    }
+
+    // Copies files picked in the add-files dialog into an archive folder. Only the types ingestion reads
+    // (.pdf, .docx, .txt, .asice) are copied. A file already inside a configured folder, or one whose
+    // identical copy is already in the target folder, is a duplicate; a different file of the same name
+    // is copied as "name (2).ext".
+    private static class ArchiveFileAdder
+    {
+        internal sealed class Result
+        {
+            public int Copied, Duplicates, Unsupported, Failed;
+            public List<string> Names = new List<string>();
+        }
+
+        internal static Result CopyInto(string[] files, string targetFolder, List<string> configuredFolders, Action<string> log)
+        {
+            var result = new Result();
+            var supported = new[] { ".pdf", ".docx", ".txt", ".asice" };
+            var roots = configuredFolders.Select(NormalizeFolderPath).Where(r => r.Length > 0).ToList();
+            foreach (var file in files)
+            {
+                try
+                {
+                    if (!supported.Contains(Path.GetExtension(file).ToLowerInvariant()))
+                    {
+                        result.Unsupported++;
+                        log("unsupported: " + file);
+                        continue;
+                    }
+                    string full = Path.GetFullPath(file);
+                    if (roots.Any(r => full.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        result.Duplicates++;
+                        continue;
+                    }
+                    string name = Path.GetFileNameWithoutExtension(file), ext = Path.GetExtension(file);
+                    string dest = Path.Combine(targetFolder, name + ext);
+                    bool duplicate = false;
+                    for (int n = 2; File.Exists(dest); n++)
+                    {
+                        if (SameContent(full, dest)) { duplicate = true; break; }
+                        dest = Path.Combine(targetFolder, $"{name} ({n}){ext}");
+                    }
+                    if (duplicate)
+                    {
+                        result.Duplicates++;
+                        continue;
+                    }
+                    File.Copy(full, dest);
+                    result.Copied++;
+                    result.Names.Add(Path.GetFileName(dest));
+                }
+                catch (Exception ex)
+                {
+                    result.Failed++;
+                    log("failed: " + file + " — " + ex.Message);
+                }
+            }
+            return result;
+        }
+
+        private static bool SameContent(string a, string b)
+        {
+            if (new FileInfo(a).Length != new FileInfo(b).Length) return false;
+            using var sha = System.Security.Cryptography.SHA256.Create();
+            using var fa = File.OpenRead(a);
+            using var fb = File.OpenRead(b);
+            return sha.ComputeHash(fa).AsSpan().SequenceEqual(sha.ComputeHash(fb));
         }
     }
 }

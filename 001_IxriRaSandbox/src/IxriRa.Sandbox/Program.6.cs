@@ -16,26 +16,26 @@ namespace IxriRa.Sandbox
         {
             var userId = GetUserId(ctx);
             if (userId is null) return Results.Unauthorized();
-            if (!IsDeviceScopedCaller(ctx)) return Results.StatusCode(403);
+            if (!IsLocalCaller(ctx)) return Results.StatusCode(403);
 
             if (string.IsNullOrWhiteSpace(adminUrl))
                 return Results.Ok(new { success = false, adminNotConfigured = true, message = "Enrollment is not yet available." });
 
-            var activationCode = GetSetting("headscale_activation_code") ?? "";
+            var activationCode = appState.LoadSetting("headscale_activation_code") ?? "";
             if (string.IsNullOrWhiteSpace(activationCode))
                 return Results.BadRequest(new { error = "Activate a license code first." });
 
             if (!HeadscaleService.IsInstalled())
                 return Results.Ok(new { success = false, message = "Tailscale is not installed on this machine." });
 
-            var firmLoginCode = UserFirmLoginCode(userId);
+            var firmLoginCode = apiContext.GetFirmLoginCode(userId);
 
             string? authKey, loginServer, serverTailscaleIp;
             int serverPort;
             try
             {
                 using var http = adminHttp.CreateClient("admin-api");
-                http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+                http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                 var payload = JsonSerializer.Serialize(new { activationCode, loginCode = firmLoginCode, hostname = Environment.MachineName });
                 using var content = new StringContent(payload, System.Text.Encoding.UTF8, "application/json");
                 var resp = await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/enroll-device", content);
@@ -72,12 +72,12 @@ namespace IxriRa.Sandbox
                 return Results.Ok(new { success = false, message = $"Tailscale enrollment failed: {err}" });
             }
 
-            SetSetting("headscale_role", "device");
-            SetSetting("headscale_login_server", loginServer);
+            appState.SaveSetting("headscale_role", "device");
+            appState.SaveSetting("headscale_login_server", loginServer);
             if (!string.IsNullOrWhiteSpace(firmLoginCode))
-                SetSetting("headscale_login_code", firmLoginCode);
-            SetSetting("headscale_server_ip", serverTailscaleIp);
-            SetSetting("headscale_server_port", serverPort.ToString());
+                appState.SaveSetting("headscale_login_code", firmLoginCode);
+            appState.SaveSetting("headscale_server_ip", serverTailscaleIp);
+            appState.SaveSetting("headscale_server_port", serverPort.ToString());
             SLog($"[HEADSCALE] Device enrolled — serverIp={serverTailscaleIp}:{serverPort}");
             return Results.Ok(new { success = true, serverIp = serverTailscaleIp, serverPort, charlieTailscaleActive = true });
         }
@@ -86,21 +86,21 @@ namespace IxriRa.Sandbox
         {
             var userId = GetUserId(ctx);
             if (userId is null) return Results.Unauthorized();
-            if (!IsDeviceScopedCaller(ctx)) return Results.StatusCode(403);
+            if (!IsLocalCaller(ctx)) return Results.StatusCode(403);
 
-            var activationCode = GetSetting("headscale_activation_code") ?? "";
-            var role = GetSetting("headscale_role") ?? "";
-            var serverIp = GetSetting("headscale_server_ip") ?? "";
+            var activationCode = appState.LoadSetting("headscale_activation_code") ?? "";
+            var role = appState.LoadSetting("headscale_role") ?? "";
+            var serverIp = appState.LoadSetting("headscale_server_ip") ?? "";
 
             if (!string.IsNullOrWhiteSpace(adminUrl) && !string.IsNullOrWhiteSpace(activationCode))
             {
                 try
                 {
                     using var http = adminHttp.CreateClient("admin-api");
-                    http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+                    http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                     var payload = JsonSerializer.Serialize(new {
                         activationCode,
-                        loginCode = UserFirmLoginCode(userId),
+                        loginCode = apiContext.GetFirmLoginCode(userId),
                         role = string.IsNullOrWhiteSpace(role) ? "device" : role,
                         hostname = Environment.MachineName,
                         serverIp
@@ -197,7 +197,7 @@ namespace IxriRa.Sandbox
             // Only the firm's owner can spend money — a regular or admin advocate may sit at the
             // shared terminal this runs on, and must not be able to buy a seat on the firm's account.
             using var conn = OpenDb(dbPath);
-            var owner = RequireOwnerAccess(ctx, conn);
+            var owner = RequireOwner(ctx, conn);
             if (owner is null) return Results.Json(new { error = "Owner access required." }, statusCode: 403);
             if (string.IsNullOrWhiteSpace(adminUrl))
                 return Results.Json(new { success = false, code = "not_configured", message = "Buying a seat is not available on this installation." }, statusCode: 503);
@@ -241,7 +241,7 @@ namespace IxriRa.Sandbox
             try
             {
                 using var http = adminHttp.CreateClient("admin-api");
-                http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+                http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                 var payload = JsonSerializer.Serialize(new { deviceToken, add, preview, idempotencyKey = idem });
                 using var content = new StringContent(payload, System.Text.Encoding.UTF8, "application/json");
                 var resp = await http.PostAsync(adminUrl.TrimEnd('/') + "/api/licence/add-advocate", content);
@@ -274,13 +274,13 @@ namespace IxriRa.Sandbox
                 {
                     try
                     {
-                        SetSetting("licence_advocates_licensed", advocatesLicensed.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                        SetSetting("licence_over_limit_since", "");   // cleared, not deleted
-                        SetSetting("licence_state_checked_at", DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
+                        appState.SaveSetting("licence_advocates_licensed", advocatesLicensed.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        appState.SaveSetting("licence_over_limit_since", "");   // cleared, not deleted
+                        appState.SaveSetting("licence_state_checked_at", DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
                         using var syncCmd = conn.CreateCommand();
                         syncCmd.CommandText = "UPDATE Companies SET MaxUsers = @n WHERE Id = @cid AND MaxUsers < @n";
                         syncCmd.Parameters.AddWithValue("@n", advocatesLicensed);
-                        syncCmd.Parameters.AddWithValue("@cid", owner.Value.cid);
+                        syncCmd.Parameters.AddWithValue("@cid", owner.Value.companyId);
                         syncCmd.ExecuteNonQuery();
                     }
                     catch (Exception ex)
@@ -354,7 +354,7 @@ namespace IxriRa.Sandbox
                     {
                         Interlocked.Exchange(ref _lastManualCheckTicks, nowTicks);
                         SLog("[DEVICE] Admin requested force update check — running now.");
-                        _ = Task.Run(FireUpdateCheckNowAsync);
+                        _ = Task.Run(appState.DoUpdateCheck);
                     }
                     else
                     {
@@ -405,7 +405,7 @@ namespace IxriRa.Sandbox
                     catch { /* fall through to self-heal */ }
 
                     SLog("[DEVICE] Heartbeat: token unknown to admin (likely DB restore). Re-registering.");
-                    await RegisterDeviceInternalAsync(loginCode, "Self-heal");
+                    await appState.TryReregister(loginCode, "Self-heal");
                 }
                 else if (isActive)
                 {
@@ -442,7 +442,7 @@ namespace IxriRa.Sandbox
                     // keeps access to its peers in the network.
                     try
                     {
-                        var hsRole = GetSetting("headscale_role") ?? "";
+                        var hsRole = appState.LoadSetting("headscale_role") ?? "";
                         if (hsRole == "device" && HeadscaleService.IsInstalled())
                         {
                             var done = await HeadscaleService.UnenrollAsync();
@@ -453,6 +453,46 @@ namespace IxriRa.Sandbox
                 }
             }
             catch (Exception ex) { SLog($"[DEVICE] Heartbeat error: ({ex.GetType().Name}) {ex.Message}"); }
+        }
+
+        /// <summary>How full the drive holding the database is, in percent (one decimal); -1 when unreadable.</summary>
+        static double ComputeDiskPercentUsed(string dbPath)
+        {
+            try
+            {
+                var drive = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(dbPath))!);
+                if (drive.TotalSize <= 0) return -1;
+                return Math.Round(100.0 * (drive.TotalSize - drive.AvailableFreeSpace) / drive.TotalSize, 1);
+            }
+            catch { return -1; }
+        }
+
+        /// <summary>Mirrors the licence part of a heartbeat answer into AppSettings (the seat counts
+        /// GetLicenceStatusView shows) and hands its paid-until date to the read-only gate.</summary>
+        static void CacheLicenceEndingState(string dbPath, JsonElement root)
+        {
+            if (root.ValueKind != JsonValueKind.Object) return;
+            try
+            {
+                static int? Int(JsonElement r, string name) =>
+                    r.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var n) ? n : null;
+                int? licensed = Int(root, "advocatesLicensed");
+                int? reported = Int(root, "advocatesReported");
+                var now = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+                if (licensed is not null) appState.SaveSetting("licence_advocates_licensed", licensed.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                if (reported is not null) appState.SaveSetting("licence_advocates_reported", reported.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                if (licensed is not null && reported is not null)
+                {
+                    // Over the limit since the first heartbeat that said so; cleared, not deleted, once back within it.
+                    if (reported.Value <= licensed.Value)
+                        appState.SaveSetting("licence_over_limit_since", "");
+                    else if (string.IsNullOrEmpty(appState.LoadSetting("licence_over_limit_since")))
+                        appState.SaveSetting("licence_over_limit_since", now);
+                }
+                appState.SaveSetting("licence_state_checked_at", now);
+            }
+            catch (Exception ex) { SLog($"[LICENCE] Could not cache the licence state ({ex.GetType().Name}): {ex.Message}"); }
+            ReadOnlyMode.ApplyFromHeartbeat(dbPath, root);
         }
     }
 }

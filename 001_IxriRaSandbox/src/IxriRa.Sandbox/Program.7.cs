@@ -17,8 +17,8 @@ internal partial class Program
             if (!IsLocalCaller(ctx))
                 return Results.StatusCode(403);
 
-            if ((GetSetting("headscale_role") ?? "") == "server"
-                || (GetSetting("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true")
+            if ((appState.LoadSetting("headscale_role") ?? "") == "server"
+                || (appState.LoadSetting("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true")
             {
                 return Results.Ok(new
                 {
@@ -52,7 +52,7 @@ internal partial class Program
             try
             {
                 using var client = adminHttp.CreateClient("admin-api");
-                client.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+                client.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                 var payload = JsonSerializer.Serialize(new { activationCode, loginCode, machineName = Environment.MachineName });
                 using var content = new StringContent(payload, Encoding.UTF8, "application/json");
 
@@ -106,7 +106,7 @@ internal partial class Program
             try
             {
                 using var client = adminHttp.CreateClient("admin-api");
-                client.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+                client.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                 var payload = JsonSerializer.Serialize(new { activationCode, loginCode, deviceName = Environment.MachineName });
                 using var content = new StringContent(payload, Encoding.UTF8, "application/json");
 
@@ -169,12 +169,12 @@ internal partial class Program
                 return Results.Ok(new { success = false, needsTailscale, error = "Tailscale enrollment failed: " + enrollError });
             }
 
-            SetSetting("headscale_activation_code", activationCode);
-            SetSetting("headscale_login_code", loginCode);
-            SetSetting("headscale_role", "device");
-            SetSetting("headscale_login_server", loginServer);
-            SetSetting("headscale_server_ip", serverIp);
-            SetSetting("headscale_server_port", serverPort.ToString());
+            appState.SaveSetting("headscale_activation_code", activationCode);
+            appState.SaveSetting("headscale_login_code", loginCode);
+            appState.SaveSetting("headscale_role", "device");
+            appState.SaveSetting("headscale_login_server", loginServer);
+            appState.SaveSetting("headscale_server_ip", serverIp);
+            appState.SaveSetting("headscale_server_port", serverPort.ToString());
 
             // Step 4: make sure the host app actually answers over the VPN.
             var hostUrl = $"http://{serverIp}:{serverPort}";
@@ -269,5 +269,20 @@ internal partial class Program
                 return Results.Ok(PrecheckUnknown(ex.GetType().Name + ": " + ex.Message));
             }
         }
+
+        // The precheck could not learn anything: the login screen goes on without a seat notice.
+        private static object PrecheckUnknown(string reason)
+            => new { known = false, reason };
+
+        private static bool ReadBool(string name, ref PrecheckScope scope) =>
+            scope.Root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+
+        private static int ReadInt(string name, ref PrecheckScope scope) =>
+            scope.Root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : 0;
+    }
+
+    private struct PrecheckScope
+    {
+        public JsonElement Root;
     }
 }

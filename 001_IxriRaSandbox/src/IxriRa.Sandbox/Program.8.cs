@@ -43,6 +43,25 @@ namespace IxriRa.Sandbox
                     return ("", "");
                 }
             }
+
+            // When the licence was last refreshed by hand (UTC ticks): at most one refresh in 30 s.
+            long lastLicenceRefreshTicks;
+
+            // The licence state comes with the device heartbeat: refreshing it is sending one.
+            internal Task MaybeRefreshLicenceAsync() => SendHeartbeatAsync();
+        }
+
+        /// <summary>Number of documents in the library, for the login heartbeat; -1 when unreadable.</summary>
+        static int GetDocumentCount(string dbPath)
+        {
+            try
+            {
+                using var conn = OpenDb(dbPath);
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT COUNT(*) FROM Documents";
+                return Convert.ToInt32(cmd.ExecuteScalar());
+            }
+            catch { return -1; }
         }
 
         private sealed class FolderCheck
@@ -85,7 +104,7 @@ namespace IxriRa.Sandbox
 
             internal bool IsDocumentInConfiguredPaths(int id)
             {
-                return server.docMetaCache.TryGetValue(id, out var meta) && IsInConfiguredPaths(meta.Item2);
+                return docMetaCache.TryGetValue(id, out var meta) && IsInConfiguredPaths(meta.Item2);
             }
 
             internal bool IsSupported(string f)
@@ -174,7 +193,7 @@ namespace IxriRa.Sandbox
             {
                 try
                 {
-                    var orchestrator = new IngestionOrchestrator(OcrSchedule.Deferred);
+                    var orchestrator = new IngestionOrchestrator(OcrSchedule.Background);
                     orchestrator.RunIngestion(ingestionPath);
                     SLog($"[STARTUP] Background ingestion completed — {orchestrator.LastDeferredOcrCount} document(s) awaiting OCR");
                 }
@@ -306,7 +325,7 @@ namespace IxriRa.Sandbox
 
             internal Task ReRegisterAsync()
             {
-                return scope.server.RegisterDeviceAsync(_code, "Login-code change");
+                return appState.TryReregister(_code, "Login-code change");
             }
         }
 
@@ -317,21 +336,20 @@ namespace IxriRa.Sandbox
 
             internal async Task SendAsync()
             {
-                var server = scope.server;
                 try
                 {
-                    using var http = server.adminHttp.CreateClient("admin-api");
-                    using var req = new HttpRequestMessage(HttpMethod.Post, server.adminUrl.TrimEnd('/') + "/api/device/heartbeat");
-                    req.Headers.TryAddWithoutValidation("X-Submission-Key", server.adminSubmitKey);
+                    using var http = adminHttp.CreateClient("admin-api");
+                    using var req = new HttpRequestMessage(HttpMethod.Post, adminUrl.TrimEnd('/') + "/api/device/heartbeat");
+                    req.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                     req.Content = new StringContent(JsonSerializer.Serialize(new
                     {
-                        token = _tok,
-                        appVersion = server.AppVersion,
+                        deviceToken = _tok,
+                        appVersion = AppVersion,
                         os = $"{Environment.OSVersion.Platform} {Environment.OSVersion.Version}",
-                        updateCheckStatus = server.updateCheckStatus,
-                        pendingVersion = server.pendingVersion,
-                        updateFailCount = server.updateFailCount,
-                        documentCount = GetDocumentCount(server.dbPath)
+                        updateCheckStatus = updateCheckStatus,
+                        pendingVersion = pendingVersion,
+                        updateFailCount = updateFailCount,
+                        documentCount = GetDocumentCount(dbPath)
                     }), Encoding.UTF8, "application/json");
 
                     using var loginHbCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
@@ -344,17 +362,17 @@ namespace IxriRa.Sandbox
 
                     string status = root.TryGetProperty("status", out var st) ? st.GetString() ?? "" : "";
                     bool isActive = root.TryGetProperty("isActive", out var act) && act.GetBoolean();
-                    ApplyHeartbeatSettings(server.dbPath, root);
+                    CacheLicenceEndingState(dbPath, root);
 
                     if (root.TryGetProperty("forceUpdateCheck", out var force) && force.GetBoolean())
                     {
                         long nowTicks = DateTime.UtcNow.Ticks;
-                        long lastTicks = Interlocked.Read(ref server._lastManualCheckTicks);
+                        long lastTicks = Interlocked.Read(ref _lastManualCheckTicks);
                         if (TimeSpan.FromTicks(nowTicks - lastTicks).TotalSeconds >= 30)
                         {
-                            Interlocked.Exchange(ref server._lastManualCheckTicks, nowTicks);
+                            Interlocked.Exchange(ref _lastManualCheckTicks, nowTicks);
                             SLog("[DEVICE] Admin requested force update check via login heartbeat.");
-                            _ = Task.Run(() => server.CheckForUpdatesAsync());
+                            _ = Task.Run(() => appState.DoUpdateCheck());
                         }
                         else
                         {
@@ -368,7 +386,7 @@ namespace IxriRa.Sandbox
                     {
                         try
                         {
-                            using var conn = new SqliteConnection("Data Source=" + server.dbPath);
+                            using var conn = new SqliteConnection("Data Source=" + dbPath);
                             conn.Open();
                             using var tx = conn.BeginTransaction();
                             using var cmd = conn.CreateCommand();
@@ -396,14 +414,14 @@ namespace IxriRa.Sandbox
                     if (status == "unknown")
                     {
                         SLog("[DEVICE] Login heartbeat: token unknown to admin (likely DB restore). Re-registering.");
-                        await server.RegisterDeviceAsync(scope.code, "Self-heal");
+                        await appState.TryReregister(scope.code, "Self-heal");
                         return;
                     }
 
                     if (!isActive)
                     {
                         SLog("[DEVICE] Login heartbeat: device revoked. Clearing token.");
-                        using var conn = OpenDb(server.dbPath);
+                        using var conn = OpenDb(dbPath);
                         using var tx = conn.BeginTransaction();
                         using var delToken = conn.CreateCommand();
                         delToken.Transaction = tx;
@@ -419,11 +437,11 @@ namespace IxriRa.Sandbox
                         find.Parameters.AddWithValue("@lc", LoginCodeService.CanonicaliseForLocalDb(scope.code));
                         object companyId = find.ExecuteScalar();
                         if (companyId != null)
-                            server.disabledCompanies[Convert.ToInt32(companyId)] = DateTime.UtcNow.AddHours(-2);
+                            disabledCompanies[Convert.ToInt32(companyId)] = DateTime.UtcNow.AddHours(-2);
                         return;
                     }
 
-                    using var dbConn = OpenDb(server.dbPath);
+                    using var dbConn = OpenDb(dbPath);
                     using var update = dbConn.CreateCommand();
                     update.CommandText = "UPDATE LocalDeviceToken SET LastHeartbeat = @now WHERE Id = 1";
                     update.Parameters.AddWithValue("@now", DateTime.UtcNow.ToString("o"));
@@ -443,7 +461,7 @@ namespace IxriRa.Sandbox
 
             internal bool TryStart()
             {
-                return server.TryStartUpdate(UpdateTrigger.User, uiBlockers);
+                return appState.TryApplyScheduledUpdate(UpdateTrigger.User, uiBlockers);
             }
         }
 

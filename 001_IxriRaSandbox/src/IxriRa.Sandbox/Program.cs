@@ -265,6 +265,13 @@ internal partial class Program
         return null;
     }
 
+    // Inbound rule that lets tailnet devices reach this host's server port.
+    internal const string HostFirewallRuleName = "DynamicAdvocate Host (Tailnet)";
+
+    // True when this build carries no licensing key: the admin server refuses it, and the
+    // messages say "update the app" instead of blaming the key.
+    internal static bool InternalKeyIsFallback => string.IsNullOrEmpty(adminSubmitKey);
+
     internal static bool HostFirewallRuleExists()
     {
         if (!OperatingSystem.IsWindows()) return true;
@@ -300,6 +307,11 @@ internal partial class Program
         }
         catch { return false; } // user declined UAC, or netsh unavailable
     }
+
+    // Ollama model list, cached for a minute (health and model pickers poll it).
+    private static List<string>? _ollamaModelCache;
+    private static long _ollamaModelCacheAtTicks;
+    private const int OllamaModelCacheTtlSeconds = 60;
 
     private static async Task<List<string>> GetOllamaModelsAsync(IHttpClientFactory hf)
     {
@@ -509,6 +521,21 @@ internal partial class Program
         SLog("[AUTO-BACKUP] Created: " + Path.GetFileName(z));
         PruneAutoBackups(AppPaths.BackupsAutoFolder);
     }
+
+    // One entry of GET /api/backup/list: name + type are what POST /api/backup/restore takes back.
+    private static object ToBackupInfo(FileInfo file, string type) => new
+    {
+        name      = file.Name,
+        type,
+        path      = file.FullName,
+        sizeBytes = file.Length,
+        createdAt = file.LastWriteTimeUtc.ToString("o"),
+        encrypted = file.Extension.Equals(".dsbackup", StringComparison.OrdinalIgnoreCase),
+    };
+
+    private static readonly object _diskEncLock = new();
+    private static bool _diskEncQueried;
+    private static (bool? Protected, int? Raw) _diskEncStatus;
 
     // Returns (isEncrypted, rawValue). null = unknown, int = raw System.Volume.BitLockerProtection value.
     // Values: 1 = encrypted, 2 = not encrypted, 3 = partially encrypted.

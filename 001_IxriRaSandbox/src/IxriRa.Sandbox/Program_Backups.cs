@@ -17,7 +17,7 @@ partial class Program
     // ── manual export ─────────────────────────────────────────────────────
     // { destFolder? } → encrypted .dsbackup in the manual backup folder (default)
     // or the chosen path. Restorable on any install given the export passphrase.
-    private async Task<IResult> HandleBackupSave(HttpContext ctx)
+    private static async Task<IResult> HandleBackupSave(HttpContext ctx)
     {
         try
         {
@@ -32,7 +32,7 @@ partial class Program
             catch { /* keep default folder */ }
 
             // Requires the one-time backup export password.
-            var exportKey = ReadBackupExportKey(_dbPath, _encSvc);
+            var exportKey = ReadBackupExportKey(dbPath, encSvc);
             if (exportKey == null)
                 return Results.Conflict(new { error = "Backup passphrase not set.", needsPassphrase = true });
             var (key, salt, iters) = exportKey.Value;
@@ -47,7 +47,7 @@ partial class Program
             Directory.CreateDirectory(staging);
             try
             {
-                var zip = await Task.Run(() => CreateBackupZip(_dbPath, _appFolder, staging));
+                var zip = await Task.Run(() => CreateBackupZip(dbPath, appFolder, staging));
 
                 var fileName = Path.GetFileNameWithoutExtension(zip) + ".dsbackup";
                 var dest = Path.Combine(destFolder, fileName);
@@ -71,7 +71,7 @@ partial class Program
     // ── export passphrase ─────────────────────────────────────────────────
     // { passphrase } → set/change the backup export password. The derived key is
     // stored wrapped by the encryption service, together with salt + iterations.
-    private async Task<IResult> HandleSetBackupPassphrase(HttpContext ctx)
+    private static async Task<IResult> HandleSetBackupPassphrase(HttpContext ctx)
     {
         JsonElement body;
         try { body = await ParseBodyAsync(ctx); }
@@ -85,8 +85,8 @@ partial class Program
         {
             var salt = BackupCrypto.NewSalt();
             var key = BackupCrypto.DeriveKey(pp.Trim(), salt, 310000);
-            var wrapped = _encSvc.Encrypt(Convert.ToBase64String(key), "BackupExport");
-            using var conn = OpenDb(_dbPath);
+            var wrapped = encSvc.Encrypt(Convert.ToBase64String(key), "BackupExport");
+            using var conn = OpenDb(dbPath);
             using var tx = conn.BeginTransaction();
             foreach (var (k, v) in new[]
             {
@@ -113,13 +113,13 @@ partial class Program
     // ── settings + status + restore ───────────────────────────────────────
     // The auto-backup toggle + interval (on by default), plus the number of
     // automatic backups and the time of the newest one.
-    private IResult HandleGetBackupSettings(HttpContext ctx)
+    private static IResult HandleGetBackupSettings(HttpContext ctx)
     {
         int interval = 15;
         bool enabled = true; // default when the row is unset
         try
         {
-            using var conn = new SqliteConnection($"Data Source={_dbPath}");
+            using var conn = new SqliteConnection($"Data Source={dbPath}");
             conn.Open();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT Key, Value FROM AppSettings " +
@@ -155,7 +155,7 @@ partial class Program
 
     // Persist the toggle + interval, then restart the timer so a change applies
     // on the spot (e.g. turn it off without restarting).
-    private async Task<IResult> HandlePutBackupSettings(HttpContext ctx)
+    private static async Task<IResult> HandlePutBackupSettings(HttpContext ctx)
     {
         JsonElement body = await ParseBodyAsync(ctx);
         bool enabled = true;
@@ -171,7 +171,7 @@ partial class Program
 
         try
         {
-            using var conn = OpenDb(_dbPath);
+            using var conn = OpenDb(dbPath);
             using var tx = conn.BeginTransaction();
             using (var cmd = conn.CreateCommand())
             {
@@ -197,18 +197,18 @@ partial class Program
             return Results.Problem("Failed to save auto-backup settings.");
         }
 
-        RestartAutoBackupTimer(_dbPath, _appFolder);
+        RestartAutoBackupTimer(dbPath, appFolder);
         return Results.Ok(new { ok = true });
     }
 
     // The backup copy (file destination) configuration and the result of the last run.
-    private IResult HandleGetBackupCopyStatus(HttpContext ctx)
-        => Results.Ok(BackupCopyStatus(_dbPath, _appFolder, _encSvc,
+    private static IResult HandleGetBackupCopyStatus(HttpContext ctx)
+        => Results.Ok(BackupCopyStatus(dbPath, appFolder, encSvc,
             LocalRequestGuard.IsLoopback(ctx.Connection.RemoteIpAddress)));
 
     // { enabled, folder } → save (host only). The folder must be a full path outside
     //   the app folder; enabling also needs a reachable folder and the backup key.
-    private async Task<IResult> HandlePostBackupCopy(HttpContext ctx)
+    private static async Task<IResult> HandlePostBackupCopy(HttpContext ctx)
     {
         if (!LocalRequestGuard.IsLoopback(ctx.Connection.RemoteIpAddress))
             return Results.Json(new { error = "This action is only available on the host machine." }, statusCode: 403);
@@ -217,7 +217,7 @@ partial class Program
         try { body = await ParseBodyAsync(ctx); }
         catch { return Results.BadRequest(new { error = "Invalid request body." }); }
 
-        var cfg = ReadBackupCopyState(_dbPath);
+        var cfg = ReadBackupCopyState(dbPath);
         bool enabled = body.TryGetProperty("enabled", out var e)
             ? e.ValueKind == JsonValueKind.True : cfg.Enabled;
         string folder = body.TryGetProperty("folder", out var fv)
@@ -227,13 +227,13 @@ partial class Program
         {
             if (!Path.IsPathFullyQualified(folder))
                 return Results.BadRequest(new { error = "The folder must be a full path.", needsFolder = true });
-            if (BackupCopyState.IsInsideAppFolder(folder, _appFolder))
+            if (BackupCopyState.IsInsideAppFolder(folder, appFolder))
                 return Results.BadRequest(new { error = "Choose a folder outside the app's own folder.", needsFolder = true });
         }
         // Enabling requires both the key and a reachable folder.
         if (enabled)
         {
-            if (ReadBackupExportKey(_dbPath, _encSvc) == null)
+            if (ReadBackupExportKey(dbPath, encSvc) == null)
                 return Results.Conflict(new { error = "Backup passphrase not set.", needsPassphrase = true });
             if (folder.Length == 0 || !Directory.Exists(folder))
                 return Results.BadRequest(new { error = "The folder is not reachable.", needsFolder = true });
@@ -263,31 +263,31 @@ partial class Program
                 ("backup_copy_last_error", null),
             });
 
-        try { WriteBackupCopySettings(_dbPath, writes); }
+        try { WriteBackupCopySettings(dbPath, writes); }
         catch (Exception ex)
         {
             SLog($"[BACKUP-COPY] Saving settings failed: {ex.GetType().Name}: {ex.Message}");
             return Results.Problem("Could not save the backup-copy settings.");
         }
         SLog($"[BACKUP-COPY] {(enabled ? "Enabled" : "Disabled")}; folder '{folder}'.");
-        return Results.Ok(BackupCopyStatus(_dbPath, _appFolder, _encSvc, true));
+        return Results.Ok(BackupCopyStatus(dbPath, appFolder, encSvc, true));
     }
 
     // Run the copy once now and report the outcome.
-    private async Task<IResult> HandleBackupCopyRunNow(HttpContext ctx)
+    private static async Task<IResult> HandleBackupCopyRunNow(HttpContext ctx)
     {
-        var cfg = ReadBackupCopyState(_dbPath);
+        var cfg = ReadBackupCopyState(dbPath);
         if (!cfg.Enabled || cfg.Folder.Length == 0)
             return Results.BadRequest(new { error = "The backup copy is not switched on." });
 
         var result = await Task.Run(() => RunBackupCopyOnce(
-            _dbPath, _appFolder, _encSvc, "on demand", TimeSpan.FromMinutes(2)));
+            dbPath, appFolder, encSvc, "on demand", TimeSpan.FromMinutes(2)));
 
         return Results.Ok(new
         {
             outcome = BackupCopyOutcomes.ToKey(result.Outcome),
             fileName = result.FileName,
-            status = BackupCopyStatus(_dbPath, _appFolder, _encSvc,
+            status = BackupCopyStatus(dbPath, appFolder, encSvc,
                 LocalRequestGuard.IsLoopback(ctx.Connection.RemoteIpAddress))
         });
     }
@@ -296,7 +296,7 @@ partial class Program
     // exit. A copy of the replaced file is kept in the corrupt-backups folder.
     // Shared by the restore from the app's backup folders (file name) and the
     // restore from an explicit file path.
-    private async Task<IResult> DoRestoreFromBackupZip(string zipPath, string displayName, string? passphrase)
+    private static async Task<IResult> DoRestoreFromBackupZip(string zipPath, string displayName, string? passphrase)
     {
         var gate = await BackupGate.TryAcquireAsync(TimeSpan.FromMinutes(2));
         if (gate == null)
@@ -325,7 +325,7 @@ partial class Program
                 }
                 else
                 {
-                    var exportKey = ReadBackupExportKey(_dbPath, _encSvc);
+                    var exportKey = ReadBackupExportKey(dbPath, encSvc);
                     key = exportKey?.Item1!;
                     if (key == null)
                         return Results.BadRequest(new { error = "Záloha je šifrovaná — zadajte heslo záloh.", needsPassphrase = true });
@@ -368,15 +368,15 @@ partial class Program
             {
                 var ts = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 Directory.CreateDirectory(AppPaths.BackupsCorruptFolder);
-                if (File.Exists(_dbPath))
-                    File.Copy(_dbPath, Path.Combine(AppPaths.BackupsCorruptFolder, $"ixrira.pre-restore-{ts}.db"), false);
+                if (File.Exists(dbPath))
+                    File.Copy(dbPath, Path.Combine(AppPaths.BackupsCorruptFolder, $"ixrira.pre-restore-{ts}.db"), false);
             }
             catch (Exception ex) { SLog($"[RESTORE] Pre-restore snapshot failed (non-fatal): {ex.Message}"); }
 
             // Remove the live DB files, then replace with the backup copy.
             foreach (var suffix in new[] { "", "-wal", "-shm", "-journal" })
-                try { if (File.Exists(_dbPath + suffix)) File.Delete(_dbPath + suffix); } catch { }
-            File.Copy(newDb, _dbPath, true);
+                try { if (File.Exists(dbPath + suffix)) File.Delete(dbPath + suffix); } catch { }
+            File.Copy(newDb, dbPath, true);
 
             // Restore the key too, when the backup includes one. Same key = the
             // restored sensitive values keep decrypting. The replaced key is kept.
@@ -419,7 +419,7 @@ partial class Program
 
     // { name, type, passphrase? } — restore from a backup in the app's own
     // folders. `passphrase` is needed only for an encrypted (.dsbackup) archive.
-    private async Task<IResult> HandleBackupRestore(HttpContext ctx)
+    private static async Task<IResult> HandleBackupRestore(HttpContext ctx)
     {
         JsonElement body;
         try { body = await ParseBodyAsync(ctx); }
@@ -450,7 +450,7 @@ partial class Program
 
     // { path, passphrase? } — restore from a .zip or .dsbackup anywhere on the
     // host, given by its full path. Host only.
-    private async Task<IResult> HandleBackupRestoreFile(HttpContext ctx)
+    private static async Task<IResult> HandleBackupRestoreFile(HttpContext ctx)
     {
         if (!LocalRequestGuard.IsLoopback(ctx.Connection.RemoteIpAddress))
             return Results.Json(new { error = "This action is only available on the host machine." }, statusCode: 403);

@@ -17,22 +17,22 @@ internal partial class Program
 	{
 		internal async Task<IResult> RunRemoteAccessDiagnostics(HttpContext ctx)
 		{
-			if (!Program.awm(ctx))
+			if (!Program.IsLocalCaller(ctx))
 			{
 				return Results.StatusCode(403);
 			}
-			Program.jw report = default(Program.jw);
-			report.steps = new List<object>();
-			string firm = bma("headscale_role") ?? "";
-			bool isHost = firm == "server" || (bma("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true";
-			Program.awr("key_present", Program.InternalKeyIsFallback ? "fail" : "ok", Program.InternalKeyIsFallback ? "This build has no licensing key (InternalKey) — enrollment cannot succeed. Update the app. [DA-KEY-MISSING]" : "", ref report);
+			List<object> steps = new List<object>();
+			void Step(string id, string status, string detail) => steps.Add(new { id, status, detail });
+			string firm = appState.LoadSetting("headscale_role") ?? "";
+			bool isHost = firm == "server" || (appState.LoadSetting("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true";
+			Step("key_present", Program.InternalKeyIsFallback ? "fail" : "ok", Program.InternalKeyIsFallback ? "This build has no licensing key (InternalKey) — enrollment cannot succeed. Update the app. [DA-KEY-MISSING]" : "");
 			bool adminConfigured = !string.IsNullOrWhiteSpace(adminUrl);
-			Program.awr("admin_configured", adminConfigured ? "ok" : "fail", adminConfigured ? "" : "No activation-service URL is configured in this build.", ref report);
+			Step("admin_configured", adminConfigured ? "ok" : "fail", adminConfigured ? "" : "No activation-service URL is configured in this build.");
 			bool keyAccepted = false;
 			if (!adminConfigured)
 			{
-				Program.awr("admin_reachable", "skip", "", ref report);
-				Program.awr("key_accepted", "skip", "", ref report);
+				Step("admin_reachable", "skip", "");
+				Step("key_accepted", "skip", "");
 			}
 			else
 			{
@@ -41,40 +41,40 @@ internal partial class Program
 					using HttpClient http = adminHttp.CreateClient("admin-api");
 					http.Timeout = TimeSpan.FromSeconds(8.0);
 					using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, adminUrl.TrimEnd('/') + "/api/headscale/key-check");
-					req.Headers.TryAddWithoutValidation("X-Submission-Key", internalKey);
+					req.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
 					HttpResponseMessage resp = await http.SendAsync(req);
-					Program.awr("admin_reachable", "ok", "", ref report);
+					Step("admin_reachable", "ok", "");
 					switch ((int)resp.StatusCode)
 					{
 					case 204:
-						Program.awr("key_accepted", "ok", "", ref report);
+						Step("key_accepted", "ok", "");
 						keyAccepted = true;
 						break;
 					case 401:
 					case 403:
-						Program.awr("key_accepted", "fail", Program.InternalKeyIsFallback ? "Rejected because this build has no licensing key — update the app. [DA-KEY-MISSING]" : $"The activation service rejected this app's key — update the app or contact support. [DA-KEY-{(int)resp.StatusCode}]", ref report);
+						Step("key_accepted", "fail", Program.InternalKeyIsFallback ? "Rejected because this build has no licensing key — update the app. [DA-KEY-MISSING]" : $"The activation service rejected this app's key — update the app or contact support. [DA-KEY-{(int)resp.StatusCode}]");
 						break;
 					case 404:
-						Program.awr("key_accepted", "warn", "The activation service is older than this app and cannot verify the key here — enrollment may still work.", ref report);
+						Step("key_accepted", "warn", "The activation service is older than this app and cannot verify the key here — enrollment may still work.");
 						break;
 					case 429:
-						Program.awr("key_accepted", "warn", "Too many checks — wait 15 minutes and run the test again. [DA-RATE-429]", ref report);
+						Step("key_accepted", "warn", "Too many checks — wait 15 minutes and run the test again. [DA-RATE-429]");
 						break;
 					default:
-						Program.awr("key_accepted", "warn", $"Unexpected response from the activation service (HTTP {(int)resp.StatusCode}).", ref report);
+						Step("key_accepted", "warn", $"Unexpected response from the activation service (HTTP {(int)resp.StatusCode}).");
 						break;
 					}
 				}
 				catch (Exception ex)
 				{
 					Program.SLog("[DIAG] admin probe failed: (" + ex.GetType().Name + ") " + ex.Message);
-					Program.awr("admin_reachable", "fail", "Could not reach the activation service — check this computer's internet connection.", ref report);
-					Program.awr("key_accepted", "skip", "", ref report);
+					Step("admin_reachable", "fail", "Could not reach the activation service — check this computer's internet connection.");
+					Step("key_accepted", "skip", "");
 				}
 			}
 			if (!keyAccepted)
 			{
-				Program.awr("control_server", "skip", "", ref report);
+				Step("control_server", "skip", "");
 			}
 			else
 			{
@@ -83,20 +83,20 @@ internal partial class Program
 					using HttpClient http = adminHttp.CreateClient("admin-api");
 					http.Timeout = TimeSpan.FromSeconds(20.0);
 					using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, adminUrl.TrimEnd('/') + "/api/headscale/control-check");
-					req.Headers.TryAddWithoutValidation("X-Submission-Key", internalKey);
+					req.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
 					HttpResponseMessage resp = await http.SendAsync(req);
 					int code = (int)resp.StatusCode;
 					if (code == 204)
 					{
-						Program.awr("control_server", "ok", "", ref report);
+						Step("control_server", "ok", "");
 					}
 					else if (code == 404)
 					{
-						Program.awr("control_server", "warn", "The activation service is older than this app and cannot check the VPN control server here — enrollment may still work.", ref report);
+						Step("control_server", "warn", "The activation service is older than this app and cannot check the VPN control server here — enrollment may still work.");
 					}
 					else if (code == 429)
 					{
-						Program.awr("control_server", "warn", "Too many checks — wait 15 minutes and run the test again. [DA-RATE-429]", ref report);
+						Step("control_server", "warn", "Too many checks — wait 15 minutes and run the test again. [DA-RATE-429]");
 					}
 					else
 					{
@@ -114,52 +114,52 @@ internal partial class Program
 						catch
 						{
 						}
-						Program.awr("control_server", "fail", string.IsNullOrWhiteSpace(detail) ? $"The activation service cannot reach the VPN control server (HTTP {code}) — enrollment will fail until that is fixed. [DA-HS-CTRL]" : detail, ref report);
+						Step("control_server", "fail", string.IsNullOrWhiteSpace(detail) ? $"The activation service cannot reach the VPN control server (HTTP {code}) — enrollment will fail until that is fixed. [DA-HS-CTRL]" : detail);
 					}
 				}
 				catch (Exception ex2)
 				{
 					Program.SLog("[DIAG] control-check failed: (" + ex2.GetType().Name + ") " + ex2.Message);
-					Program.awr("control_server", "warn", "Could not check the VPN control server — the activation service did not answer in time.", ref report);
+					Step("control_server", "warn", "Could not check the VPN control server — the activation service did not answer in time.");
 				}
 			}
 			bool present = HeadscaleService.IsInstalled();
-			Program.awr("tailscale_installed", present ? "ok" : "fail", present ? "" : "Install Tailscale from tailscale.com/download, then run the test again.", ref report);
+			Step("tailscale_installed", present ? "ok" : "fail", present ? "" : "Install Tailscale from tailscale.com/download, then run the test again.");
 			if (!present)
 			{
-				Program.awr("tailscale_running", "skip", "", ref report);
+				Step("tailscale_running", "skip", "");
 			}
 			else
 			{
 				bool connected = await HeadscaleService.IsConnectedAsync(default(CancellationToken));
 				if (!connected)
 				{
-					Program.awr("tailscale_running", string.IsNullOrEmpty(firm) ? "warn" : "fail", string.IsNullOrEmpty(firm) ? "Tailscale is installed but not connected — normal before the first enrollment." : "Tailscale is not connected — open Tailscale, or re-enroll in Settings → Remote access.", ref report);
+					Step("tailscale_running", string.IsNullOrEmpty(firm) ? "warn" : "fail", string.IsNullOrEmpty(firm) ? "Tailscale is installed but not connected — normal before the first enrollment." : "Tailscale is not connected — open Tailscale, or re-enroll in Settings → Remote access.");
 				}
 				else
 				{
 					string controlUrl = await HeadscaleService.GetControlUrlAsync(default(CancellationToken));
-					string expectedLoginServer = bma("headscale_login_server") ?? "";
+					string expectedLoginServer = appState.LoadSetting("headscale_login_server") ?? "";
 					string actual = Uri.TryCreate(controlUrl ?? "", UriKind.Absolute, out Uri? actualUri) ? actualUri.Host : "";
 					string expected = Uri.TryCreate(expectedLoginServer, UriKind.Absolute, out Uri? expectedUri) ? expectedUri.Host : "";
 					bool otherTailnet = actual.Length > 0 && expected.Length > 0 && !string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
-					Program.awr("tailscale_running", otherTailnet ? "warn" : "ok", otherTailnet ? $"Connected to {actual}, but this licence enrolls against {expected} — this computer is on a different tailnet and cannot reach the office computer. Re-enroll in Settings → Remote access." : (string.IsNullOrWhiteSpace(controlUrl) ? "" : ("Connected to " + controlUrl + ".")), ref report);
+					Step("tailscale_running", otherTailnet ? "warn" : "ok", otherTailnet ? $"Connected to {actual}, but this licence enrolls against {expected} — this computer is on a different tailnet and cannot reach the office computer. Re-enroll in Settings → Remote access." : (string.IsNullOrWhiteSpace(controlUrl) ? "" : ("Connected to " + controlUrl + ".")));
 				}
 			}
 			if (isHost)
 			{
 				string tailnetIp = Program.FindTailnetIPv4();
-				Program.awr("host_tailnet_ip", (tailnetIp != null) ? "ok" : "fail", tailnetIp ?? "No tailnet address (100.64.0.0/10) — Tailscale is not connected, so devices cannot reach this host.", ref report);
+				Step("host_tailnet_ip", (tailnetIp != null) ? "ok" : "fail", tailnetIp ?? "No tailnet address (100.64.0.0/10) — Tailscale is not connected, so devices cannot reach this host.");
 				bool firewallOk = Program.HostFirewallRuleExists();
-				Program.awr("host_firewall", firewallOk ? "ok" : "fail", firewallOk ? "" : $"The inbound firewall rule is missing — devices cannot reach port {backendPort}. Re-enroll this computer as the Server.", ref report);
+				Step("host_firewall", firewallOk ? "ok" : "fail", firewallOk ? "" : $"The inbound firewall rule is missing — devices cannot reach port {backendPort}. Re-enroll this computer as the Server.");
 			}
 			else if (firm == "device")
 			{
-				string hostIp = bma("headscale_server_ip") ?? "";
-				int hostPort = ((!int.TryParse(bma("headscale_server_port"), out int storedPort) || storedPort <= 0) ? 7474 : storedPort);
+				string hostIp = appState.LoadSetting("headscale_server_ip") ?? "";
+				int hostPort = ((!int.TryParse(appState.LoadSetting("headscale_server_port"), out int storedPort) || storedPort <= 0) ? 7474 : storedPort);
 				if (string.IsNullOrWhiteSpace(hostIp))
 				{
-					Program.awr("host_reachable", "warn", "No host address stored yet — connect this device first.", ref report);
+					Step("host_reachable", "warn", "No host address stored yet — connect this device first.");
 				}
 				else
 				{
@@ -170,22 +170,22 @@ internal partial class Program
 							Timeout = TimeSpan.FromSeconds(3.0)
 						};
 						HttpResponseMessage health = await http.GetAsync($"http://{hostIp}:{hostPort}/api/health");
-						Program.awr("host_reachable", health.IsSuccessStatusCode ? "ok" : "fail", health.IsSuccessStatusCode ? $"{hostIp}:{hostPort}" : $"Host {hostIp}:{hostPort} answered HTTP {(int)health.StatusCode}.", ref report);
+						Step("host_reachable", health.IsSuccessStatusCode ? "ok" : "fail", health.IsSuccessStatusCode ? $"{hostIp}:{hostPort}" : $"Host {hostIp}:{hostPort} answered HTTP {(int)health.StatusCode}.");
 					}
 					catch
 					{
-						Program.awr("host_reachable", "fail", $"Host {hostIp}:{hostPort} is not answering — make sure DynamicAdvocate is running on the host and its firewall allows inbound port {hostPort}.", ref report);
+						Step("host_reachable", "fail", $"Host {hostIp}:{hostPort} is not answering — make sure DynamicAdvocate is running on the host and its firewall allows inbound port {hostPort}.");
 					}
 				}
 			}
-			return Results.Ok<fa<string, List<object>>>(new fa<string, List<object>>(isHost ? "server" : firm, report.steps));
+			return Results.Ok(new { role = isHost ? "server" : firm, steps });
 		}
 
 		internal async Task<IResult> ForwardSeatRequest(string path, object payload)
 		{
 			if (string.IsNullOrWhiteSpace(adminUrl))
 			{
-				return Results.Json<z<string>>(new z<string>("Licensing service is not configured."), statusCode: 503);
+				return Results.Json(new { error = "Licensing service is not configured." }, statusCode: 503);
 			}
 			try
 			{
@@ -202,13 +202,13 @@ internal partial class Program
 			catch (Exception ex)
 			{
 				Program.SLog($"[SEAT] {path} failed ({ex.GetType().Name}): {ex.Message}");
-				return Results.Json<z<string>>(new z<string>("Could not reach the licensing service."), statusCode: 503);
+				return Results.Json(new { error = "Could not reach the licensing service." }, statusCode: 503);
 			}
 		}
 
 		internal string GetFirmLoginCode(int? userId)
 		{
-			string stored = bma("headscale_login_code") ?? "";
+			string stored = appState.LoadSetting("headscale_login_code") ?? "";
 			if (!string.IsNullOrWhiteSpace(stored))
 			{
 				return stored;
@@ -234,14 +234,14 @@ internal partial class Program
 
 		internal async Task<IResult> ActivateCode(HttpContext ctx)
 		{
-			int? userId = Program.awl(ctx);
+			int? userId = Program.GetUserId(ctx);
 			if (!userId.HasValue)
 			{
 				return Results.Unauthorized();
 			}
 			if (string.IsNullOrWhiteSpace(adminUrl))
 			{
-				return Results.Ok<fr<bool, bool, string>>(new fr<bool, bool, string>(false, true, "Activation is not yet available."));
+				return Results.Ok(new { success = false, adminNotConfigured = true, message = "Activation is not yet available." });
 			}
 			string code;
 			try
@@ -250,11 +250,11 @@ internal partial class Program
 			}
 			catch
 			{
-				return Results.BadRequest<z<string>>(new z<string>("Invalid request body."));
+				return Results.BadRequest(new { error = "Invalid request body." });
 			}
 			if (string.IsNullOrWhiteSpace(code))
 			{
-				return Results.BadRequest<z<string>>(new z<string>("Activation code is required."));
+				return Results.BadRequest(new { error = "Activation code is required." });
 			}
 			string firmLoginCode = "";
 			try
@@ -274,7 +274,7 @@ internal partial class Program
 			try
 			{
 				using HttpClient http = adminHttp.CreateClient("admin-api");
-				http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+				http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
 				var payload = new
 				{
 					code = code,
@@ -288,7 +288,7 @@ internal partial class Program
 				{
 					string msg = Program.AdminErrorMessage((int)resp.StatusCode, body, "Invalid activation code.");
 					Program.SLog($"[HEADSCALE] activate failed (HTTP {(int)resp.StatusCode}): {msg}");
-					return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, msg));
+					return Results.Ok(new { success = false, message = msg });
 				}
 				using (JsonDocument jsonDocument = JsonDocument.Parse(body, default(JsonDocumentOptions)))
 				{
@@ -297,18 +297,18 @@ internal partial class Program
 					{
 						string reason = rootElement.TryGetProperty("error", out JsonElement error) && !string.IsNullOrWhiteSpace(error.GetString()) ? error.GetString() : "Invalid activation code.";
 						Program.SLog("[HEADSCALE] activate rejected: " + reason);
-						return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, reason));
+						return Results.Ok(new { success = false, message = reason });
 					}
-					bmb("headscale_activation_code", code);
+					appState.SaveSetting("headscale_activation_code", code);
 					if (!string.IsNullOrWhiteSpace(firmLoginCode))
 					{
-						bmb("headscale_login_code", firmLoginCode);
+						appState.SaveSetting("headscale_login_code", firmLoginCode);
 					}
 					string plan = rootElement.TryGetProperty("plan", out JsonElement planElement) ? planElement.GetString() : "";
 					int maxDevices = (rootElement.TryGetProperty("maxDevices", out JsonElement maxDevicesElement) ? maxDevicesElement.GetInt32() : 1);
 					string firmName = rootElement.TryGetProperty("firmName", out JsonElement firmNameElement) ? firmNameElement.GetString() : "";
 					Program.SLog($"[HEADSCALE] Code activated — plan={plan} maxDevices={maxDevices} firm={firmName}");
-					return Results.Ok<ft<bool, string, int, string>>(new ft<bool, string, int, string>(true, plan, maxDevices, firmName));
+					return Results.Ok(new { success = true, plan, maxDevices, firmName });
 				}
 			}
 			catch (Exception ex2)
@@ -320,27 +320,27 @@ internal partial class Program
 
 		internal async Task<IResult> EnrollServer(HttpContext ctx)
 		{
-			int? userId = Program.awl(ctx);
+			int? userId = Program.GetUserId(ctx);
 			if (!userId.HasValue)
 			{
 				return Results.Unauthorized();
 			}
-			if (!Program.awm(ctx))
+			if (!Program.IsLocalCaller(ctx))
 			{
 				return Results.StatusCode(403);
 			}
 			if (string.IsNullOrWhiteSpace(adminUrl))
 			{
-				return Results.Ok<fr<bool, bool, string>>(new fr<bool, bool, string>(false, true, "Enrollment is not yet available."));
+				return Results.Ok(new { success = false, adminNotConfigured = true, message = "Enrollment is not yet available." });
 			}
-			string code = bma("headscale_activation_code") ?? "";
+			string code = appState.LoadSetting("headscale_activation_code") ?? "";
 			if (string.IsNullOrWhiteSpace(code))
 			{
-				return Results.BadRequest<z<string>>(new z<string>("Activate a license code first."));
+				return Results.BadRequest(new { error = "Activate a license code first." });
 			}
 			if (!HeadscaleService.IsInstalled())
 			{
-				return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, "Tailscale is not installed on this machine."));
+				return Results.Ok(new { success = false, message = "Tailscale is not installed on this machine." });
 			}
 			string firmLoginCode = GetFirmLoginCode(userId);
 			string loginServer;
@@ -348,7 +348,7 @@ internal partial class Program
 			try
 			{
 				using HttpClient http = adminHttp.CreateClient("admin-api");
-				http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+				http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
 				var payload = new
 				{
 					code = code,
@@ -363,7 +363,7 @@ internal partial class Program
 				{
 					string msg = Program.AdminErrorMessage((int)resp.StatusCode, body, "Server enrollment failed.");
 					Program.SLog($"[HEADSCALE] enroll-server admin error (HTTP {(int)resp.StatusCode}): {msg}");
-					return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, msg));
+					return Results.Ok(new { success = false, message = msg });
 				}
 				using (JsonDocument jsonDocument = JsonDocument.Parse(body, default(JsonDocumentOptions)))
 				{
@@ -372,7 +372,7 @@ internal partial class Program
 					loginServer = ((!root.TryGetProperty("loginServer", out JsonElement element2)) ? "" : (element2.GetString() ?? ""));
 					if (string.IsNullOrWhiteSpace(authKey) || string.IsNullOrWhiteSpace(loginServer))
 					{
-						return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, "Admin service returned incomplete enrollment data."));
+						return Results.Ok(new { success = false, message = "Admin service returned incomplete enrollment data." });
 					}
 				}
 			}
@@ -386,7 +386,7 @@ internal partial class Program
 			if (!enrolled)
 			{
 				Program.SLog("[HEADSCALE] enroll-server tailscale up failed: " + enrollError);
-				return Results.Ok<ff<bool, string>>(new ff<bool, string>(false, "Tailscale enrollment failed: " + enrollError));
+				return Results.Ok(new { success = false, message = "Tailscale enrollment failed: " + enrollError });
 			}
 			bool firewallOk = Program.EnsureHostFirewallRule(backendPort);
 			if (!firewallOk)
@@ -396,23 +396,28 @@ internal partial class Program
 			await Task.Delay(2000);
 			TailscaleStatus? tailscaleStatus = await HeadscaleService.GetStatusAsync(default(CancellationToken));
 			string selfIp = (tailscaleStatus?.Self?.TailscaleIPs?.Length > 0) ? tailscaleStatus.Self.TailscaleIPs[0] : "";
-			bmb("headscale_role", "server");
-			bmb("headscale_login_server", loginServer);
+			appState.SaveSetting("headscale_role", "server");
+			appState.SaveSetting("headscale_login_server", loginServer);
 			if (!string.IsNullOrWhiteSpace(firmLoginCode))
 			{
-				bmb("headscale_login_code", firmLoginCode);
+				appState.SaveSetting("headscale_login_code", firmLoginCode);
 			}
 			if (!string.IsNullOrWhiteSpace(selfIp))
 			{
-				bmb("headscale_server_ip", selfIp);
+				appState.SaveSetting("headscale_server_ip", selfIp);
+				// Kestrel reads the bind list when it starts: the host answers on its tailnet address from the next start on.
+				if (!bindAddresses.Contains(selfIp))
+				{
+					bindAddresses.Add(selfIp);
+				}
 			}
-			bmb("tailscale_host_mode", "true");
+			appState.SaveSetting("tailscale_host_mode", "true");
 			if (!string.IsNullOrWhiteSpace(selfIp))
 			{
 				try
 				{
 					using HttpClient http = adminHttp.CreateClient("admin-api");
-					http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", internalKey);
+					http.DefaultRequestHeaders.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
 					var registration = new
 					{
 						code = code,
@@ -430,8 +435,20 @@ internal partial class Program
 				}
 			}
 			Program.SLog($"[HEADSCALE] Server enrolled — selfIp={selfIp} hostMode=true firewallOk={firewallOk}");
-			return Results.Ok<fv<bool, string, string, bool, bool>>(new fv<bool, string, string, bool, bool>(true, selfIp, loginServer, true, firewallOk));
+			return Results.Ok(new { success = true, selfIp, loginServer, hostMode = true, firewallOk });
 		}
+	}
+
+	// The caller comes over the tailnet (Headscale hands out 100.64.0.0/10).
+	internal static bool IsFromHeadscaleNetwork(HttpContext ctx)
+	{
+		System.Net.IPAddress? ip = ctx.Connection.RemoteIpAddress;
+		if (ip == null)
+		{
+			return false;
+		}
+		byte[] b = (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).GetAddressBytes();
+		return b.Length == 4 && b[0] == 100 && b[1] >= 64 && b[1] <= 127;
 	}
 }
 }

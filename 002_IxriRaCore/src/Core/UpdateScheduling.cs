@@ -26,8 +26,8 @@ public static class UpdateScheduling
     {
         return (raw ?? "").Trim().ToLowerInvariant() switch
         {
-            "immediate" => UpdateTiming.Immediate,
-            "manual" => UpdateTiming.Manual,
+            "immediate" or "later-today" => UpdateTiming.Immediate,
+            "manual" or "only-ask" => UpdateTiming.Manual,
             _ => UpdateTiming.OnTrayMinimise,
         };
     }
@@ -151,6 +151,8 @@ public static class UpdateScheduling
         // Nikdy neinštalovať verziu, ktorá ešte nie je pripravená.
         if (!staged) return new(false, "not-staged");
         if (blockers.Count > 0) return new(false, "busy:" + string.Join(",", blockers));
+        // Na výslovnú žiadosť používateľa sa pripravená verzia inštaluje hneď.
+        if (trigger == UpdateTrigger.User) return new(true, "user");
 
         bool forced = mandatory || ceilingReached;
 

@@ -6,4 +6,6 @@ public enum UpdateTrigger
     TrayMinimise,
     Launch,
     Staged,
+    /// <summary>The user asked for the update to be applied now.</summary>
+    User,
 }

@@ -149,6 +149,31 @@ internal partial class Program
         tx.Commit();
     }
 
+    // 1 while a copy-out attempt runs (RunBackupCopyOnce).
+    static int _backupCopyRunning;
+
+    // The backup-copy panel: settings, the last run, and the two warnings
+    // (no completed copy for a week; the copy sits on the data's own disk).
+    static object BackupCopyStatus(string dbPath, string appFolder, EncryptionService enc, bool isHost)
+    {
+        var s = ReadBackupCopyState(dbPath);
+        return new
+        {
+            enabled = s.Enabled,
+            folder = s.Folder,
+            isHost,
+            hasPassphrase = ReadBackupExportKey(dbPath, enc) != null,
+            running = Volatile.Read(ref _backupCopyRunning) == 1,
+            lastOkAt = s.LastSuccessUtc?.ToString("o"),
+            lastFile = s.LastFile,
+            lastAttemptAt = s.LastAttemptUtc?.ToString("o"),
+            lastOutcome = s.LastOutcome is { } o ? BackupCopyOutcomes.ToKey(o) : null,
+            lastError = s.LastError,
+            staleDays = BackupCopySchedule.StaleDays(s.Enabled, s.LastSuccessUtc, s.EnabledAtUtc, DateTime.UtcNow),
+            sameVolume = s.Folder.Length > 0 && BackupCopyState.IsSameVolume(s.Folder, appFolder),
+        };
+    }
+
     /// <summary>
     /// ONE copy-out attempt, start to finish, with the outcome logged and
     /// recorded. Blocking (the backup zip is built here); call from Task.Run,
@@ -163,7 +188,7 @@ internal partial class Program
         // the settings save can all fire close together. "Skipped" is honest:
         // the running attempt is already doing this.
         if (Interlocked.Exchange(ref _backupCopyRunning, 1) == 1)
-            return new BackupCopyResult(BackupCopyOutcome.Skipped, null, null, 0);
+            return new BackupCopyResult(BackupCopyOutcome.Busy, null, null, 0);
 
         try
         {
@@ -176,11 +201,11 @@ internal partial class Program
             if (key is null)
                 result = new BackupCopyResult(BackupCopyOutcome.NoPassphrase, null, null, 0);
             else if (!Directory.Exists(s.Folder))
-                result = new BackupCopyResult(BackupCopyOutcome.Unreachable, null, null, 0);
+                result = new BackupCopyResult(BackupCopyOutcome.TargetMissing, null, null, 0);
             else
                 using (var gate = BackupGate.TryAcquire(gateWait))
                 if (gate is null)
-                    result = new BackupCopyResult(BackupCopyOutcome.Skipped, null, null, 0);
+                    result = new BackupCopyResult(BackupCopyOutcome.Busy, null, null, 0);
                 else
             {
                 using var busy = AppBusyTracker.Begin("backup-copy");
@@ -192,17 +217,17 @@ internal partial class Program
             }
 
             // A second consecutive Unreachable on the daily trigger is not logged again.
-            bool escalate = result.Outcome == BackupCopyOutcome.Unreachable &&
-                            s.LastOutcome == BackupCopyOutcome.Unreachable &&
+            bool escalate = result.Outcome == BackupCopyOutcome.TargetMissing &&
+                            s.LastOutcome == BackupCopyOutcome.TargetMissing &&
                             trigger == "daily";
             if (!escalate)
             {
                 string msg = result.Outcome switch
                 {
-                    BackupCopyOutcome.Success     => $"[BACKUP-COPY] ({trigger}) Wrote '{result.FileName}' to '{s.Folder}'; pruned {result.Pruned}.",
-                    BackupCopyOutcome.Unreachable => $"[BACKUP-COPY] ({trigger}) '{s.Folder}' is not reachable — skipped, will retry.",
+                    BackupCopyOutcome.Ok          => $"[BACKUP-COPY] ({trigger}) Wrote '{result.FileName}' to '{s.Folder}'; pruned {result.Pruned}.",
+                    BackupCopyOutcome.TargetMissing => $"[BACKUP-COPY] ({trigger}) '{s.Folder}' is not reachable — skipped, will retry.",
                     BackupCopyOutcome.NoPassphrase => $"[BACKUP-COPY] ({trigger}) No backup passphrase set — skipped.",
-                    BackupCopyOutcome.Skipped     => $"[BACKUP-COPY] ({trigger}) Another backup or restore is running — skipped.",
+                    BackupCopyOutcome.Busy        => $"[BACKUP-COPY] ({trigger}) Another backup or restore is running — skipped.",
                     _                             => $"[BACKUP-COPY] ({trigger}) Failed: {result.Error}",
                 };
                 SLog(msg);
@@ -242,7 +267,7 @@ internal partial class Program
                 ("backup_copy_last_outcome", BackupCopyOutcomes.ToKey(result.Outcome)),
                 ("backup_copy_last_error", error),
             };
-            if (result.Outcome == BackupCopyOutcome.Success)
+            if (result.Outcome == BackupCopyOutcome.Ok)
             {
                 updates.Add(("backup_copy_last_ok_at", now));
                 updates.Add(("backup_copy_last_ok_file", result.FileName));

@@ -330,10 +330,16 @@ internal static class TaskClientEventRoutes
                 cmd.CommandText = "UPDATE Documents SET ClientId = NULL WHERE ClientId = @id";
                 cmd.ExecuteNonQuery();
 
-                cmd.CommandText = "DELETE FROM ClientSubCategories WHERE ClientId = @id";
+                cmd.CommandText = "DELETE FROM TimeEntries WHERE ClientId = @id";
+                cmd.ExecuteNonQuery();
+
+                cmd.CommandText = "UPDATE Invoices SET ClientId = NULL WHERE ClientId = @id";
                 cmd.ExecuteNonQuery();
 
                 cmd.CommandText = "DELETE FROM EventClients WHERE ClientId = @id";
+                cmd.ExecuteNonQuery();
+
+                cmd.CommandText = "DELETE FROM ClientSubCategories WHERE ClientId = @id";
                 cmd.ExecuteNonQuery();
 
                 cmd.CommandText = "UPDATE Events SET ClientId = NULL WHERE ClientId = @id";
@@ -505,6 +511,9 @@ internal static class TaskClientEventRoutes
                 cmd.ExecuteNonQuery();
 
                 cmd.CommandText = "UPDATE EventClients SET SubCategoryId = NULL WHERE SubCategoryId = @id";
+                cmd.ExecuteNonQuery();
+
+                cmd.CommandText = "UPDATE TimeEntries SET SubCategoryId = NULL WHERE SubCategoryId = @id";
                 cmd.ExecuteNonQuery();
 
                 cmd.CommandText = "DELETE FROM ClientSubCategories WHERE Id = @id";

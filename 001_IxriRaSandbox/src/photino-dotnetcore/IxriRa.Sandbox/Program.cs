@@ -77,7 +77,7 @@ namespace IxriRa.Sandbox
             internal async Task<IResult> ChangeRoleAsync(HttpContext ctx, int id)
             {
                 using SqliteConnection db = Program.OpenDb(dbPath);
-                (int OwnerId, int CompanyId)? owner = Program.GetOwnerContext(ctx, db);
+                (int OwnerId, int CompanyId)? owner = Program.RequireOwner(ctx, db);
                 if (!owner.HasValue)
                 {
                     return Results.Json(new { error = "Owner access required." }, statusCode: 403);
@@ -195,7 +195,7 @@ namespace IxriRa.Sandbox
                     }
                 }
 
-                string firmCode = GetFirmLoginCode(userId.Value);
+                string firmCode = apiContext.GetFirmLoginCode(userId.Value);
                 if (firmCode.Length == 0)
                 {
                     Program.SLog($"[OWNCLAIM] User {userId} asked for a claim code but this installation has no firm login code.");
@@ -203,11 +203,11 @@ namespace IxriRa.Sandbox
                 }
 
                 Program.SLog($"[OWNCLAIM] User {userId} requested an emergency owner-claim code.");
-                (int status, string json) = await PostToLicensingServiceAsync("/api/owner-claim/request", new
+                (int status, string json) = await PostToAdminAsync("/api/owner-claim/request", new
                 {
                     loginCode = firmCode,
                     activationCode,
-                    name = GetUserDisplayName(db, userId.Value),
+                    name = UserName(db, userId.Value),
                     lang
                 });
 
@@ -264,14 +264,14 @@ namespace IxriRa.Sandbox
                     }
                 }
 
-                string firmCode = GetFirmLoginCode(userId.Value);
+                string firmCode = apiContext.GetFirmLoginCode(userId.Value);
                 if (firmCode.Length == 0)
                 {
                     return Results.Json(new { error = "This installation is not linked to a licence." }, statusCode: 503);
                 }
 
-                string name = GetUserDisplayName(db, userId.Value);
-                (int status, string json) = await PostToLicensingServiceAsync("/api/owner-claim/verify", new
+                string name = UserName(db, userId.Value);
+                (int status, string json) = await PostToAdminAsync("/api/owner-claim/verify", new
                 {
                     loginCode = firmCode,
                     activationCode,
@@ -346,7 +346,7 @@ namespace IxriRa.Sandbox
                     tx.Commit();
                 }
 
-                string session = IssueSession(ctx, userId.Value, companyId, true);
+                string session = GenerateJwt(userId.Value, companyId, ctx.User.FindFirstValue("username") ?? "", "full", TimeSpan.FromHours(8), false, true);
                 Program.SLog($"[OWNCLAIM] ⚠ EMERGENCY OWNER CLAIM #{transferId}: user {userId.Value} claimed ownership of company {companyId} "
                     + "after the licensing service verified the activation code and an e-mailed one-time code. The licence e-mail address was notified and every profile in the firm has a pending notice.");
                 return Results.Ok(new { ok = true, transferId, name, session });

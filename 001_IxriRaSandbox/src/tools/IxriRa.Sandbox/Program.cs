@@ -4,6 +4,9 @@ internal partial class Program
 {
     private sealed partial class BitLockerProbe
     {
+        internal string root = "";
+        internal int? raw;
+
         internal void ReadProtection()
         {
             try

@@ -53,7 +53,7 @@ internal static class RouteAccessMarkers
                 (true, false) => RouteAccess.PreLogin,
                 (false, true) => RouteAccess.RequireSession,
                 (true, true) => RouteAccess.Conflicting,
-                _ => RouteAccess.Unmarked,
+                _ => RouteAccess.Unclassified,
             };
 
             var methods = route.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods;

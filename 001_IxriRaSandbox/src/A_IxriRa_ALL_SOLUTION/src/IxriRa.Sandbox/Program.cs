@@ -42,7 +42,7 @@ namespace IxriRa.Sandbox
                                              ConcurrentDictionary<int, long> userTokenVersions)
         {
             app.MapGet("/api/team/info", (HttpContext ctx) => {
-                int? userId = GetUserIdFromToken(ctx);
+                int? userId = GetUserId(ctx);
                 if (!userId.HasValue) return Results.Unauthorized();
                 using var conn = new SqliteConnection($"Data Source={dbPath}");
                 conn.Open();
@@ -80,7 +80,7 @@ namespace IxriRa.Sandbox
             });
 
             app.MapPost("/api/auth/totp/remove", async (HttpContext ctx) => {
-                int? userId = GetUserIdFromToken(ctx);
+                int? userId = GetUserId(ctx);
                 if (!userId.HasValue) return Results.Unauthorized();
                 var body = await ParseBodyAsync(ctx);
                 string? currentPassword = body.TryGetProperty("currentPassword", out var cpw) ? cpw.GetString() : null;
@@ -113,7 +113,7 @@ namespace IxriRa.Sandbox
 
 
             app.MapPut("/api/team/profile", async (HttpContext ctx) => {
-                int? userId = GetUserIdFromToken(ctx);
+                int? userId = GetUserId(ctx);
                 if (!userId.HasValue) return Results.Unauthorized();
                 var body = await ParseBodyAsync(ctx);
                 string? fullName        = body.TryGetProperty("fullName",        out var fn) ? fn.GetString() : null;
@@ -364,6 +364,35 @@ namespace IxriRa.Sandbox
                 SLog($"[TEAM] Owner {owner.Value.userId} deactivated user {id}.");
                 return Results.Ok(new { userId = id, removed = true });
             });
+        }
+
+        // Login handle and e-mail of each listed user, keyed by UserId (never FullName — two advocates can share a name).
+        private static Dictionary<int, (string fullName, string username, string email)> UsernamesByUserId(
+            IEnumerable<(int id, string name)> users)
+        {
+            var handles = new Dictionary<int, (string fullName, string username, string email)>();
+            using var conn = OpenDb(dbPath);
+            foreach (var (id, name) in users) {
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT UsernameEncrypted, EmailEncrypted FROM Users WHERE Id = @id";
+                cmd.Parameters.AddWithValue("@id", id);
+                using var reader = cmd.ExecuteReader();
+                bool found = reader.Read();
+                handles[id] = (name,
+                    found && !reader.IsDBNull(0) ? encSvc.Decrypt(reader.GetString(0), "UserData") : "",
+                    found && !reader.IsDBNull(1) ? encSvc.Decrypt(reader.GetString(1), "UserData") : "");
+            }
+            return handles;
+        }
+
+        // Whether the profile a refused team action names is an owner (the UI words the refusal by it).
+        private static bool DescribeOwnerClaim(SqliteConnection conn, int companyId, int userId)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT IsOwner FROM Users WHERE Id = @id AND CompanyId = @cid";
+            cmd.Parameters.AddWithValue("@id",  userId);
+            cmd.Parameters.AddWithValue("@cid", companyId);
+            return cmd.ExecuteScalar() is long isOwner && isOwner == 1L;
         }
     }
 }

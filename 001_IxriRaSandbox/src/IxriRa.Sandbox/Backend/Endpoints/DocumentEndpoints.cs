@@ -159,9 +159,9 @@ partial class Program
                     switch (ext)
                     {
                         case ".pdf":  return new PdfExtractor().ExtractText(filePath, null);
-                        case ".docx": return Program.ExtractDocxText(filePath);
+                        case ".docx": return new WordExtractor().ExtractText(filePath);
                         case ".odt":  return Program.ExtractOdtText(filePath);
-                        case ".txt":  return Program.ExtractPlainText(filePath);
+                        case ".txt":  return new TextExtractor().ExtractText(filePath);
                         default:      return string.Empty;
                     }
                 });
@@ -412,6 +412,32 @@ partial class Program
                 Program.SLog("[ENDPOINT ERROR] (" + ex.GetType().Name + "): " + ex.Message);
                 return Results.Problem("An internal error occurred.");
             }
+        }
+    }
+
+    // Text of an OpenDocument text file (.odt): a zip whose content.xml holds the body; each
+    // paragraph or heading becomes one line. "[FILE_CORRUPTED]" when the file cannot be read.
+    internal static string ExtractOdtText(string filePath)
+    {
+        try
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(filePath);
+            var entry = zip.GetEntry("content.xml");
+            if (entry == null) return "[FILE_CORRUPTED] Reason: content.xml missing";
+            using var stream = entry.Open();
+            var xml = System.Xml.Linq.XDocument.Load(stream);
+            System.Xml.Linq.XNamespace text = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
+            var lines = xml.Descendants().Where(e => e.Name == text + "p" || e.Name == text + "h")
+                .Where(e => !e.Ancestors().Any(a => a.Name == text + "p" || a.Name == text + "h"))
+                .Select(e => string.Concat(e.DescendantNodes().Select(n =>
+                    n is System.Xml.Linq.XText t ? t.Value :
+                    n is System.Xml.Linq.XElement el && el.Name == text + "s" ? " " :
+                    n is System.Xml.Linq.XElement el2 && (el2.Name == text + "tab" || el2.Name == text + "line-break") ? "\t" : "")));
+            return string.Join(Environment.NewLine, lines);
+        }
+        catch (Exception ex)
+        {
+            return "[FILE_CORRUPTED] Reason: " + ex.Message;
         }
     }
 }

@@ -13,6 +13,49 @@ namespace IxriRa.Sandbox;
 
 internal partial class Program
 {
+// Licence grace as the admin server's last heartbeat reported it (login heartbeat below).
+internal static int GraceAllocationPolicy = 2;
+internal static int CompanyGraceDays;
+
+// Remember-this-device tokens: the holder keeps an opaque random token, RememberTokens keeps only
+// its SHA-256 hash, valid 30 days. A token is spent when it is accepted; the login hands back a fresh one.
+static readonly TimeSpan RememberTokenLifetime = TimeSpan.FromDays(30);
+
+internal static string HashRememberToken(string token) =>
+    Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token ?? ""))).ToLowerInvariant();
+
+internal static string IssueRememberToken(int userId, SqliteConnection conn)
+{
+    var token = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
+    using var cmd = conn.CreateCommand();
+    cmd.CommandText = "INSERT INTO RememberTokens (UserId, Token, ExpiresAt, CreatedAt) VALUES (@uid, @tok, @exp, @now)";
+    cmd.Parameters.AddWithValue("@uid", userId);
+    cmd.Parameters.AddWithValue("@tok", HashRememberToken(token));
+    cmd.Parameters.AddWithValue("@exp", DateTime.UtcNow.Add(RememberTokenLifetime).ToString("o"));
+    cmd.Parameters.AddWithValue("@now", DateTime.UtcNow.ToString("o"));
+    cmd.ExecuteNonQuery();
+    return token;
+}
+
+internal static bool TryAcceptRememberToken(string token, int userId, SqliteConnection conn)
+{
+    if (string.IsNullOrEmpty(token)) return false;
+    var hash = HashRememberToken(token);
+    using var cmd = conn.CreateCommand();
+    cmd.CommandText = "SELECT ExpiresAt FROM RememberTokens WHERE Token = @tok AND UserId = @uid";
+    cmd.Parameters.AddWithValue("@tok", hash);
+    cmd.Parameters.AddWithValue("@uid", userId);
+    if (cmd.ExecuteScalar() is not string expiresStr) return false;
+
+    using var del = conn.CreateCommand();
+    del.CommandText = "DELETE FROM RememberTokens WHERE Token = @tok";
+    del.Parameters.AddWithValue("@tok", hash);
+    del.ExecuteNonQuery();
+
+    return DateTime.TryParse(expiresStr, null, System.Globalization.DateTimeStyles.RoundtripKind, out var expiresAt)
+        && DateTime.UtcNow <= expiresAt;
+}
+
 // Sign-in routes: password, TOTP, remember-device renewal, licence switch and authenticator setup.
 static void MapLoginEndpoints(WebApplication app)
 {
@@ -111,7 +154,7 @@ app.MapPost("/api/login", async (HttpContext ctx) =>
     // A profile with no password is a passwordless seat: it signs in from the machine,
     // and only from the machine. Everywhere else it needs a password to prove who it is.
     bool profileHasPassword = !string.IsNullOrEmpty(storedPasswordHash);
-    bool fromMachine        = IsTrustedAddress(ctx);
+    bool fromMachine        = IsLocalCaller(ctx);
 
     if (profileHasPassword)
     {
@@ -527,7 +570,7 @@ app.MapPost("/api/auth/device-renew", async (HttpContext ctx) =>
 // Clears this machine's device registration so the next login asks for a new login code.
 app.MapPost("/api/auth/switch-license", (HttpContext ctx) =>
 {
-    var userId = ResolveCallerUserId(ctx);
+    var userId = GetUserId(ctx);
     if (userId is null)
         return Results.Unauthorized();
 
@@ -609,7 +652,7 @@ app.MapPost("/api/login/totp/verify", async (HttpContext ctx) =>
 // POST /api/2fa/setup-authenticator/begin
 app.MapPost("/api/2fa/setup-authenticator/begin", (HttpContext ctx) =>
 {
-    var userId = ResolveCallerUserId(ctx);
+    var userId = GetUserId(ctx);
     if (userId is null) return Results.Unauthorized();
 
     using var conn = new SqliteConnection($"Data Source={dbPath}");
@@ -635,7 +678,7 @@ app.MapPost("/api/2fa/setup-authenticator/begin", (HttpContext ctx) =>
 // POST /api/2fa/setup-authenticator/confirm
 app.MapPost("/api/2fa/setup-authenticator/confirm", async (HttpContext ctx) =>
 {
-    var userId = ResolveCallerUserId(ctx);
+    var userId = GetUserId(ctx);
     if (userId is null) return Results.Unauthorized();
 
     var body = await ParseBodyAsync(ctx);

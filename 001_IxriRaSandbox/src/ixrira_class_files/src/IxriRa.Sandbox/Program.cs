@@ -28,6 +28,9 @@ namespace IxriRa.Sandbox
 {
     partial class Program
     {
+        // SMTP settings as last read from AppSettings (LoadSmtpSettings); a save clears it.
+        internal static SmtpSettings? _smtpCache;
+
         private sealed partial class EndpointHandlers
         {
             // ── Signature image ───────────────────────────────────────────────────
@@ -192,7 +195,7 @@ namespace IxriRa.Sandbox
             // Saves the provided SMTP settings (encrypts password).
             internal async Task<IResult> SaveSmtpSettingsAsync(HttpContext ctx)
             {
-                int? userId = Program.GetAuthenticatedUserId(ctx);
+                int? userId = Program.GetUserId(ctx);
                 if (!userId.HasValue)
                     return Results.Unauthorized();
 
@@ -243,7 +246,7 @@ namespace IxriRa.Sandbox
             // Tests the connection with the stored SMTP settings.
             internal async Task<IResult> TestSmtpConnectionAsync(HttpContext ctx)
             {
-                int? userId = Program.GetAuthenticatedUserId(ctx);
+                int? userId = Program.GetUserId(ctx);
                 if (!userId.HasValue)
                     return Results.Unauthorized();
 
@@ -262,7 +265,7 @@ namespace IxriRa.Sandbox
             {
                 try
                 {
-                    int? userId = Program.GetAuthenticatedUserId(ctx);
+                    int? userId = Program.GetUserId(ctx);
                     if (!userId.HasValue)
                         return Results.Json(new { error = "Authentication required." }, statusCode: 401);
 
@@ -319,7 +322,7 @@ namespace IxriRa.Sandbox
             // Returns count of unused backup codes for the authenticated user.
             internal IResult GetBackupCodesStatus(HttpContext ctx)
             {
-                int? userId = Program.GetAuthenticatedUserId(ctx);
+                int? userId = Program.GetUserId(ctx);
                 if (!userId.HasValue)
                     return Results.Json(new { error = "Authentication required." }, statusCode: 401);
                 try
@@ -375,7 +378,7 @@ namespace IxriRa.Sandbox
                     return Results.Unauthorized();
 
                 string lockoutKey = $"2fa:{userId}";
-                if (IsLockedOut(lockoutKey, false))
+                if (IsRateLimited(lockoutKey, false))
                     return Results.StatusCode(429);
 
                 string codeHash = BackupCodeService.HashCode(code);
@@ -404,7 +407,7 @@ namespace IxriRa.Sandbox
                             updateCmd.ExecuteNonQuery();
                         }
                         RecordAttempt(lockoutKey, true);
-                        string token = IssueToken(userId, companyId, username, "full", TimeSpan.FromHours(8), false,
+                        string token = GenerateJwt(userId, companyId, username, "full", TimeSpan.FromHours(8), false,
                             principal.FindFirstValue("is_owner") == "1");
                         return Results.Ok(new { token, username });
                     }
@@ -420,7 +423,7 @@ namespace IxriRa.Sandbox
             // Persists the host-mode preference in AppSettings.
             internal async Task<IResult> SetTailscaleHostModeAsync(HttpContext ctx)
             {
-                int? userId = Program.GetAuthenticatedUserId(ctx);
+                int? userId = Program.GetUserId(ctx);
                 if (!userId.HasValue)
                     return Results.Unauthorized();
 
@@ -494,7 +497,7 @@ namespace IxriRa.Sandbox
             // Returns current Headscale role, login server, install status, connection state and peers.
             internal async Task<IResult> GetHeadscaleInfoAsync(HttpContext ctx)
             {
-                int? userId = Program.GetAuthenticatedUserId(ctx);
+                int? userId = Program.GetUserId(ctx);
                 if (!userId.HasValue)
                     return Results.Unauthorized();
 

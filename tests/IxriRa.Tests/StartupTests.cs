@@ -1,0 +1,151 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using IxriRa.Core;
+using Xunit;
+
+namespace IxriRa.Tests;
+
+// The start (Main) on a new installation: database created and migrated, key kept across restarts.
+public class StartupTests
+{
+    [Fact]
+    public async Task Start_on_an_empty_folder_creates_the_database_key_and_log_and_keeps_the_key()
+    {
+        var server = new ServerFixture { SeedCompany = false };
+        await server.InitializeAsync();
+        try
+        {
+            using (var conn = server.OpenDb())
+            {
+                Assert.Equal(DatabaseManager.CurrentSchemaVersion, DatabaseManager.ReadUserVersion(conn));
+                Assert.True(DatabaseManager.TableExists(conn, "Documents"));
+            }
+            string keyPath = Path.Combine(server.AppFolder, "server.key");
+            byte[] key = File.ReadAllBytes(keyPath);
+            Assert.Equal(32, key.Length);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(server.AppFolder, "logs"), "session_*.log"));
+
+            server.Stop();
+            await server.StartAsync("--tray");
+            Assert.Equal(key, File.ReadAllBytes(keyPath));
+        }
+        finally
+        {
+            await server.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Installation_reset_manifest_wipes_the_database_at_the_next_start()
+    {
+        var server = new ServerFixture();
+        await server.InitializeAsync();
+        try
+        {
+            server.Stop();
+            string manifest = Path.Combine(server.TempFolder, "dynamicadvocate_reset.json");
+            File.WriteAllText(manifest, JsonSerializer.Serialize(new { scopes = new[] { "database" }, appFolder = server.AppFolder, dbPath = server.DbPath }));
+
+            await server.StartAsync();
+
+            Assert.False(File.Exists(manifest));
+            using var conn = server.OpenDb();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM Companies";
+            Assert.Equal(0L, (long)cmd.ExecuteScalar()!);
+        }
+        finally
+        {
+            await server.DisposeAsync();
+        }
+    }
+}
+
+// The routes Main maps itself, and the bearer-token gate in front of /api/.
+[Collection("server")]
+public class MainRoutesTests
+{
+    private readonly ServerFixture _server;
+
+    public MainRoutesTests(ServerFixture server) => _server = server;
+
+    [Fact]
+    public async Task Api_routes_refuse_a_missing_or_forged_token()
+    {
+        using var none = await _server.Client.GetAsync("/api/backup/list");
+        Assert.Equal(HttpStatusCode.Unauthorized, none.StatusCode);
+        Assert.Contains("Authentication required", await none.Content.ReadAsStringAsync());
+
+        var forged = new HttpRequestMessage(HttpMethod.Get, "/api/backup/list");
+        forged.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxIiwic3RlcCI6ImZ1bGwifQ.AAAA");
+        using var bad = await _server.Client.SendAsync(forged);
+        Assert.Equal(HttpStatusCode.Unauthorized, bad.StatusCode);
+        Assert.Contains("Invalid or expired token", await bad.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Backup_list_shows_automatic_and_manual_backups_newest_first()
+    {
+        Directory.CreateDirectory(AppPathsIn(_server, "auto"));
+        Directory.CreateDirectory(AppPathsIn(_server, "manual"));
+        File.WriteAllText(Path.Combine(AppPathsIn(_server, "auto"), "ixrira_auto_test.zip"), "zip");
+        File.WriteAllText(Path.Combine(AppPathsIn(_server, "manual"), "zaloha_test.dsbackup"), "enc");
+        File.WriteAllText(Path.Combine(AppPathsIn(_server, "manual"), "poznamka.txt"), "not a backup");
+        using var api = await _server.SignedInClientAsync();
+
+        string json = await api.GetStringAsync("/api/backup/list");
+
+        Assert.Contains("ixrira_auto_test.zip", json);
+        Assert.Contains("zaloha_test.dsbackup", json);
+        Assert.DoesNotContain("poznamka.txt", json);
+    }
+
+    [Fact]
+    public async Task Recovery_notice_is_shown_publicly_until_acknowledged()
+    {
+        string path = Path.Combine(_server.AppFolder, "recovery_notice.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(new RecoveryNotice { Kind = "restored", Severity = "warning", Detail = "skúška" }));
+
+        string shown = await _server.Client.GetStringAsync("/health/recovery-notice");
+        Assert.Contains("restored", shown);
+
+        using var api = await _server.SignedInClientAsync();
+        using var ack = await api.PostAsync("/api/health/recovery-notice/ack", null);
+        Assert.True(ack.IsSuccessStatusCode);
+        Assert.False(File.Exists(path));
+        Assert.Contains("\"notice\":null", await _server.Client.GetStringAsync("/health/recovery-notice"));
+    }
+
+    [Fact]
+    public async Task Ocr_language_data_and_backlog_status_are_reported()
+    {
+        using var api = await _server.SignedInClientAsync();
+
+        using var tess = JsonDocument.Parse(await api.GetStringAsync("/api/ocr/tessdata"));
+        Assert.True(tess.RootElement.GetProperty("installed").GetBoolean());
+        Assert.Contains("slk", tess.RootElement.GetProperty("languages").EnumerateArray().Select(e => e.GetString()));
+
+        using var status = JsonDocument.Parse(await api.GetStringAsync("/api/ocr/status"));
+        Assert.Equal(0, status.RootElement.GetProperty("pending").GetInt32());
+    }
+
+    [Fact]
+    public async Task Desktop_dialogs_and_notifications_answer_through_the_main_window()
+    {
+        using var api = await _server.SignedInClientAsync();
+
+        using var folder = JsonDocument.Parse(await (await api.PostAsync("/api/settings/browse-folder", null)).Content.ReadAsStringAsync());
+        Assert.Equal("", folder.RootElement.GetProperty("path").GetString());
+
+        using var notify = await api.PostAsJsonAsync("/api/notify/test", new { title = "Termín", body = "Pojednávanie zajtra" });
+        using var sent = JsonDocument.Parse(await notify.Content.ReadAsStringAsync());
+        Assert.Equal("balloon", sent.RootElement.GetProperty("sentVia").GetString());
+
+        using var disk = JsonDocument.Parse(await api.GetStringAsync("/api/health/disk-encryption"));
+        Assert.Equal(JsonValueKind.Null, disk.RootElement.GetProperty("encrypted").ValueKind);
+    }
+
+    private static string AppPathsIn(ServerFixture server, string kind) => Path.Combine(server.AppFolder, "backups", kind);
+}
