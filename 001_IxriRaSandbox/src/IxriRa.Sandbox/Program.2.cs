@@ -782,16 +782,16 @@ namespace IxriRa.Sandbox
                 app.MapPost("/api/licence/add-advocate", (Delegate)AddAdvocateSeatAsync);
 
                 // ── Remote access ──
-                app.MapPost("/api/auth/headscale/activate", async (HttpContext ctx) => await apiContext.ActivateCode(ctx));
-                app.MapPost("/api/auth/headscale/enroll-server", async (HttpContext ctx) => await apiContext.EnrollServer(ctx));
-                app.MapPost("/api/auth/headscale/enroll-device", async (HttpContext ctx) => await EnrollDeviceAsync(ctx));
-                app.MapPost("/api/auth/headscale/unenroll", async (HttpContext ctx) => await UnenrollDeviceAsync(ctx));
-                app.MapPost("/api/auth/tailscale/host-mode", async (HttpContext ctx) => await endpointHandlers.SetTailscaleHostModeAsync(ctx));
-                app.MapGet("/api/auth/headscale/diagnostics", async (HttpContext ctx) => await apiContext.RunRemoteAccessDiagnostics(ctx));
-                app.MapGet("/api/auth/headscale/info", async (HttpContext ctx) => await endpointHandlers.GetHeadscaleInfoAsync(ctx));
-                app.MapGet("/api/sandbox/headscale/status", async (HttpContext ctx) => await endpointHandlers.GetHeadscaleStatusAsync(ctx));
-                app.MapPost("/api/device/connect", async (HttpContext ctx) => await apiEndpoints.ConnectDeviceAsync(ctx));
-                app.MapPost("/api/device/precheck", async (HttpContext ctx) => await apiEndpoints.PrecheckDeviceAsync(ctx));
+                app.MapPost("/api/auth/headscale/activate", (Delegate)apiContext.ActivateCode);
+                app.MapPost("/api/auth/headscale/enroll-server", (Delegate)apiContext.EnrollServer);
+                app.MapPost("/api/auth/headscale/enroll-device", (Delegate)EnrollDeviceAsync);
+                app.MapPost("/api/auth/headscale/unenroll", (Delegate)UnenrollDeviceAsync);
+                app.MapPost("/api/auth/tailscale/host-mode", (Delegate)endpointHandlers.SetTailscaleHostModeAsync);
+                app.MapGet("/api/auth/headscale/diagnostics", (Delegate)apiContext.RunRemoteAccessDiagnostics);
+                app.MapGet("/api/auth/headscale/info", (Delegate)endpointHandlers.GetHeadscaleInfoAsync);
+                app.MapGet("/api/sandbox/headscale/status", (Delegate)endpointHandlers.GetHeadscaleStatusAsync);
+                app.MapPost("/api/device/connect", (Delegate)apiEndpoints.ConnectDeviceAsync);
+                app.MapPost("/api/device/precheck", (Delegate)apiEndpoints.PrecheckDeviceAsync);
                 foreach (string seatPath in new[] { "/api/device/seats", "/api/device/release" })
                 {
                     app.MapPost(seatPath, async (HttpContext ctx) =>
@@ -807,6 +807,7 @@ namespace IxriRa.Sandbox
                     System.Console.WriteLine("[SHUTDOWN] Application stopping — cancelling background tasks…");
                     _autoBackupCts.Cancel();
                     _backupCopyCts.Cancel();
+                    System.Windows.Forms.Application.Exit();
                 });
 
                 // ────────────────────────────────────────────────────

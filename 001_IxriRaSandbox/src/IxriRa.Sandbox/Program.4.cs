@@ -20,7 +20,7 @@ internal partial class Program
         ConcurrentDictionary<int, List<(float[] Vector, string Snippet)>> embeddingCache)
     {
         // [API] Search endpoint: /api/search?q=...&limit=20
-        app.MapGet("/api/search", async (HttpContext ctx, string? q, int limit, IHttpClientFactory hf) =>
+        app.MapGet("/api/search", async (HttpContext ctx, string? q, IHttpClientFactory hf, int limit = 20) =>
         {
             limit = limit <= 0 ? 20 : limit;
             if (string.IsNullOrWhiteSpace(q)) return Results.BadRequest("Query 'q' required.");
