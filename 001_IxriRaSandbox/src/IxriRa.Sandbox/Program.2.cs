@@ -119,6 +119,12 @@ namespace IxriRa.Sandbox
 
                 backendPort = builder.Configuration.GetValue<int>("Kestrel:Endpoints:Http:Port", builder.Configuration.GetValue<int>("IXRIRA_PORT", 7891));
                 bindAddresses.Add("127.0.0.1");
+                // The firm's host also answers devices on its tailnet address (the firewall rule admits 100.64.0.0/10).
+                if (appState.LoadSetting("headscale_role") == "server" || (appState.LoadSetting("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true")
+                {
+                    string? tailnetIp = FindTailnetIPv4();
+                    if (tailnetIp != null) bindAddresses.Add(tailnetIp);
+                }
                 corsOrigins = new[] { $"http://127.0.0.1:{backendPort}", $"http://localhost:{backendPort}" };
 
                 builder.WebHost.ConfigureKestrel(serverOptions =>
@@ -854,7 +860,7 @@ namespace IxriRa.Sandbox
                 _ = Task.Run(() => RunBackupCopyLoopAsync(dbPath, appFolder, encSvc, _backupCopyCts.Token));
                 // Documents: background OCR results refresh the document cache; the caches are loaded from the
                 // database, then the documents folder is ingested (one ingest at a time; scans wait for OCR).
-                DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
+                //MUT DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
                 _ = Task.Run(() =>
                 {
                     LoadDocumentCaches();
