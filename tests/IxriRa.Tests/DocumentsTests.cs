@@ -136,6 +136,10 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         int docxId = _d.DocId("plnomocenstvo.docx");
         var re = await Json(await c.PostAsync($"/api/documents/{docxId}/re-extract", null));
         Assert.Contains("Kováčová", re.GetProperty("text").GetString());
+        // Both keep the file's own time, so the next ingest leaves them alone (the scan is not queued for OCR again).
+        var again = await Json(await c.PostAsJsonAsync("/api/ingest", new { path = _d.DocsFolder }));
+        Assert.Equal(0, again.GetProperty("saved").GetInt32());
+        Assert.Equal(0, again.GetProperty("deferredOcr").GetInt32());
 
         // A broken file is reported, not stored.
         string folder = _d.NewFolder("poskodene");

@@ -158,6 +158,7 @@ namespace IxriRa.Sandbox
                 })
                 .AddJwtBearer(options =>
                 {
+                    options.MapInboundClaims = false;  // keep "sub", as the bearer middleware and GetUserId read it
                     options.TokenValidationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
                     {
                         ValidateIssuerSigningKey = true,
@@ -860,7 +861,7 @@ namespace IxriRa.Sandbox
                 _ = Task.Run(() => RunBackupCopyLoopAsync(dbPath, appFolder, encSvc, _backupCopyCts.Token));
                 // Documents: background OCR results refresh the document cache; the caches are loaded from the
                 // database, then the documents folder is ingested (one ingest at a time; scans wait for OCR).
-                //MUT DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
+                DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
                 _ = Task.Run(() =>
                 {
                     LoadDocumentCaches();

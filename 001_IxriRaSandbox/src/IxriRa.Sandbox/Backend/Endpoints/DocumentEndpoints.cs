@@ -112,7 +112,7 @@ partial class Program
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "UPDATE Documents SET ExtractedText = @t, LastModified = @lm WHERE Id = @id";
                 cmd.Parameters.AddWithValue("@t", ocrText);
-                cmd.Parameters.AddWithValue("@lm", DateTime.UtcNow.ToString("o"));
+                cmd.Parameters.AddWithValue("@lm", File.GetLastWriteTime(filePath).ToString("o")); // the file's time, as ingestion compares it
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.ExecuteNonQuery();
             }
@@ -191,7 +191,7 @@ partial class Program
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "UPDATE Documents SET ExtractedText = @t, LastModified = @lm WHERE Id = @id";
                 cmd.Parameters.AddWithValue("@t", newText ?? "");
-                cmd.Parameters.AddWithValue("@lm", DateTime.UtcNow.ToString("o"));
+                cmd.Parameters.AddWithValue("@lm", File.GetLastWriteTime(filePath).ToString("o")); // the file's time, as ingestion compares it
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.ExecuteNonQuery();
             }
