@@ -814,6 +814,7 @@ namespace IxriRa.Sandbox
                     System.Console.WriteLine("[SHUTDOWN] Application stopping — cancelling background tasks…");
                     _autoBackupCts.Cancel();
                     _backupCopyCts.Cancel();
+                    DeferredOcrService.Instance.Stop();
                     System.Windows.Forms.Application.Exit();
                 });
 

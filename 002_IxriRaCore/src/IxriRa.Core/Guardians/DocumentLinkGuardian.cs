@@ -318,7 +318,8 @@ public static class DocumentLinkGuardian
 
                     var oldRoot = string.Join(Path.DirectorySeparatorChar, parts.Take(parts.Count - n));
                     if (oldRoot.Length == 0) break;          // the suffix was the whole path — nothing to remap
-                    var move = new RootMove(oldRoot, root);
+                    var lead = d.Path[..(d.Path.Length - d.Path.TrimStart('\\', '/').Length)];   // the leading separators SplitComponents drops
+                    var move = new RootMove(lead + oldRoot, root);
                     votes[move] = votes.GetValueOrDefault(move) + 1;
                     break;                                   // first (longest) hit wins for this document+root
                 }
