@@ -253,6 +253,21 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
 
         var repair = await Json(await c.PostAsync("/api/system/repair", null));
         Assert.True(repair.GetProperty("healthy").GetBoolean());
+
+        // The whole folder moved to another disk: relinking to the new root remaps every document under the old one.
+        string newRoot = _d.NewFolder("novy_disk"), moved = Path.Combine(newRoot, Path.GetFileName(_d.DocsFolder));
+        Directory.Move(_d.DocsFolder, moved);
+        try
+        {
+            var relinked = await Json(await c.PostAsJsonAsync("/api/system/documents/relink", new { root = newRoot }));
+            Assert.True(relinked.GetProperty("remapped").GetInt32() >= 3, relinked.ToString());
+            Assert.Equal(0, relinked.GetProperty("unreachable").GetInt32());
+        }
+        finally
+        {
+            Directory.Move(moved, _d.DocsFolder);
+            using var back = await c.PostAsJsonAsync("/api/system/documents/relink", new { root = Path.GetDirectoryName(_d.DocsFolder) });
+        }
     }
 
     internal static async Task<JsonElement> Json(HttpResponseMessage r)
