@@ -156,13 +156,14 @@ public class BackupTests : IClassFixture<ServerFixture>
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         Assert.Equal(5, (await c.GetFromJsonAsync<JsonElement>("/api/backup/auto-settings")).GetProperty("intervalMinutes").GetInt32());
 
-        // The loop started at start-up (before any settings were saved) and restarts on each save.
+        // The loop started at start-up (before any settings were saved) and restarted on each of the 3 saves.
         string log = "";
         for (int i = 0; i < 50 && System.Text.RegularExpressions.Regex.Matches(log, @"\[AUTO-BACKUP\] Loop started\.").Count < 4; i++)
         {
             await Task.Delay(100);
-            log = string.Join("\n", Directory.GetFiles(Path.Combine(_f.AppFolder, "logs"), "session_*.log")
-                .Select(p => { using var fs = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); return new StreamReader(fs).ReadToEnd(); }));
+            string current = Directory.GetFiles(Path.Combine(_f.AppFolder, "logs"), "session_*.log").Max()!;   // this run's log
+            using var fs = new FileStream(current, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            log = new StreamReader(fs).ReadToEnd();
         }
         Assert.True(System.Text.RegularExpressions.Regex.Matches(log, @"\[AUTO-BACKUP\] Loop started\.").Count >= 4, log);
     }

@@ -765,16 +765,15 @@ namespace IxriRa.Sandbox
                 app.MapGet("/api/health", endpointHandlers.Health);
 
                 // ── Backups ──
-                // (block lambdas: a bare Task<IResult> method group binds to RequestDelegate and the result is dropped)
-                app.MapPost("/api/backup", async (HttpContext ctx) => { return await HandleBackupSave(ctx); });
-                app.MapPost("/api/backup/passphrase", async (HttpContext ctx) => { return await HandleSetBackupPassphrase(ctx); });
+                app.MapPost("/api/backup", (Delegate)HandleBackupSave);
+                app.MapPost("/api/backup/passphrase", (Delegate)HandleSetBackupPassphrase);
                 app.MapGet("/api/backup/auto-settings", HandleGetBackupSettings);
-                app.MapPut("/api/backup/auto-settings", async (HttpContext ctx) => { return await HandlePutBackupSettings(ctx); });
+                app.MapPut("/api/backup/auto-settings", (Delegate)HandlePutBackupSettings);
                 app.MapGet("/api/backup/copy", HandleGetBackupCopyStatus);
-                app.MapPut("/api/backup/copy", async (HttpContext ctx) => { return await HandlePostBackupCopy(ctx); });
-                app.MapPost("/api/backup/copy/run", async (HttpContext ctx) => { return await HandleBackupCopyRunNow(ctx); });
-                app.MapPost("/api/backup/restore", async (HttpContext ctx) => { return await HandleBackupRestore(ctx); });
-                app.MapPost("/api/backup/restore-file", async (HttpContext ctx) => { return await HandleBackupRestoreFile(ctx); });
+                app.MapPut("/api/backup/copy", (Delegate)HandlePostBackupCopy);
+                app.MapPost("/api/backup/copy/run", (Delegate)HandleBackupCopyRunNow);
+                app.MapPost("/api/backup/restore", (Delegate)HandleBackupRestore);
+                app.MapPost("/api/backup/restore-file", (Delegate)HandleBackupRestoreFile);
 
                 // ── Updates, device heartbeat, licence ──
                 app.MapGet("/api/update/status", appState.GetUpdateStatus);
