@@ -54,27 +54,10 @@ public class RemoteAccessTests : IClassFixture<RemoteAccessServer>
 
     private void SetSettings(params (string Key, string? Value)[] settings)
     {
-        using var conn = F.OpenDb();
-        foreach (var (key, value) in settings)
-        {
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = value is null
-                ? "DELETE FROM AppSettings WHERE Key = @k"
-                : "INSERT OR REPLACE INTO AppSettings (Key, Value) VALUES (@k, @v)";
-            cmd.Parameters.AddWithValue("@k", key);
-            if (value is not null) cmd.Parameters.AddWithValue("@v", value);
-            cmd.ExecuteNonQuery();
-        }
+        foreach (var (key, value) in settings) F.SetSetting(key, value);
     }
 
-    private string? Setting(string key)
-    {
-        using var conn = F.OpenDb();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT Value FROM AppSettings WHERE Key = @k";
-        cmd.Parameters.AddWithValue("@k", key);
-        return cmd.ExecuteScalar() as string;
-    }
+    private string? Setting(string key) => F.Setting(key);
 
     private static readonly string[] HeadscaleKeys =
     {

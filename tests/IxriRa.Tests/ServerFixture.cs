@@ -144,6 +144,28 @@ public sealed class ServerFixture : IAsyncLifetime
         return c;
     }
 
+    /// <summary>Writes an AppSettings value the way the program stores it; null deletes it.</summary>
+    public void SetSetting(string key, string? value)
+    {
+        using var conn = OpenDb();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = value is null
+            ? "DELETE FROM AppSettings WHERE Key = @k"
+            : "INSERT OR REPLACE INTO AppSettings (Key, Value) VALUES (@k, @v)";
+        cmd.Parameters.AddWithValue("@k", key);
+        if (value is not null) cmd.Parameters.AddWithValue("@v", value);
+        cmd.ExecuteNonQuery();
+    }
+
+    public string? Setting(string key)
+    {
+        using var conn = OpenDb();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT Value FROM AppSettings WHERE Key = @k";
+        cmd.Parameters.AddWithValue("@k", key);
+        return cmd.ExecuteScalar() as string;
+    }
+
     public SqliteConnection OpenDb()
     {
         var conn = new SqliteConnection("Data Source=" + DbPath + ";Pooling=False");

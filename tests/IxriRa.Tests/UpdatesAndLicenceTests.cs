@@ -22,27 +22,6 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
     private static async Task<JsonElement> Json(HttpResponseMessage r) =>
         JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
 
-    private void SetSetting(string key, string? value)
-    {
-        using var conn = _f.OpenDb();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = value is null
-            ? "DELETE FROM AppSettings WHERE Key = @k"
-            : "INSERT OR REPLACE INTO AppSettings (Key, Value) VALUES (@k, @v)";
-        cmd.Parameters.AddWithValue("@k", key);
-        if (value is not null) cmd.Parameters.AddWithValue("@v", value);
-        cmd.ExecuteNonQuery();
-    }
-
-    private string? GetSetting(string key)
-    {
-        using var conn = _f.OpenDb();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT Value FROM AppSettings WHERE Key = @k";
-        cmd.Parameters.AddWithValue("@k", key);
-        return cmd.ExecuteScalar() as string;
-    }
-
     private void SetDeviceToken(string? token)
     {
         using var conn = _f.OpenDb();
@@ -82,7 +61,7 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
     private async Task RestartWithPaidUntilAsync(DateTimeOffset? paidUntil)
     {
         _f.Stop();
-        SetSetting("licence_paid_until", paidUntil is null ? "" : LicenceEnding.Format(paidUntil.Value));
+        _f.SetSetting("licence_paid_until", paidUntil is null ? "" : LicenceEnding.Format(paidUntil.Value));
         await _f.StartAsync();
     }
 
@@ -125,7 +104,7 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
             using var r = await c.PostAsJsonAsync("/api/update/timing", new { timing = sent });
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
             Assert.Equal(stored, (await Json(r)).GetProperty("timing").GetString());
-            Assert.Equal(stored, GetSetting("update_timing"));
+            Assert.Equal(stored, _f.Setting("update_timing"));
         }
     }
 
@@ -135,8 +114,8 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
     public async Task Just_updated_reports_the_version_change_until_the_changelog_is_acknowledged()
     {
         using HttpClient c = await _f.SignedInClientAsync();
-        SetSetting("last_known_version", "0.9.0");
-        SetSetting("changelog_shown", "true");
+        _f.SetSetting("last_known_version", "0.9.0");
+        _f.SetSetting("changelog_shown", "true");
 
         using (var r = await c.GetAsync("/api/update/just-updated"))
         {
@@ -145,7 +124,7 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
             Assert.Equal("0.9.0", j.GetProperty("previousVersion").GetString());
             // Admin refuses and GitHub is unreachable: no notes, and the new version is recorded.
             Assert.True(string.IsNullOrEmpty(j.GetProperty("notes").GetString()));
-            Assert.Equal(j.GetProperty("version").GetString(), GetSetting("last_known_version"));
+            Assert.Equal(j.GetProperty("version").GetString(), _f.Setting("last_known_version"));
         }
 
         // Still not acknowledged: asked again, it is still "just updated".
@@ -168,7 +147,7 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
         {
             _f.Stop();
             SetDeviceToken(DeviceToken);
-            SetSetting("licence_paid_until", "");
+            _f.SetSetting("licence_paid_until", "");
             _f.ExtraEnvironment["IXRIRA_ADMIN_PORT"] = admin.Port.ToString();
             await _f.StartAsync();
 
@@ -282,7 +261,7 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
             using var r = await owner.PostAsJsonAsync("/api/licence/add-advocate", new { add = 1, idempotencyKey = "test-1" });
             Assert.Equal(HttpStatusCode.BadGateway, r.StatusCode);
             Assert.False((await Json(r)).GetProperty("success").GetBoolean());
-            Assert.Null(GetSetting("licence_advocates_licensed"));
+            Assert.Null(_f.Setting("licence_advocates_licensed"));
             using var conn = _f.OpenDb();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT MaxUsers FROM Companies WHERE Id = @id";
