@@ -858,7 +858,7 @@ namespace IxriRa.Sandbox
                     catch (OperationCanceledException) { }
                 });
                 RestartAutoBackupTimer(dbPath, appFolder);
-                _ = Task.Run(() => RunBackupCopyLoopAsync(dbPath, appFolder, encSvc, _backupCopyCts.Token));
+                _ = Task.Run(serverScope.RunBackupCopyLoop);
                 // Documents: background OCR results refresh the document cache; the caches are loaded from the
                 // database, then the documents folder is ingested (one ingest at a time; scans wait for OCR).
                 DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
@@ -873,8 +873,9 @@ namespace IxriRa.Sandbox
                 });
 
                 Console.WriteLine("[STARTUP] STEP 4 - Starting web server...");
-                app.StartAsync().GetAwaiter().GetResult();
-                SLog($"[STARTUP] STEP 5 - Listening on {string.Join(", ", bindAddresses)}:{backendPort}");
+                Task kestrel = app.StartAsync();
+                kestrel.ContinueWith(serverScope.OnKestrelStarted);
+                kestrel.GetAwaiter().GetResult();
 
                 using (var window = new DesktopWindow($"http://127.0.0.1:{backendPort}/", launchedHidden,
                            () => appState.TryApplyScheduledUpdateGuarded(Array.Empty<string>())))

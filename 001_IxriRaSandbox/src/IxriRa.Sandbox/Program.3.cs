@@ -90,17 +90,8 @@ internal partial class Program
 
         internal Task<string?> FetchReleaseNotes(string? version) => ikState.bin(version);
 
-        static int DeferralCount(string db)
-        {
-            try
-            {
-                using var conn = OpenDb(db);
-                using var cmd = conn.CreateCommand();
-                cmd.CommandText = "SELECT Value FROM AppSettings WHERE Key = 'update_deferral_count'";
-                return int.TryParse(cmd.ExecuteScalar() as string, out var n) ? n : 0;
-            }
-            catch { return 0; }
-        }
+        // Deferrals of the pending version so far, as DeferUpdate counts them (db: the same database LoadSetting reads).
+        int DeferralCount(string db) => int.TryParse(LoadSetting("update_deferral_count"), out var n) ? n : 0;
 
         /// <summary>At least 1 GB free on the install drive; a drive that cannot be read skips the check.</summary>
         internal bool HasDiskSpaceForUpdate(out long freeMb)

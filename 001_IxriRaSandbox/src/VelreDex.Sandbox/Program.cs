@@ -405,11 +405,6 @@ internal partial class Program
 			if (!string.IsNullOrWhiteSpace(selfIp))
 			{
 				appState.SaveSetting("headscale_server_ip", selfIp);
-				// Kestrel reads the bind list when it starts: the host answers on its tailnet address from the next start on.
-				if (!bindAddresses.Contains(selfIp))
-				{
-					bindAddresses.Add(selfIp);
-				}
 			}
 			appState.SaveSetting("tailscale_host_mode", "true");
 			if (!string.IsNullOrWhiteSpace(selfIp))
