@@ -1,6 +1,8 @@
 // Stand-in for the Windows desktop host (WinForms/WebView2/toast notifications), used in the
 // non-Windows build so the project's code runs. Only the System.Windows.Forms members the code
-// calls. There is no screen here: dialogs answer Cancel, Application.Run blocks until
+// calls. There is no screen here: a file or folder dialog answers OK with the path(s) that
+// WINDOWSDESKTOP_STUB_CHOICE names (several files separated by the platform's path-list
+// separator), read at each ShowDialog, and Cancel while it is unset; Application.Run blocks until
 // Application.Exit, Invoke runs the delegate on the caller's thread, a tray balloon is logged.
 using System;
 using System.Collections.Generic;
@@ -195,12 +197,21 @@ namespace System.Windows.Forms
 
     public abstract class CommonDialog : Component
     {
-        /// <summary>No one to answer here: always Cancel.</summary>
+        /// <summary>No one to answer here: OK with the path(s) in WINDOWSDESKTOP_STUB_CHOICE, else Cancel.</summary>
         public DialogResult ShowDialog(IWin32Window? owner)
         {
-            Console.WriteLine($"[WINFORMS STAND-IN] {GetType().Name} answered Cancel (no desktop).");
-            return DialogResult.Cancel;
+            string? choice = Environment.GetEnvironmentVariable("WINDOWSDESKTOP_STUB_CHOICE");
+            if (string.IsNullOrEmpty(choice))
+            {
+                Console.WriteLine($"[WINFORMS STAND-IN] {GetType().Name} answered Cancel (no desktop).");
+                return DialogResult.Cancel;
+            }
+            Console.WriteLine($"[WINFORMS STAND-IN] {GetType().Name} answered OK with '{choice}'.");
+            Choose(choice.Split(System.IO.Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries));
+            return DialogResult.OK;
         }
+
+        private protected abstract void Choose(string[] paths);
     }
 
     public abstract class FileDialog : CommonDialog
@@ -208,11 +219,17 @@ namespace System.Windows.Forms
         public string Title { get; set; } = "";
         public string Filter { get; set; } = "";
         public string FileName { get; set; } = "";
-        public string[] FileNames => string.IsNullOrEmpty(FileName) ? Array.Empty<string>() : new[] { FileName };
+        public string[] FileNames { get; private set; } = Array.Empty<string>();
         public bool CheckFileExists { get; set; }
         public string DefaultExt { get; set; } = "";
         public bool AddExtension { get; set; }
         public string InitialDirectory { get; set; } = "";
+
+        private protected override void Choose(string[] paths)
+        {
+            FileNames = paths;
+            FileName = paths.Length > 0 ? paths[0] : "";
+        }
     }
 
     public sealed class OpenFileDialog : FileDialog
@@ -231,6 +248,8 @@ namespace System.Windows.Forms
         public bool UseDescriptionForTitle { get; set; }
         public bool ShowNewFolderButton { get; set; }
         public string SelectedPath { get; set; } = "";
+
+        private protected override void Choose(string[] paths) => SelectedPath = paths.Length > 0 ? paths[0] : "";
     }
 
     public sealed class NotifyIcon : Component

@@ -61,6 +61,39 @@ public class StartupTests
             await server.DisposeAsync();
         }
     }
+
+    [Fact]
+    public async Task Add_files_copies_the_files_chosen_in_the_dialog_into_the_documents_folder_where_ingest_finds_them()
+    {
+        var server = new ServerFixture();
+        string chosen = Path.Combine(server.TempFolder, "..", "vyber", "navrh_na_vykon_rozhodnutia.txt");
+        server.ExtraEnvironment["WINDOWSDESKTOP_STUB_CHOICE"] = chosen;
+        await server.InitializeAsync();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(chosen)!);
+            File.WriteAllText(chosen, "Návrh na výkon rozhodnutia o výživnom pre maloletého Samuela.");
+            string docs = Path.GetFullPath(Path.Combine(server.AppFolder, "..", "Spisy"));
+            Directory.CreateDirectory(docs);
+            server.SetSetting("documents_folder", docs);
+            using var api = await server.SignedInClientAsync();
+
+            using var add = JsonDocument.Parse(await (await api.PostAsJsonAsync("/api/documents/add-files", new { folder = docs })).Content.ReadAsStringAsync());
+            Assert.False(add.RootElement.GetProperty("cancelled").GetBoolean());
+            Assert.Equal(1, add.RootElement.GetProperty("copied").GetInt32());
+            Assert.Contains("navrh_na_vykon_rozhodnutia.txt", add.RootElement.GetProperty("names").EnumerateArray().Select(e => e.GetString()));
+            Assert.True(File.Exists(Path.Combine(docs, "navrh_na_vykon_rozhodnutia.txt")));
+
+            using var ingest = await api.PostAsJsonAsync("/api/ingest", new { path = docs });
+            Assert.Equal(HttpStatusCode.OK, ingest.StatusCode);
+            string found = await api.GetStringAsync("/api/search?q=" + Uri.EscapeDataString("výživnom"));
+            Assert.Contains("navrh_na_vykon_rozhodnutia.txt", found);
+        }
+        finally
+        {
+            await server.DisposeAsync();
+        }
+    }
 }
 
 // The routes Main maps itself, and the bearer-token gate in front of /api/.
@@ -132,12 +165,9 @@ public class MainRoutesTests
     }
 
     [Fact]
-    public async Task Desktop_dialogs_and_notifications_answer_through_the_main_window()
+    public async Task Notifications_and_disk_encryption_answer_through_the_main_window()
     {
         using var api = await _server.SignedInClientAsync();
-
-        using var folder = JsonDocument.Parse(await (await api.PostAsync("/api/settings/browse-folder", null)).Content.ReadAsStringAsync());
-        Assert.Equal("", folder.RootElement.GetProperty("path").GetString());
 
         using var notify = await api.PostAsJsonAsync("/api/notify/test", new { title = "Termín", body = "Pojednávanie zajtra" });
         using var sent = JsonDocument.Parse(await notify.Content.ReadAsStringAsync());
