@@ -136,6 +136,9 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         int docxId = _d.DocId("plnomocenstvo.docx");
         var re = await Json(await c.PostAsync($"/api/documents/{docxId}/re-extract", null));
         Assert.Contains("Kováčová", re.GetProperty("text").GetString());
+        var asice = await Json(await c.PostAsync($"/api/documents/{_d.DocId("podpisana_zmluva.asice")}/re-extract", null));
+        Assert.Contains("Octavia", asice.GetProperty("text").GetString());
+        Assert.Contains(await SearchAsync(c, "Octavia"), d => d.GetProperty("fileName").GetString() == "podpisana_zmluva.asice");
         // Both keep the file's own time, so the next ingest leaves them alone (the scan is not queued for OCR again).
         var again = await Json(await c.PostAsJsonAsync("/api/ingest", new { path = _d.DocsFolder }));
         Assert.Equal(0, again.GetProperty("saved").GetInt32());
@@ -144,7 +147,7 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         // A broken file is reported, not stored.
         string folder = _d.NewFolder("poskodene");
         string broken = Path.Combine(folder, "zly.docx");
-        File.WriteAllBytes(broken, Docs.Docx("Pôvodný text"));
+        File.WriteAllBytes(broken, Docs.Docx("Pôvodný text zmluvy o dielo."));
         await Json(await c.PostAsJsonAsync("/api/ingest", new { path = folder }));
         File.WriteAllText(broken, "toto nie je docx");
         using var bad = await c.PostAsync($"/api/documents/{_d.DocId("zly.docx")}/re-extract", null);
@@ -155,7 +158,7 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
     }
 
     [Fact]
-    public async Task Embeddings_are_made_once_and_then_rank_the_search()
+    public async Task Embeddings_are_made_once_and_then_rank_the_search_also_after_the_folder_moved()
     {
         using var c = await F.SignedInClientAsync();
         var events = await EmbedAsync(c);
@@ -178,6 +181,24 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         var ranked = await SearchAsync(c, "nájomné byt");
         Assert.True(ranked[0].TryGetProperty("relevancePercent", out _));
         Assert.Equal("zmluva_o_najme.txt", ranked[0].GetProperty("fileName").GetString());
+
+        // The whole folder moved to another disk: relinking to the new root remaps every document under the old one.
+        string newRoot = _d.NewFolder("novy_disk"), moved = Path.Combine(newRoot, Path.GetFileName(_d.DocsFolder));
+        Directory.Move(_d.DocsFolder, moved);
+        try
+        {
+            var relinked = await Json(await c.PostAsJsonAsync("/api/system/documents/relink", new { root = newRoot }));
+            Assert.True(relinked.GetProperty("remapped").GetInt32() >= 3, relinked.ToString());
+            Assert.Equal(0, relinked.GetProperty("unreachable").GetInt32());
+            // The ranked search finds them at once, at their new place, without a restart.
+            var found = await SearchAsync(c, "nájomné byt");
+            Assert.Equal(Path.Combine(moved, "zmluva_o_najme.txt"), found[0].GetProperty("filePath").GetString());
+        }
+        finally
+        {
+            Directory.Move(moved, _d.DocsFolder);
+            using var back = await c.PostAsJsonAsync("/api/system/documents/relink", new { root = Path.GetDirectoryName(_d.DocsFolder) });
+        }
     }
 
     [Fact]
@@ -253,21 +274,6 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
 
         var repair = await Json(await c.PostAsync("/api/system/repair", null));
         Assert.True(repair.GetProperty("healthy").GetBoolean());
-
-        // The whole folder moved to another disk: relinking to the new root remaps every document under the old one.
-        string newRoot = _d.NewFolder("novy_disk"), moved = Path.Combine(newRoot, Path.GetFileName(_d.DocsFolder));
-        Directory.Move(_d.DocsFolder, moved);
-        try
-        {
-            var relinked = await Json(await c.PostAsJsonAsync("/api/system/documents/relink", new { root = newRoot }));
-            Assert.True(relinked.GetProperty("remapped").GetInt32() >= 3, relinked.ToString());
-            Assert.Equal(0, relinked.GetProperty("unreachable").GetInt32());
-        }
-        finally
-        {
-            Directory.Move(moved, _d.DocsFolder);
-            using var back = await c.PostAsJsonAsync("/api/system/documents/relink", new { root = Path.GetDirectoryName(_d.DocsFolder) });
-        }
     }
 
     internal static async Task<JsonElement> Json(HttpResponseMessage r)

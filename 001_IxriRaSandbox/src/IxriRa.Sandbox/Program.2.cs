@@ -279,7 +279,7 @@ namespace IxriRa.Sandbox
                 adminHttp = app.Services.GetRequiredService<IHttpClientFactory>();
 
                 // ── Document link check ──
-                _ = Task.Run(() =>
+                Task documentLinkCheck = Task.Run(() =>
                 {
                     try
                     {
@@ -860,10 +860,12 @@ namespace IxriRa.Sandbox
                 RestartAutoBackupTimer(dbPath, appFolder);
                 _ = Task.Run(serverScope.RunBackupCopyLoop);
                 // Documents: background OCR results refresh the document cache; the caches are loaded from the
-                // database, then the documents folder is ingested (one ingest at a time; scans wait for OCR).
+                // database once the link check has remapped any moved paths, then the documents folder is
+                // ingested (one ingest at a time; scans wait for OCR).
                 DeferredOcrService.Instance.DocumentCompleted += refreshCachedDocument;
                 _ = Task.Run(() =>
                 {
+                    documentLinkCheck.Wait();
                     LoadDocumentCaches();
                     string? documentsFolder = appState.LoadSetting("documents_folder");
                     if (string.IsNullOrWhiteSpace(documentsFolder) || !Directory.Exists(documentsFolder)) return;

@@ -535,10 +535,10 @@ internal partial class Program
         }
     }
 
-    // Fills the document caches from the database at start-up: docMetaCache (up to 10 000 documents;
+    // Fills the document caches from the database at start-up and after a relink: docMetaCache (up to 10 000 documents;
     // read by search, the document list and /api/health) and embeddingCache (the stored chunk vectors
     // of up to 2 000 documents; without them search never ranks by embeddings after a restart).
-    private static void LoadDocumentCaches()
+    internal static void LoadDocumentCaches()
     {
         try
         {
@@ -563,6 +563,7 @@ internal partial class Program
                                         SELECT DISTINCT DocumentId FROM DocumentChunks WHERE Embedding IS NOT NULL ORDER BY DocumentId LIMIT 2000)
                                     ORDER BY DocumentId, ChunkIndex";
                 using var r = cmd.ExecuteReader();
+                embeddingCache.Clear(); // a reload after a relink would otherwise add every chunk twice
                 while (r.Read())
                     embeddingCache.GetOrAdd(r.GetInt32(0), _ => new List<(float[] Vector, string Path)>())
                         .Add((BytesToFloats((byte[])r.GetValue(2)), r.GetString(1)));

@@ -162,6 +162,7 @@ partial class Program
                         case ".docx": return new WordExtractor().ExtractText(filePath);
                         case ".odt":  return Program.ExtractOdtText(filePath);
                         case ".txt":  return new TextExtractor().ExtractText(filePath);
+                        case ".asice": return new AsiceExtractor().ExtractText(filePath);
                         default:      return string.Empty;
                     }
                 });
@@ -335,6 +336,7 @@ partial class Program
             });
 
             DocumentLinkGuardian.WriteNoticeFor(dbPath, report, Program.SLog);
+            if (report.Remapped > 0) Program.LoadDocumentCaches();
             Program.SLog($"[DOCLINKS] Manual relink (root='{root ?? "auto"}'): {report}");
             return Results.Ok(new
             {
