@@ -38,7 +38,7 @@ public class StartupTests
     }
 
     [Fact]
-    public async Task Installation_reset_manifest_wipes_the_database_at_the_next_start()
+    public async Task Installation_reset_manifest_wipes_the_data_folder_at_the_next_start_which_keeps_its_session_log()
     {
         var server = new ServerFixture();
         await server.InitializeAsync();
@@ -46,11 +46,12 @@ public class StartupTests
         {
             server.Stop();
             string manifest = Path.Combine(server.TempFolder, "dynamicadvocate_reset.json");
-            File.WriteAllText(manifest, JsonSerializer.Serialize(new { scopes = new[] { "database" }, appFolder = server.AppFolder, dbPath = server.DbPath }));
+            File.WriteAllText(manifest, JsonSerializer.Serialize(new { scopes = new[] { "all" }, appFolder = server.AppFolder, dbPath = server.DbPath }));
 
             await server.StartAsync();
 
             Assert.False(File.Exists(manifest));
+            Assert.Single(Directory.GetFiles(Path.Combine(server.AppFolder, "logs"), "session_*.log"));
             using var conn = server.OpenDb();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT COUNT(*) FROM Companies";

@@ -223,6 +223,19 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
                 using (var r = await c.PostAsync("/api/no-such-route", null))
                     Assert.Equal(HttpStatusCode.NotFound, r.StatusCode);
 
+                // The owner can still free a seat: removing a colleague is on the list.
+                int colleague;
+                using (var conn = _f.OpenDb())
+                {
+                    using var cmd = conn.CreateCommand();
+                    cmd.CommandText = @"INSERT INTO Users (CompanyId, PasswordHash, FullNameEncrypted, UsernameEncrypted, EmailEncrypted, CreatedAt, IsOwner)
+                                        VALUES (@c, '', '', '', '', datetime('now'), 0); SELECT last_insert_rowid();";
+                    cmd.Parameters.AddWithValue("@c", _f.CompanyId);
+                    colleague = Convert.ToInt32(cmd.ExecuteScalar());
+                }
+                using (var r = await c.DeleteAsync($"/api/team/user/{colleague}"))
+                    Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+
                 // A refresh asks the vendor's server (refused): the state stays; a second one within 30 s does not run.
                 JsonElement first = await Json(await c.PostAsync("/api/licence/refresh", null));
                 Assert.True(first.GetProperty("refreshed").GetBoolean());

@@ -95,6 +95,7 @@ namespace IxriRa.Sandbox
                 {
                     PerformInstallationReset(resetManifest);
                     AppPaths.EnsureDirectories();
+                    Directory.CreateDirectory(Path.Combine(appFolder, "logs")); // "all" wipes the data folder, session log included
                 }
                 SweepCrashLeftovers();
 

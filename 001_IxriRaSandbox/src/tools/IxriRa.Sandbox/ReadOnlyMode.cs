@@ -158,7 +158,7 @@ static class ReadOnlyMode
         "POST /api/auth/owner-notices/ack",
         "POST /api/team/users/{id:int}/role",
         "POST /api/team/reset-password/{id:int}",
-        "POST /api/team/users/{id:int}/deactivate",
+        "DELETE /api/team/user/{id:int}",
         "POST /api/team/users/{id:int}/transfer-ownership",
         "POST /api/team/claim-ownership/request",
         "POST /api/team/claim-ownership",
