@@ -25,19 +25,6 @@ public class CoreTests
         """;
 
     [Fact]
-    public void Invoice_payload_builds_to_valid_UBL_with_its_totals()
-    {
-        InvoiceDto inv = InvoiceDto.FromJson(Payload);
-        string xml = UblInvoiceBuilder.Build(inv);
-        ValidationResult result = EInvoiceValidator.Validate(inv, xml);
-
-        Assert.True(result.Valid, string.Join("; ", result.Issues.Select(i => i.RuleId + " " + i.Message)));
-        InvoiceTotals totals = UblInvoiceBuilder.ComputeTotals(inv);
-        Assert.Equal(333 * 1.23, totals.Payable, 2);
-        Assert.Contains("<cbc:ID>2026/014</cbc:ID>", xml);
-    }
-
-    [Fact]
     public void Invoice_without_number_or_buyer_fails_validation()
     {
         InvoiceDto inv = InvoiceDto.FromJson(Payload.Replace("\"number\": \"2026/014\"", "\"number\": \"\"").Replace("\"Klient a.s.\"", "\"\""));

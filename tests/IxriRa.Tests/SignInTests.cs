@@ -8,7 +8,7 @@ using Xunit;
 namespace IxriRa.Tests;
 
 // Sign-in (login code + profile + password, authenticator app, remember-this-device), the bearer check
-// in front of /api/, the backup list, and the vendor's admin server refusing the device registration.
+// in front of /api/, and the vendor's admin server refusing the device registration.
 // TOTP is switched on for the second profile only, so the owner keeps signing in with a password.
 public class SignInTests : IClassFixture<ServerFixture>
 {
@@ -228,29 +228,5 @@ public class SignInTests : IClassFixture<ServerFixture>
             cmd.Parameters.AddWithValue("@id", uid);
             cmd.ExecuteNonQuery();
         }
-    }
-
-    [Fact]
-    public async Task Backup_list_names_each_auto_and_manual_backup_with_its_type_size_and_encryption()
-    {
-        string auto = Path.Combine(_server.AppFolder, "backups", "auto");
-        string manual = Path.Combine(_server.AppFolder, "backups", "manual");
-        Directory.CreateDirectory(auto);
-        Directory.CreateDirectory(manual);
-        File.WriteAllBytes(Path.Combine(auto, "ixrira_backup_20261201_101500.zip"), new byte[1234]);
-        File.WriteAllBytes(Path.Combine(manual, "ixrira_backup_20261202_090000.dsbackup"), new byte[77]);
-        File.WriteAllText(Path.Combine(manual, "poznamka.txt"), "nie je záloha");
-
-        using var c = await _server.SignedInClientAsync();
-        var list = (await c.GetFromJsonAsync<JsonElement>("/api/backup/list")).GetProperty("backups").EnumerateArray().ToList();
-
-        var a = Assert.Single(list, b => b.GetProperty("name").GetString() == "ixrira_backup_20261201_101500.zip");
-        Assert.Equal("auto", a.GetProperty("type").GetString());
-        Assert.Equal(1234, a.GetProperty("sizeBytes").GetInt64());
-        Assert.False(a.GetProperty("encrypted").GetBoolean());
-        var m = Assert.Single(list, b => b.GetProperty("name").GetString() == "ixrira_backup_20261202_090000.dsbackup");
-        Assert.Equal("manual", m.GetProperty("type").GetString());
-        Assert.True(m.GetProperty("encrypted").GetBoolean());
-        Assert.DoesNotContain(list, b => b.GetProperty("name").GetString() == "poznamka.txt");
     }
 }

@@ -120,23 +120,6 @@ public class MainRoutesTests
     }
 
     [Fact]
-    public async Task Backup_list_shows_automatic_and_manual_backups_newest_first()
-    {
-        Directory.CreateDirectory(AppPathsIn(_server, "auto"));
-        Directory.CreateDirectory(AppPathsIn(_server, "manual"));
-        File.WriteAllText(Path.Combine(AppPathsIn(_server, "auto"), "ixrira_auto_test.zip"), "zip");
-        File.WriteAllText(Path.Combine(AppPathsIn(_server, "manual"), "zaloha_test.dsbackup"), "enc");
-        File.WriteAllText(Path.Combine(AppPathsIn(_server, "manual"), "poznamka.txt"), "not a backup");
-        using var api = await _server.SignedInClientAsync();
-
-        string json = await api.GetStringAsync("/api/backup/list");
-
-        Assert.Contains("ixrira_auto_test.zip", json);
-        Assert.Contains("zaloha_test.dsbackup", json);
-        Assert.DoesNotContain("poznamka.txt", json);
-    }
-
-    [Fact]
     public async Task Recovery_notice_is_shown_publicly_until_acknowledged()
     {
         string path = Path.Combine(_server.AppFolder, "recovery_notice.json");
@@ -178,5 +161,27 @@ public class MainRoutesTests
         Assert.Equal(JsonValueKind.Null, disk.RootElement.GetProperty("encrypted").ValueKind);
     }
 
-    private static string AppPathsIn(ServerFixture server, string kind) => Path.Combine(server.AppFolder, "backups", kind);
+    [Fact]
+    public async Task Backup_list_names_each_auto_and_manual_backup_with_its_type_size_and_encryption()
+    {
+        string auto = Path.Combine(_server.AppFolder, "backups", "auto");
+        string manual = Path.Combine(_server.AppFolder, "backups", "manual");
+        Directory.CreateDirectory(auto);
+        Directory.CreateDirectory(manual);
+        File.WriteAllBytes(Path.Combine(auto, "ixrira_backup_20261201_101500.zip"), new byte[1234]);
+        File.WriteAllBytes(Path.Combine(manual, "ixrira_backup_20261202_090000.dsbackup"), new byte[77]);
+        File.WriteAllText(Path.Combine(manual, "poznamka.txt"), "nie je záloha");
+
+        using var c = await _server.SignedInClientAsync();
+        var list = (await c.GetFromJsonAsync<JsonElement>("/api/backup/list")).GetProperty("backups").EnumerateArray().ToList();
+
+        var a = Assert.Single(list, b => b.GetProperty("name").GetString() == "ixrira_backup_20261201_101500.zip");
+        Assert.Equal("auto", a.GetProperty("type").GetString());
+        Assert.Equal(1234, a.GetProperty("sizeBytes").GetInt64());
+        Assert.False(a.GetProperty("encrypted").GetBoolean());
+        var m = Assert.Single(list, b => b.GetProperty("name").GetString() == "ixrira_backup_20261202_090000.dsbackup");
+        Assert.Equal("manual", m.GetProperty("type").GetString());
+        Assert.True(m.GetProperty("encrypted").GetBoolean());
+        Assert.DoesNotContain(list, b => b.GetProperty("name").GetString() == "poznamka.txt");
+    }
 }

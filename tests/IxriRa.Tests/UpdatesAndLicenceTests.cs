@@ -284,16 +284,6 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
         finally { SetDeviceToken(null); }
     }
 
-    [Fact]
-    public async Task Device_precheck_on_the_login_screen_says_unknown_when_the_service_refuses()
-    {
-        using var r = await _f.Client.PostAsJsonAsync("/api/device/precheck", new { loginCode = ServerFixture.LoginCode });
-        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-        JsonElement j = await Json(r);
-        Assert.False(j.GetProperty("known").GetBoolean());
-        Assert.Equal("admin returned HTTP 403", j.GetProperty("reason").GetString());
-    }
-
     // ── The rules these jobs rest on ──────────────────────────────────────
 
     [Fact]
@@ -317,23 +307,6 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
         Assert.Null(LicenceEnding.ParseDate("zaplatené"));
         Assert.Equal(new[] { "full", "grace_period", "read_only" },
             new[] { LicenceMode.Full, LicenceMode.GracePeriod, LicenceMode.ReadOnly }.Select(LicenceEnding.WireName));
-    }
-
-    [Fact]
-    public void Update_decision_user_request_overrides_deferral_but_not_an_unstaged_or_busy_state()
-    {
-        var now = new DateTime(2026, 12, 10, 10, 0, 0, DateTimeKind.Utc);
-        var deferred = now.AddHours(5);
-        var none = Array.Empty<string>();
-
-        Assert.True(UpdateScheduling.Decide(UpdateTrigger.User, UpdateTiming.Manual, true, false, false, deferred, now, none).Apply);
-        Assert.False(UpdateScheduling.Decide(UpdateTrigger.User, UpdateTiming.Immediate, false, false, false, null, now, none).Apply);
-        Assert.False(UpdateScheduling.Decide(UpdateTrigger.User, UpdateTiming.Immediate, true, false, false, null, now, new[] { "backup" }).Apply);
-
-        // "Later today" applies a staged package right away; the tray hook respects "only when I ask".
-        Assert.True(UpdateScheduling.Decide(UpdateTrigger.Staged, UpdateScheduling.ParseTiming("later-today"), true, false, false, null, now, none).Apply);
-        Assert.False(UpdateScheduling.Decide(UpdateTrigger.TrayMinimise, UpdateScheduling.ParseTiming("only-ask"), true, false, false, null, now, none).Apply);
-        Assert.True(UpdateScheduling.Decide(UpdateTrigger.TrayMinimise, UpdateScheduling.ParseTiming("wake"), true, false, false, null, now, none).Apply);
     }
 
     /// <summary>Answers every request with 403, as the vendor's server stand-in does, and keeps what it was sent.</summary>

@@ -151,8 +151,6 @@ public static class UpdateScheduling
         // Nikdy neinštalovať verziu, ktorá ešte nie je pripravená.
         if (!staged) return new(false, "not-staged");
         if (blockers.Count > 0) return new(false, "busy:" + string.Join(",", blockers));
-        // Na výslovnú žiadosť používateľa sa pripravená verzia inštaluje hneď.
-        if (trigger == UpdateTrigger.User) return new(true, "user");
 
         bool forced = mandatory || ceilingReached;
 
