@@ -194,7 +194,7 @@ public sealed class ServerFixture : IAsyncLifetime
         SecondId = AddUser(conn, "Eva Kolegová", "eva", SecondPassword, owner: false);
     }
 
-    private int AddUser(SqliteConnection conn, string fullName, string username, string password, bool owner)
+    public int AddUser(SqliteConnection conn, string fullName, string username, string password, bool owner)
     {
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"INSERT INTO Users (CompanyId, PasswordHash, FullNameEncrypted, UsernameEncrypted, EmailEncrypted, CreatedAt, IsOwner)

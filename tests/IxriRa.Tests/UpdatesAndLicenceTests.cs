@@ -226,13 +226,7 @@ public class UpdatesAndLicenceTests : IClassFixture<ServerFixture>
                 // The owner can still free a seat: removing a colleague is on the list.
                 int colleague;
                 using (var conn = _f.OpenDb())
-                {
-                    using var cmd = conn.CreateCommand();
-                    cmd.CommandText = @"INSERT INTO Users (CompanyId, PasswordHash, FullNameEncrypted, UsernameEncrypted, EmailEncrypted, CreatedAt, IsOwner)
-                                        VALUES (@c, '', '', '', '', datetime('now'), 0); SELECT last_insert_rowid();";
-                    cmd.Parameters.AddWithValue("@c", _f.CompanyId);
-                    colleague = Convert.ToInt32(cmd.ExecuteScalar());
-                }
+                    colleague = _f.AddUser(conn, "Peter Kolega", "peter", "heslo-petra-1", owner: false);
                 using (var r = await c.DeleteAsync($"/api/team/user/{colleague}"))
                     Assert.Equal(HttpStatusCode.OK, r.StatusCode);
 
