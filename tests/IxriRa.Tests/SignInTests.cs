@@ -170,6 +170,8 @@ public class SignInTests : IClassFixture<ServerFixture>
                 new { code = Totp(secret, DateTime.UtcNow.AddMinutes(-10)) })).Status);
             Assert.Equal(HttpStatusCode.OK, (await PostAsync(session, "/api/2fa/setup-authenticator/confirm",
                 new { code = Totp(secret) })).Status);
+            // Once linked, a new setup does not replace the secret the phone holds.
+            Assert.Equal(HttpStatusCode.Conflict, (await PostAsync(session, "/api/2fa/setup-authenticator/begin", new { })).Status);
 
             // Password step: only a 5-minute partial token, which no protected route accepts.
             var (_, first) = await PostAsync(_server.Client, "/api/login",
@@ -208,6 +210,7 @@ public class SignInTests : IClassFixture<ServerFixture>
             using (var r2 = Bearer(renewed.GetProperty("token").GetString()!))
             using (var r = await r2.GetAsync("/api/backup/list"))
                 Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(_server.Client, "/api/auth/device-renew", new { deviceToken = fresh })).Status); // spent
             Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(_server.Client, "/api/auth/device-renew", new { deviceToken = "neznamy" })).Status);
             string stale = renewed.GetProperty("deviceToken").GetString()!;
             using (var conn = _server.OpenDb())

@@ -186,6 +186,12 @@ public class TeamAndSettingsTests : IClassFixture<ServerFixture>
         (status, _) = await PostAsync(_server.Client, "/api/auth/verify-backup-code",
             new { partialToken = signedIn.DefaultRequestHeaders.Authorization!.Parameter, code = codes[1] });
         Assert.Equal(HttpStatusCode.Unauthorized, status);
+
+        // Wrong codes count as failed attempts: after ten, even a valid code waits.
+        for (int i = 0; i < 10; i++)
+            await PostAsync(_server.Client, "/api/auth/verify-backup-code", new { partialToken = partial, code = $"ZLY-{i:D4}" });
+        (status, _) = await PostAsync(_server.Client, "/api/auth/verify-backup-code", new { partialToken = partial, code = codes[1] });
+        Assert.Equal((HttpStatusCode)429, status);
     }
 
     // ── Job 2: team (owner only) ──

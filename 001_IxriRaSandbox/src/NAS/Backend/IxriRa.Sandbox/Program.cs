@@ -504,6 +504,7 @@ app.MapPost("/api/auth/device-renew", async (HttpContext ctx) =>
 
     if (!rdr.Read())
     {
+        RecordAttempt("devrenew:" + ip, false);
         SLog($"[AUTH] device-renew: token not found");
         return Results.Unauthorized();
     }
@@ -521,6 +522,7 @@ app.MapPost("/api/auth/device-renew", async (HttpContext ctx) =>
         dcmd.CommandText = "DELETE FROM RememberTokens WHERE Token = @tok";
         dcmd.Parameters.AddWithValue("@tok", tokenHash);
         dcmd.ExecuteNonQuery();
+        RecordAttempt("devrenew:" + ip, false);
         SLog($"[AUTH] device-renew: token expired — userId={userId}");
         return Results.Unauthorized();
     }
@@ -552,6 +554,12 @@ app.MapPost("/api/auth/device-renew", async (HttpContext ctx) =>
     cmd = conn.CreateCommand();
     cmd.CommandText = "UPDATE Users SET LastLoginAt = datetime('now') WHERE Id = @id";
     cmd.Parameters.AddWithValue("@id", userId);
+    cmd.ExecuteNonQuery();
+
+    // The presented token is spent; a fresh one replaces it below.
+    cmd = conn.CreateCommand();
+    cmd.CommandText = "DELETE FROM RememberTokens WHERE Token = @tok";
+    cmd.Parameters.AddWithValue("@tok", tokenHash);
     cmd.ExecuteNonQuery();
 
     // Issue a fresh full JWT — 8h expiry like a normal login — and a fresh
@@ -662,6 +670,11 @@ app.MapPost("/api/2fa/setup-authenticator/begin", (HttpContext ctx) =>
     cmd.Parameters.AddWithValue("@id", userId);
     var cipher   = (cmd.ExecuteScalar() as string) ?? "";
     var username = encSvc.Decrypt(cipher, "UserData");
+
+    // A linked authenticator keeps its secret: it is removed first (with the password), then set up anew.
+    cmd.CommandText = "SELECT TotpEnabled FROM Users WHERE Id = @id";
+    if (cmd.ExecuteScalar() is long enabled && enabled == 1)
+        return Results.Conflict(new { error = "An authenticator app is already linked. Remove it first to link a new one." });
 
     var secret = totpSvc.GenerateSecret();
     var uri    = totpSvc.GetQrUri(secret, username);

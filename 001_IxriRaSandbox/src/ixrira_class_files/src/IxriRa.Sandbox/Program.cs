@@ -397,6 +397,7 @@ namespace IxriRa.Sandbox
                         if (codeId == null)
                         {
                             await Task.Delay(300);
+                            RecordAttempt(lockoutKey, false);
                             return Results.BadRequest(new { error = "Invalid or already-used backup code." });
                         }
                         using (var updateCmd = conn.CreateCommand())
