@@ -108,6 +108,10 @@ public class BackupTests : IClassFixture<ServerFixture>
         string x = Open(file);
         Assert.Equal(1, CountClientsIn(Path.Combine(x, "ixrira.db"), "Klient pred zálohou"));
         Assert.Equal(File.ReadAllBytes(Path.Combine(_f.AppFolder, "server.key")), File.ReadAllBytes(Path.Combine(x, "server.key")));
+
+        // A chosen folder is a full path on this machine; a relative one is refused.
+        using (var r = await c.PostAsJsonAsync("/api/backup", new { destFolder = "zalohy" }))
+            Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
     }
 
     [Fact]

@@ -247,6 +247,14 @@ public class RecordsTests : IClassFixture<ServerFixture>
         Assert.Equal(100.0, s2.GetProperty("amount").GetDouble(), 2);
         Assert.Equal(name, s2.GetProperty("client").GetString());
 
+        // An entry left out of the invoice's new list of billed entries is free again.
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(c, HttpMethod.Put, $"/api/invoices/{inv1}",
+            InvoicePayload("FE-001", name, Services, Array.Empty<int>()))).Status);
+        (_, entries) = await SendAsync(c, HttpMethod.Get, $"/api/clients/{client}/time-entries?unbilledOnly=true");
+        Assert.Equal(te, Assert.Single(entries.EnumerateArray()).GetProperty("id").GetInt32());
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync(c, HttpMethod.Put, $"/api/invoices/{inv1}",
+            InvoicePayload("FE-001", name, Services, new[] { te }))).Status);
+
         var (_, full) = await SendAsync(c, HttpMethod.Get, "/api/invoices");
         JsonElement p2 = full.EnumerateArray().Single(i => i.GetProperty("dbId").GetInt32() == inv2);
         Assert.Equal("FE-002-B", p2.GetProperty("meta").GetProperty("number").GetString());

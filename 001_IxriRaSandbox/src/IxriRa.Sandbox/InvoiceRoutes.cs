@@ -276,7 +276,17 @@ internal static class InvoiceRoutes
                 upd.Parameters.AddWithValue("@issued", dateIssued);
                 upd.Parameters.AddWithValue("@due", dateDue);
                 upd.Parameters.AddWithValue("@payload", payload);
-                upd.ExecuteNonQuery();
+                if (upd.ExecuteNonQuery() == 0)
+                    return Results.NotFound();
+                // A new list of billed entries: those left out of it go back to unbilled, so they can be invoiced again
+                if (body.TryGetProperty("billedTimeEntryIds", out var billedIds) && billedIds.ValueKind == JsonValueKind.Array)
+                {
+                    using var release = conn.CreateCommand();
+                    release.Transaction = tx;
+                    release.CommandText = "UPDATE TimeEntries SET Billed=0, InvoiceId=NULL WHERE InvoiceId = @id";
+                    release.Parameters.AddWithValue("@id", id);
+                    release.ExecuteNonQuery();
+                }
                 MarkBilledEntries(conn, tx, body, id);
                 tx.Commit();
                 return Results.Ok();

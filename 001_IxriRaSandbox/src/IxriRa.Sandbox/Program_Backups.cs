@@ -27,7 +27,14 @@ partial class Program
                 var body0 = await ParseBodyAsync(ctx);
                 if (body0.TryGetProperty("destFolder", out var df)
                     && !string.IsNullOrWhiteSpace(df.GetString()))
+                {
+                    // A chosen folder is a place on this machine: host only, and a full path.
+                    if (!LocalRequestGuard.IsLoopback(ctx.Connection.RemoteIpAddress))
+                        return Results.Json(new { error = "This action is only available on the host machine." }, statusCode: 403);
+                    if (!Path.IsPathFullyQualified(df.GetString()!))
+                        return Results.BadRequest(new { error = "The folder must be a full path.", needsFolder = true });
                     destFolder = df.GetString()!;
+                }
             }
             catch { /* keep default folder */ }
 

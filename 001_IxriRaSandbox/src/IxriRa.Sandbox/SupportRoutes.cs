@@ -53,8 +53,8 @@ internal static class SupportRoutes
     static string ScrubLogForTransmission(string log)
     {
         if (string.IsNullOrEmpty(log)) return log;
-        log = System.Text.RegularExpressions.Regex.Replace(log, @"[A-Za-z]:\\[^\s\n""'\\]+", "[PATH]");
-        log = System.Text.RegularExpressions.Regex.Replace(log, @"\\\\[^\s\n""'\\]+", "[UNC_PATH]");
+        log = System.Text.RegularExpressions.Regex.Replace(log, @"[A-Za-z]:\\[^\s\n""']+", "[PATH]");
+        log = System.Text.RegularExpressions.Regex.Replace(log, @"\\\\[^\s\n""']+", "[UNC_PATH]");
         log = System.Text.RegularExpressions.Regex.Replace(log, @"(?i)\b(Machine|User(?:Name)?|DbPath|FilePath|Path)=[^\s\n]+", "$1=[REDACTED]");
         log = System.Text.RegularExpressions.Regex.Replace(log, @"(?i)\bip[=:]\s*\d{1,3}(\.\d{1,3}){3}", "ip=[REDACTED]");
         log = System.Text.RegularExpressions.Regex.Replace(log, @"\b\d{1,3}(\.\d{1,3}){3}\b", "[IP]");
@@ -107,13 +107,14 @@ internal static class SupportRoutes
                 var table = type == "suggestion" ? "Suggestions" : "BugReports";
                 // Repair-link: rows with AdminId NULL may stem from a DB swap in older builds.
                 // The admin knows every header/status by (type, header, submitKey) — match locally
-                // and backfill AdminId so the rows get real relay statuses again.
+                // and backfill AdminId so the rows get real relay statuses again. Rows with a
+                // ClientKey are still waiting in the outbox (RelayPendingAsync) and are left to it.
                 System.Collections.Generic.List<(long Id, string Header)> unlinked;
                 using (var cn = new SqliteConnection("Data Source=" + dbPath))
                 {
                     cn.Open();
                     using var unlCmd = cn.CreateCommand();
-                    unlCmd.CommandText = $"SELECT Id, Header FROM {table} WHERE AdminId IS NULL";
+                    unlCmd.CommandText = $"SELECT Id, Header FROM {table} WHERE AdminId IS NULL AND ClientKey IS NULL";
                     using var unlR = unlCmd.ExecuteReader();
                     unlinked = new();
                     while (unlR.Read()) unlinked.Add((unlR.GetInt64(0), unlR.GetString(1)));
@@ -128,7 +129,7 @@ internal static class SupportRoutes
                         var idxBody = JsonSerializer.Serialize(
                             new { type, headers = unlinked.Select(u => u.Header).Where(h => !string.IsNullOrEmpty(h)).Distinct().ToArray() });
                         reqR.Content = new StringContent(idxBody, System.Text.Encoding.UTF8, "application/json");
-                        var idxResp = await httpR.SendAsync(reqR);
+                        using var idxResp = await httpR.SendAsync(reqR);
                         if (idxResp.IsSuccessStatusCode)
                         {
                             var idxTxt = await idxResp.Content.ReadAsStringAsync();
@@ -188,7 +189,7 @@ internal static class SupportRoutes
                 using var batchReq = new HttpRequestMessage(HttpMethod.Post, adminUrl.TrimEnd('/') + "/api/support/replies");
                 batchReq.Content = new StringContent(batchBody, System.Text.Encoding.UTF8, "application/json");
                 batchReq.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
-                var batchResp = await http.SendAsync(batchReq);
+                using var batchResp = await http.SendAsync(batchReq);
                 var legacyIds = linked.Where(x => x.clientKey.Length == 0).Select(x => x.localId).ToList();
 
                 var replies = new System.Collections.Generic.Dictionary<long, (string reply, string repliedAt)>();
@@ -214,7 +215,7 @@ internal static class SupportRoutes
                     using var reqL = new HttpRequestMessage(HttpMethod.Get,
                         $"{adminUrl.TrimEnd('/')}/api/support/statuses?type={type}&ids={string.Join(",", legacyIds)}");
                     reqL.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
-                    var respL = await http.SendAsync(reqL);
+                    using var respL = await http.SendAsync(reqL);
                     if (respL.IsSuccessStatusCode)
                     {
                         var txt = await respL.Content.ReadAsStringAsync();
@@ -385,6 +386,7 @@ internal static class SupportRoutes
                     if (!allowedExt.Contains(ext)) continue;
                     Directory.CreateDirectory(subDir);
                     var dest = Path.Combine(subDir, Path.GetFileName(f.FileName).Replace("..", "_"));
+                    if (File.Exists(dest)) dest = Path.Combine(subDir, Guid.NewGuid().ToString("N")[..8] + "_" + Path.GetFileName(dest));
                     using var fs = File.Create(dest); await f.CopyToAsync(fs); savedPaths.Add(dest);
                 }
                 var clientKey = Guid.NewGuid().ToString("N");
@@ -465,6 +467,7 @@ internal static class SupportRoutes
                     if (!allowedExt.Contains(ext)) continue;
                     Directory.CreateDirectory(subDir);
                     var dest = Path.Combine(subDir, Path.GetFileName(f.FileName).Replace("..", "_"));
+                    if (File.Exists(dest)) dest = Path.Combine(subDir, Guid.NewGuid().ToString("N")[..8] + "_" + Path.GetFileName(dest));
                     using var fs = File.Create(dest);
                     await f.CopyToAsync(fs);
                     savedPaths.Add(dest);

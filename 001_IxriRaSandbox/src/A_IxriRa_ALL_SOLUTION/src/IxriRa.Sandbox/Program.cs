@@ -52,7 +52,8 @@ namespace IxriRa.Sandbox
                            u.PhoneEncrypted, u.PasswordHash,
                            u.TotpEnabled, u.EmailTwoFaEnabled, u.CreatedAt, u.LastLoginAt,
                            c.CompanyName, c.MaxUsers,
-                           (SELECT COUNT(*) FROM Users u2 WHERE u2.CompanyId = u.CompanyId) as UsedSeats,
+                           (SELECT COUNT(*) FROM Users u2 WHERE u2.CompanyId = u.CompanyId
+                                AND LOWER(COALESCE(u2.Role,'advocate')) <> 'trainee') as UsedSeats,
                            u.PasswordHint
                     FROM Users u
                     JOIN Companies c ON c.Id = u.CompanyId
