@@ -269,7 +269,8 @@ internal partial class Program
         {
             if (!Directory.Exists(folderPath)) return Microsoft.AspNetCore.Http.Results.Ok(new List<object>());
             var supported = new[] { ".pdf", ".docx", ".doc", ".txt", ".odt", ".xlsx", ".xls" };
-            var files = Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories)
+            var files = Directory.EnumerateFiles(folderPath, "*.*",
+                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(f => supported.Contains(Path.GetExtension(f).ToLowerInvariant()))
                 .Select(f =>
                 {

@@ -103,7 +103,7 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         {
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT count(*) FROM Documents WHERE FilePath LIKE @p";
-            cmd.Parameters.AddWithValue("@p", _d.DocsFolder + "%");
+            cmd.Parameters.AddWithValue("@p", Path.Combine(_d.DocsFolder, "%"));
             Assert.Equal(5L, (long)cmd.ExecuteScalar()!);
         }
 
@@ -153,6 +153,19 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         using var bad = await c.PostAsync($"/api/documents/{_d.DocId("zly.docx")}/re-extract", null);
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
 
+        // A picture whose text came from OCR: no extractor reads it, so its text stays.
+        string picture = Path.Combine(folder, "fotka.png");
+        File.WriteAllBytes(picture, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+        using var conn = F.OpenDb();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "INSERT INTO Documents (FilePath, FileName, ExtractedText) VALUES (@p, 'fotka.png', 'Text z OCR: Hurbanovo'); SELECT last_insert_rowid();";
+        cmd.Parameters.AddWithValue("@p", picture);
+        long pictureId = (long)cmd.ExecuteScalar()!;
+        using (var r = await c.PostAsync($"/api/documents/{pictureId}/re-extract", null))
+            Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
+        cmd.CommandText = "SELECT ExtractedText FROM Documents WHERE Id = " + pictureId;
+        Assert.Equal("Text z OCR: Hurbanovo", cmd.ExecuteScalar());
+
         using var none = await c.PostAsync("/api/documents/999999/ocr", null);
         Assert.Equal(HttpStatusCode.NotFound, none.StatusCode);
     }
@@ -181,6 +194,14 @@ public class DocumentsTests : IClassFixture<DocumentsTests.DocumentsFixture>
         var ranked = await SearchAsync(c, "nájomné byt");
         Assert.True(ranked[0].TryGetProperty("relevancePercent", out _));
         Assert.Equal("zmluva_o_najme.txt", ranked[0].GetProperty("fileName").GetString());
+
+        // A folder beside the documents folder whose name begins the same is not part of it.
+        string sibling = _d.DocsFolder + "_stare";
+        Directory.CreateDirectory(sibling);
+        File.WriteAllText(Path.Combine(sibling, "archiv.txt"), "Archívny spis: pozemok v obci Brezovica, vlastník Ján Starý.");
+        await Json(await c.PostAsJsonAsync("/api/ingest", new { path = sibling }));
+        await EmbedAsync(c);
+        Assert.DoesNotContain(await SearchAsync(c, "Brezovica"), d => d.GetProperty("fileName").GetString() == "archiv.txt");
 
         // The whole folder moved to another disk: relinking to the new root remaps every document under the old one.
         string newRoot = _d.NewFolder("novy_disk"), moved = Path.Combine(newRoot, Path.GetFileName(_d.DocsFolder));

@@ -56,7 +56,7 @@ internal partial class Program
                         var pv = pathReader.IsDBNull(1) ? "" : pathReader.GetString(1);
                         if (pk == "documents_folder" && !string.IsNullOrWhiteSpace(pv))
                             allConfiguredPaths.Add(pv);
-                        else if (pk == "extra_paths")
+                        else if (pk == "extra_paths" && !string.IsNullOrWhiteSpace(pv))
                         {
                             var extras = System.Text.Json.JsonSerializer.Deserialize<string[]>(pv) ?? Array.Empty<string>();
                             allConfiguredPaths.AddRange(extras.Where(p => !string.IsNullOrWhiteSpace(p)));
@@ -107,7 +107,8 @@ internal partial class Program
                                     {
                                         if (!docMetaCache.TryGetValue(id, out var m)) return false;
                                         return !string.IsNullOrWhiteSpace(m.FilePath) && allConfiguredPaths.Any(
-                                            p => m.FilePath.StartsWith(p, StringComparison.OrdinalIgnoreCase));
+                                            p => m.FilePath.StartsWith(p.TrimEnd('\\', '/') + "\\", StringComparison.OrdinalIgnoreCase)
+                                              || m.FilePath.StartsWith(p.TrimEnd('\\', '/') + "/", StringComparison.OrdinalIgnoreCase));
                                     });
 
                                 var vectorScored = new List<(int docId, string snippet, float score)>();
@@ -298,7 +299,7 @@ internal partial class Program
                     try
                     {
                         foreach (var fp in Directory.EnumerateFiles(extraPath, "*.*",
-                                     SearchOption.AllDirectories)
+                                     new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                                  .Where(f => supported.Any(e =>
                                      f.EndsWith(e, StringComparison.OrdinalIgnoreCase))))
                         {

@@ -210,10 +210,21 @@ internal partial class Program
                                         SLog($"[embed]   chunk {ci + 1}/{chunks.Count} error: {ex.GetType().Name}: {ex.Message}");
                                     }
                                     storedChunks.Add((ci, chunks[ci], vec != null ? FloatsToBytes(vec) : null));
+                                    if (vec == null) break;
 
                                     // Give a slow model a short breather between chunks.
                                     if (chunkMs > 400L)
                                         await Task.Delay(50);
+                                }
+
+                                // A chunk without its vector (timeout, Ollama error, client gone): the document keeps
+                                // the chunks it had and is not counted as indexed.
+                                if (storedChunks.Any(c => c.Blob == null))
+                                {
+                                    SLog($"[embed] [{di + 1}/{totalDocs}] '{docName}' — not saved, embedding failed");
+                                    if (run.sink.ctx.RequestAborted.IsCancellationRequested || appLifetime.ApplicationStopping.IsCancellationRequested)
+                                        break;
+                                    continue;
                                 }
 
                                 using (var conn = new SqliteConnection("Data Source=" + dbPath))

@@ -87,7 +87,8 @@ namespace IxriRa.Sandbox
                 if (allConfiguredPaths.Count == 0 || string.IsNullOrEmpty(filePath))
                     return true;
                 return allConfiguredPaths.Any(p =>
-                    filePath.StartsWith(p.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
+                    filePath.StartsWith(p.TrimEnd('\\', '/') + "\\", StringComparison.OrdinalIgnoreCase)
+                    || filePath.StartsWith(p.TrimEnd('\\', '/') + "/", StringComparison.OrdinalIgnoreCase));
             }
 
             internal string BuildPathFilter(SqliteCommand cmd2, string col, string pfx)
@@ -96,8 +97,9 @@ namespace IxriRa.Sandbox
                     return "";
                 var clauses = allConfiguredPaths.Select((p, i) =>
                 {
-                    cmd2.Parameters.AddWithValue($"@{pfx}{i}", p.TrimEnd('\\', '/') + "%");
-                    return $"{col} LIKE @{pfx}{i}";
+                    cmd2.Parameters.AddWithValue($"@{pfx}{i}", p.TrimEnd('\\', '/') + "\\%");
+                    cmd2.Parameters.AddWithValue($"@{pfx}{i}s", p.TrimEnd('\\', '/') + "/%");
+                    return $"({col} LIKE @{pfx}{i} OR {col} LIKE @{pfx}{i}s)";
                 });
                 return " AND (" + string.Join(" OR ", clauses) + ")";
             }

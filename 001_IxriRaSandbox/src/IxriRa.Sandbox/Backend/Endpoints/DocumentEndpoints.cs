@@ -163,11 +163,15 @@ partial class Program
                         case ".odt":  return Program.ExtractOdtText(filePath);
                         case ".txt":  return new TextExtractor().ExtractText(filePath);
                         case ".asice": return new AsiceExtractor().ExtractText(filePath);
-                        default:      return string.Empty;
+                        default:      return null;
                     }
                 });
             }
             catch (Exception ex) { Program.SLog($"[RE-EXTRACT] Extraction failed for doc {id}: {ex.Message}"); return Results.Problem("Chyba pri čítaní súboru."); }
+
+            // A type the extractors don't read (e.g. a picture read by OCR) keeps its stored text.
+            if (newText == null)
+                return Results.BadRequest(new { error = "Tento typ súboru sa nedá znova prečítať. Použite OCR." });
 
             if (!string.IsNullOrWhiteSpace(newText))
             {
