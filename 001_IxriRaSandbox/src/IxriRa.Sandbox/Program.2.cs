@@ -277,6 +277,13 @@ namespace IxriRa.Sandbox
                 releasesUrl = $"https://api.github.com/repos/{ReleasesRepo}/releases/latest";
                 GithubToken = Environment.GetEnvironmentVariable("IXRIRA_GITHUB_TOKEN") ?? "";
                 adminUrl = $"http://{AppPaths.AdminServer}:{AppPaths.AdminPort}";
+                // The admin endpoint found last time, before the routes below take adminUrl.
+                try
+                {
+                    string cachedAdmin = File.Exists(ik.adminEndpointCache) ? File.ReadAllText(ik.adminEndpointCache).Trim() : "";
+                    if (cachedAdmin.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) adminUrl = cachedAdmin;
+                }
+                catch (Exception ex) { SLog("[ADMIN] Cached admin endpoint unreadable: " + ex.Message); }
                 adminHttp = app.Services.GetRequiredService<IHttpClientFactory>();
 
                 // ── Document link check ──
@@ -836,14 +843,8 @@ namespace IxriRa.Sandbox
                 };
 
                 // ── Background work ──
-                // Updates, device heartbeat, licence: the admin endpoint found last time, then discovery;
+                // Updates, device heartbeat, licence: endpoint discovery (the one found last time is read above);
                 // the scheduled apply at launch; the heartbeat at start-up and every 15 min; an update check every 6 h.
-                try
-                {
-                    string cachedAdmin = File.Exists(ik.adminEndpointCache) ? File.ReadAllText(ik.adminEndpointCache).Trim() : "";
-                    if (cachedAdmin.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) adminUrl = cachedAdmin;
-                }
-                catch (Exception ex) { SLog("[ADMIN] Cached admin endpoint unreadable: " + ex.Message); }
                 _ = Task.Run(() => appState.TryApplyScheduledUpdate(UpdateTrigger.Launch, Array.Empty<string>()));
                 _ = Task.Run(async () =>
                 {

@@ -393,6 +393,8 @@ internal partial class Program
         internal bool TryApplyScheduledUpdate(UpdateTrigger trigger, IReadOnlyList<string> uiBlockers)
         {
             DateTime priorAttempt = default;
+            // applySem serialises staging and every apply path: a manual apply or a staging under way wins.
+            if (!applySem.Wait(0)) return false;
             try
             {
                 var mgr = MakeUpdateManager();
@@ -466,6 +468,7 @@ internal partial class Program
                 SLog($"[UPDATE] Scheduled apply failed ({trigger}): {ex.GetType().Name}: {ex.Message}");
                 return false;
             }
+            finally { try { applySem.Release(); } catch { } }
         }
 
         /// <summary>Guard-checked wrapper: the apply runs entirely off the UI thread and is a

@@ -324,7 +324,7 @@ internal partial class Program
         {
             var client = hf.CreateClient("ollama-search");
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var resp = await client.GetAsync("http://localhost:11434/v1/models", cts.Token);
+            using var resp = await client.GetAsync("http://localhost:11434/v1/models", cts.Token);
             if (!resp.IsSuccessStatusCode) return cached ?? new List<string>();
 
             string body = await resp.Content.ReadAsStringAsync();

@@ -332,7 +332,11 @@ internal partial class Program
                 s.Password = enc.Decrypt(ep, "SmtpPassword");
             _smtpCache = s;
         }
-        catch (Exception) { }  // Non-fatal: returns default empty settings on DB error
+        catch (Exception ex)  // Non-fatal: returns default empty settings on DB error
+        {
+            SLog("[SMTP] Settings could not be read (" + ex.GetType().Name + "): " + ex.Message);
+            s = new SmtpSettings();
+        }
         return s;
     }
 
