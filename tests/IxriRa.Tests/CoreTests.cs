@@ -78,6 +78,46 @@ public class CoreTests
     }
 
     [Fact]
+    public void Legacy_invoices_keep_their_type_vat_note_and_payload_when_the_table_is_rebuilt()
+    {
+        string db = NewDatabase();
+        Sql(db, """
+            DROP TABLE Invoices;
+            CREATE TABLE Invoices (Id INTEGER PRIMARY KEY AUTOINCREMENT, ClientId INTEGER NOT NULL, InvoiceNumber TEXT, Amount REAL,
+                IssueDate TEXT, DueDate TEXT, IsPaid INTEGER, InvoiceType TEXT, Vat TEXT, Note TEXT, Payload TEXT);
+            INSERT INTO Clients (Id, Name) VALUES (1, 'Klient a.s.');
+            INSERT INTO Invoices (ClientId, InvoiceNumber, Amount, IsPaid, InvoiceType, Vat, Note, Payload)
+                VALUES (1, '2026/014', 333, 0, 'faktura', '23', 'Záloha uhradená', '{"meta":{"number":"2026/014"}}');
+            PRAGMA user_version = 16;
+            """);
+
+        DatabaseGuardian.EnsureMigrated(db);
+
+        Assert.Equal("faktura|23|Záloha uhradená|{\"meta\":{\"number\":\"2026/014\"}}",
+            Sql(db, "SELECT InvoiceType || '|' || Vat || '|' || Note || '|' || Payload FROM Invoices WHERE InvoiceNumber = '2026/014'"));
+        Directory.Delete(Path.GetDirectoryName(db)!, true);
+    }
+
+    [Fact]
+    public void Damaged_database_that_cannot_be_copied_aside_is_not_replaced_by_a_backup()
+    {
+        string db = NewDatabase(), dir = Path.GetDirectoryName(db)!;
+        SqliteConnection.ClearAllPools();
+        Directory.CreateDirectory(Path.Combine(dir, "backups", "auto"));
+        using (var zip = ZipFile.Open(Path.Combine(dir, "backups", "auto", "zaloha.zip"), ZipArchiveMode.Create))
+            zip.CreateEntryFromFile(db, "ixrira.db");
+        byte[] damaged = RandomNumberGenerator.GetBytes(8192);
+        File.WriteAllBytes(db, damaged);
+        File.WriteAllText(Path.Combine(dir, "backups", "corrupt"), "");   // the quarantine copy cannot be made
+
+        var report = DatabaseGuardian.EnsureHealthy(db);
+
+        Assert.Equal("unreadable-preserved", report.Action);
+        Assert.Equal(damaged, File.ReadAllBytes(db));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public void Scanned_page_is_read_by_OCR()
     {
         string dir = Directory.CreateTempSubdirectory("ixrira-ocr").FullName;
@@ -95,5 +135,24 @@ public class CoreTests
         Assert.Contains("ZMLUVA", text);
         Assert.Contains("zaplati", text);
         Directory.Delete(dir, true);
+    }
+
+    // A database of the current schema in a folder of its own, as the start leaves it.
+    private static string NewDatabase()
+    {
+        string db = Path.Combine(Directory.CreateTempSubdirectory("ixrira-db").FullName, "ixrira.db");
+        new DatabaseManager(db).InitializeDatabase();
+        DatabaseGuardian.EnsureMigrated(db);
+        return db;
+    }
+
+    private static object? Sql(string db, string sql, params (string Name, object Value)[] args)
+    {
+        using var conn = new SqliteConnection("Data Source=" + db + ";Pooling=False");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
+        return cmd.ExecuteScalar();
     }
 }

@@ -526,9 +526,12 @@ namespace IxriRa.Core
                         Payload       TEXT,
                         FOREIGN KEY(ClientId) REFERENCES Clients(Id)
                     )", legacyTx);
-                        ExecSql(connection, @"
-                    INSERT INTO Invoices_v2 (Id, ClientId, InvoiceNumber, Amount, IssueDate, DueDate, IsPaid)
-                    SELECT Id, ClientId, InvoiceNumber, COALESCE(Amount,0), IssueDate, DueDate, IsPaid
+                        // Carry every later column the legacy table already has, so no invoice data is lost.
+                        var laterCols = string.Concat(new[] { "InvoiceType", "Items", "Vat", "Vs", "Note", "CreatedAt", "Payload" }
+                            .Where(invCols.Contains).Select(c => ", " + c));
+                        ExecSql(connection, $@"
+                    INSERT INTO Invoices_v2 (Id, ClientId, InvoiceNumber, Amount, IssueDate, DueDate, IsPaid{laterCols})
+                    SELECT Id, ClientId, InvoiceNumber, COALESCE(Amount,0), IssueDate, DueDate, IsPaid{laterCols}
                     FROM Invoices", legacyTx);
                         ExecSql(connection, "DROP TABLE Invoices", legacyTx);
                         ExecSql(connection, "ALTER TABLE Invoices_v2 RENAME TO Invoices", legacyTx);

@@ -218,13 +218,14 @@ public static class DatabaseGuardian
         var before = TryRowCounts(dbPath);
 
         // 1) Quarantine (COPY, not move). Never destroy unverified data.
-        //    Happens FIRST so db+key+wal are frozen together before we test.
+        //    Happens FIRST so db+key+wal are frozen together before we test. Without that copy
+        //    neither salvage nor a backup restore below may replace the live file.
         var quarantined = QuarantineDb(dbPath, dbDir, Log);
 
         // 2) Salvage in place — try VACUUM INTO (rebuilds freelist, often fixes quick_check),
         //    or copy the readable rows of recognized tables into a new database file.
-        var salvaged = TrySalvageVacuum(dbPath, Log);
-        if (salvaged == null) salvaged = TrySalvageExport(dbPath, Log);
+        var salvaged = quarantined == null ? null : TrySalvageVacuum(dbPath, Log);
+        if (salvaged == null && quarantined != null) salvaged = TrySalvageExport(dbPath, Log);
 
         if (salvaged != null)
         {
@@ -292,7 +293,7 @@ public static class DatabaseGuardian
         }
 
         // 3) Restore a complete, verified image from backups.
-        var restoredGood = TryRestoreBestVerifiedBackup(dbPath, dbDir, Log);
+        var restoredGood = quarantined == null ? null : TryRestoreBestVerifiedBackup(dbPath, dbDir, Log);
         if (restoredGood != null)
         {
             var after = TryRowCounts(dbPath);
@@ -321,15 +322,16 @@ public static class DatabaseGuardian
         //   • the file had a *readable* but *damaged* quick_check (unreadable files are
         //     rejected earlier — see the IntegrityProbe.Blocked branch),
         //   • the repair could not read it either (salvage + export both failed),
-        //   • and no verified backup exists.
+        //   • and no verified backup exists —
+        //   or the file could not be quarantined, so neither repair nor restore was tried.
         //
         // We will only rebuild when we can prove the quarantine copy is safe on disk first.
 
         if (quarantined == null)
         {
             // Quarantine failed (locked / low disk / ACL) — DO NOT delete the only copy.
-            Log("[GUARDIAN] No salvage and no verified backup, and the database could not be " +
-                "quarantined — refusing to delete the only copy. Live file left untouched.");
+            Log("[GUARDIAN] The database could not be quarantined — no salvage or backup restore " +
+                "over it, refusing to replace or delete the only copy. Live file left untouched.");
             var preserved = new RecoveryNotice
             {
                 Kind = "unreadable-preserved",
@@ -337,7 +339,7 @@ public static class DatabaseGuardian
                 QuickCheck = qc,
                 RowCountsBefore = before,
                 Detail =
-                    "The database could not be read or repaired, and no valid backup was found. " +
+                    "The database could not be read, and it was neither repaired nor replaced by a backup. " +
                     "Nothing was deleted: because a safety copy of the file could not be made, it " +
                     "has been left exactly as it is, so your records are still in it. The most " +
                     "likely cause is that another program is holding the file open (antivirus, " +
@@ -1160,6 +1162,7 @@ public static class DatabaseGuardian
         public string? QuarantinePath;
         public string BackupName = "";
         public string BackupDate = "";
+        public string? MigrationError;
     }
 
     private sealed class KeyOutcome
@@ -1283,10 +1286,11 @@ public static class DatabaseGuardian
                 (structural ? "STRUCTURAL (travels with the data)" : "ENVIRONMENTAL (the data itself migrates)") + ".");
 
             // ── 3. Structural ⇒ find a backup that migrates cleanly ──────────────
+            RestoreResult? restored = null;
             if (structural)
             {
-                var restored = TryRestoreMigratableBackup(dbPath, dbDir, Log);
-                if (restored != null)
+                restored = TryRestoreMigratableBackup(dbPath, dbDir, Log);
+                if (restored != null && restored.MigrationError == null)
                 {
                     report.Migrated = true;
                     report.Outcome = "restored";
@@ -1337,8 +1341,14 @@ public static class DatabaseGuardian
                 SchemaVersion = report.SchemaVersion,
                 RequiredVersion = report.TargetVersion,
                 Error = report.Error,
+                QuarantinePath = restored?.QuarantinePath,
+                RestoredFromBackup = restored?.BackupName,
+                BackupDate = restored?.BackupDate,
                 Detail = BuildBlockedDetail(structural, report.Fatal, report.SchemaVersion,
-                                            report.Error)
+                                            report.Error) +
+                         (restored == null ? "" : $" The database was nevertheless replaced by the backup " +
+                          $"'{restored.BackupName}', so changes made after that backup are missing from it; " +
+                          $"the original file was preserved at {restored.QuarantinePath}.")
             };
 
             WriteNoticeTo(NoticePathIn(dbDir), blockedNotice, Log);
@@ -1486,10 +1496,12 @@ public static class DatabaseGuardian
             catch (Exception ex)
             {
                 // Should not happen — the restored file matches the copy that migrated — but if
-                // it does the restore is not authoritative, so say so.
+                // it does the restore is not authoritative, so say so: the live file IS that
+                // backup now, and the caller must report it as such.
                 Log($"[GUARDIAN] Restored '{zip.Name}' but the live migration still failed " +
                     $"({ex.GetType().Name}): {ex.Message}");
-                return null;
+                restored.MigrationError = ex.Message;
+                return restored;
             }
         }
 
@@ -1564,13 +1576,13 @@ public static class DatabaseGuardian
             var statePath = MigrationStatePathIn(dbDir);
             if (File.Exists(statePath)) { File.Delete(statePath); Log("[GUARDIAN] Schema is current — cleared the recorded migration failure."); }
 
-            // Also clear only OUR deferred/blocked notice on success — NEVER another kind.
+            // Also clear only OUR deferred/degraded/blocked notice on success — NEVER another kind.
             var noticePath = NoticePathIn(dbDir);
             if (File.Exists(noticePath))
             {
                 var kind = JsonSerializer.Deserialize<RecoveryNotice>(
                     File.ReadAllText(noticePath))?.Kind;
-                if (kind is "migration-deferred" or "migration-blocked")
+                if (kind is "migration-deferred" or "migration-degraded" or "migration-blocked")
                 {
                     File.Delete(noticePath);
                     Log("[GUARDIAN] Cleared the stale migration notice.");
