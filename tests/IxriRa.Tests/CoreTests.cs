@@ -118,6 +118,32 @@ public class CoreTests
     }
 
     [Fact]
+    public void Moved_documents_are_relinked_from_three_of_them_on_and_the_documents_folder_follows()
+    {
+        string db = NewDatabase(), dir = Path.GetDirectoryName(db)!;
+        string oldRoot = Path.Combine(dir, "stary", "Spisy"), newRoot = Path.Combine(dir, "novy");
+        Directory.CreateDirectory(Path.Combine(newRoot, "Novak"));
+        Sql(db, "INSERT INTO AppSettings (Key, Value) VALUES ('documents_folder', @d), ('extra_paths', @e)",
+            ("@d", oldRoot), ("@e", System.Text.Json.JsonSerializer.Serialize(new[] { newRoot })));
+        void Moved(string name)
+        {
+            File.WriteAllText(Path.Combine(newRoot, "Novak", name), name);
+            Sql(db, "INSERT INTO Documents (FilePath, FileName, ExtractedText) VALUES (@p, @n, 'text')",
+                ("@p", Path.Combine(oldRoot, "Novak", name)), ("@n", name));
+        }
+
+        // One document with a matching tail elsewhere proves nothing.
+        Moved("zmluva.txt");
+        Assert.Equal(0, DocumentLinkGuardian.EnsureDocumentLinks(db).Remapped);
+
+        Moved("plnomocenstvo.txt");
+        Moved("zaloba.txt");
+        Assert.Equal(3, DocumentLinkGuardian.EnsureDocumentLinks(db).Remapped);
+        Assert.Equal(newRoot, Sql(db, "SELECT Value FROM AppSettings WHERE Key = 'documents_folder'"));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public void Scanned_page_is_read_by_OCR()
     {
         string dir = Directory.CreateTempSubdirectory("ixrira-ocr").FullName;

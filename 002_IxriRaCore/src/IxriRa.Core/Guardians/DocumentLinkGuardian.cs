@@ -101,7 +101,7 @@ public static class DocumentLinkGuardian
 
             // ——— Strategy 1: infer a (old root → new root) move. ———
             var roots = CandidateRoots(dbPath, explicitRoot, rows, Log);
-            var mapping = InferMappings(missing, roots, clock, Log);
+            var mapping = InferMappings(missing, roots, explicitRoot != null, clock, Log);
 
             if (mapping.Count > 0)
             {
@@ -109,7 +109,7 @@ public static class DocumentLinkGuardian
                 // of where those documents were expected, and the file's own name can be ambiguous.
                 SnapshotBeforeRewrite(dbPath, dbDir, Log);
                 report.Remapped = ApplyMappings(dbPath, missing, mapping, Log);
-                RewriteConfiguredPaths(dbPath, mapping, Log);
+                if (report.Remapped > 0) RewriteConfiguredPaths(dbPath, mapping, Log);
                 foreach (var m in mapping) report.Mappings.Add($"{m.OldRoot} → {m.NewRoot}");
             }
 
@@ -294,9 +294,11 @@ public static class DocumentLinkGuardian
     /// many documents agree on.
     ///
     /// <para>Deliberately conservative: a single document proves nothing (it might simply be gone),
-    /// and two could be a coincidence. Three-plus and a majority share is the bar.</para>
+    /// and two could be a coincidence. Three-plus and a majority share is the bar — unless the user
+    /// named the new root (<paramref name="rootGiven"/>): then an old root with fewer missing documents
+    /// needs all of them.</para>
     /// </summary>
-    private static List<RootMove> InferMappings(List<(long Id, string Path)> missing, List<string> roots,
+    private static List<RootMove> InferMappings(List<(long Id, string Path)> missing, List<string> roots, bool rootGiven,
                                                 System.Diagnostics.Stopwatch clock, Action<string> Log)
     {
         // (oldRoot, newRoot) -> number of missing documents that this move would repair.
@@ -331,7 +333,7 @@ public static class DocumentLinkGuardian
         {
             int affected = missing.Count(m => StartsWithRoot(m.Path, move.OldRoot));
             if (affected == 0) continue;
-            if (votesFor < Math.Min(MinVotesForMapping, affected) || (double)votesFor / affected < MinShareForMapping)
+            if (votesFor < (rootGiven ? Math.Min(MinVotesForMapping, affected) : MinVotesForMapping) || (double)votesFor / affected < MinShareForMapping)
             {
                 Log($"[DOCLINKS] Rejected '{move.OldRoot}' → '{move.NewRoot}': resolved {votesFor} of {affected} document(s) under that root.");
                 continue;
@@ -387,7 +389,7 @@ public static class DocumentLinkGuardian
 
             tx.Commit();
         }
-        catch (Exception ex) { Log("[DOCLINKS] Relink transaction failed (" + ex.GetType().Name + "): " + ex.Message); }
+        catch (Exception ex) { updated = 0; Log("[DOCLINKS] Relink transaction failed (" + ex.GetType().Name + "): " + ex.Message); }
         finally { try { SqliteConnection.ClearAllPools(); } catch { /* */ } }
 
         if (updated > 0) Log($"[DOCLINKS] Relinked {updated} document(s).");
@@ -407,7 +409,7 @@ public static class DocumentLinkGuardian
         {
             if (string.IsNullOrWhiteSpace(p)) return p;
             foreach (var m in mappings)
-                if (StartsWithRoot(p, m.OldRoot))
+                if (StartsWithRoot(p + Path.DirectorySeparatorChar, m.OldRoot))
                     return Path.Combine(m.NewRoot, p[m.OldRoot.Length..].TrimStart('\\', '/'));
             return p;
         }

@@ -121,7 +121,7 @@ namespace IxriRa.Core
 
                                 // Blank page (stamp only, handwriting only, or a notarial
                                 // seal): emit nothing rather than a low-confidence fragment.
-                                if (conf < 0.30f && string.IsNullOrWhiteSpace(pageText))
+                                if (conf < 0.30f || string.IsNullOrWhiteSpace(pageText))
                                 {
                                     diag.Checkpoint("OCR_PDF_PAGE_BLANK",
                                         $"page={pageNum} conf={conf:P0}");

@@ -540,8 +540,7 @@ public sealed class DeferredOcrService
             if (!string.IsNullOrWhiteSpace(doc.Carried))
             {
                 Console.WriteLine($"[OCR_BACKLOG] {filename} is gone; keeping the text layer it had.");
-                Persist(doc.FilePath, doc.Carried);
-                return Outcome.Read;
+                return Persist(doc.FilePath, doc.Carried) ? Outcome.Read : Outcome.Failed;
             }
             Console.WriteLine($"[OCR_BACKLOG] {filename} is gone; removing its placeholder.");
             DropPendingRow(doc.Id);
@@ -587,8 +586,7 @@ public sealed class DeferredOcrService
                 return Outcome.Failed;
             }
 
-            Persist(doc.FilePath, text);
-            return Outcome.Read;
+            return Persist(doc.FilePath, text) ? Outcome.Read : Outcome.Failed;
         }
         catch (Exception ex)
         {
@@ -606,7 +604,7 @@ public sealed class DeferredOcrService
         }
     }
 
-    private void Persist(string filePath, string extractedText)
+    private bool Persist(string filePath, string extractedText)
     {
         string filename = Path.GetFileName(filePath);
         if (_repository.SaveDocument(filePath, extractedText))
@@ -620,10 +618,12 @@ public sealed class DeferredOcrService
             {
                 Console.WriteLine($"[OCR_BACKLOG] Listener threw for {filename}: {ex.Message}");
             }
+            return true;
         }
         else
         {
             Console.WriteLine($"[SAVE_FAILED] {filename} — database rejected.");
+            return false;
         }
     }
 
