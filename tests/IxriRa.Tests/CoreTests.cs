@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Xml.Linq;
 using IxriRa.Core;
 using IxriRa.Core.EInvoice;
 using Microsoft.Data.Sqlite;
@@ -31,6 +32,16 @@ public class CoreTests
         ValidationResult result = EInvoiceValidator.Validate(inv, UblInvoiceBuilder.Build(inv));
         Assert.False(result.Valid);
         Assert.True(result.ErrorCount >= 2);
+    }
+
+    [Fact]
+    public void Invoice_of_a_non_payer_carries_the_zero_rate_of_its_exempt_lines()
+    {
+        InvoiceDto inv = InvoiceDto.FromJson(Payload.Replace("\"isVatPayer\": true", "\"isVatPayer\": false"));
+        var categories = XDocument.Parse(UblInvoiceBuilder.Build(inv)).Descendants()
+            .Where(e => e.Name.LocalName is "TaxCategory" or "ClassifiedTaxCategory").ToList();
+        Assert.Equal(3, categories.Count);
+        Assert.All(categories, c => Assert.Equal("0", c.Elements().Single(e => e.Name.LocalName == "Percent").Value));
     }
 
     [Fact]

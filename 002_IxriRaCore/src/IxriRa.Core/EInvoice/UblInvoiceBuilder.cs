@@ -165,7 +165,7 @@ public static class UblInvoiceBuilder
         foreach (var b in t.Breakdown)
         {
             var cat = new XElement(Cac + "TaxCategory", C("ID", b.Code));
-            if (b.Code is "S" or "Z") cat.Add(C("Percent", Pct(b.Rate)));
+            if (b.Code is not "O") cat.Add(C("Percent", Pct(b.Rate)));
             if (b.Code is "E" or "O" && !Blank(b.ExemptionReason)) cat.Add(C("TaxExemptionReason", b.ExemptionReason!));
             cat.Add(new XElement(Cac + "TaxScheme", C("ID", "VAT")));
             tt.Add(new XElement(Cac + "TaxSubtotal",

@@ -3,7 +3,7 @@ namespace IxriRa.Core.EInvoice;
 public readonly record struct VatCategory(string Code, double Rate, string? ExemptionReason)
 {
     public bool RequiresExemptionReason => Code is "E" or "O";
-    public bool HasPercent => Code is "S" or "Z";
+    public bool HasPercent => Code is not "O";
 }
 
 public static class VatCategoryResolver
