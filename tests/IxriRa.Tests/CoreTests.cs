@@ -45,6 +45,14 @@ public class CoreTests
     }
 
     [Fact]
+    public void Update_the_user_asks_for_is_applied_now()
+    {
+        UpdateDecision decision = UpdateScheduling.Decide(UpdateTrigger.User, UpdateTiming.Manual, staged: true, mandatory: false,
+            ceilingReached: false, deferredUntilUtc: null, DateTime.UtcNow, Array.Empty<string>());
+        Assert.True(decision.Apply, decision.Reason);
+    }
+
+    [Fact]
     public void Broken_payload_is_a_json_error()
     {
         Assert.ThrowsAny<System.Text.Json.JsonException>(() => InvoiceDto.FromJson("{ \"meta\": "));

@@ -138,6 +138,7 @@ public static class UpdateScheduling
     /// <list type="bullet">
     /// <item>nepripravená verzia (nie <c>staged</c>) sa <b>nikdy</b> neinštaluje;</item>
     /// <item>pri prekážkach (blockers) sa neinštaluje;</item>
+    /// <item>na výslovnú žiadosť používateľa sa inštaluje hneď, aj cez odklad;</item>
     /// <item>krízová verzia alebo uplynutý strop obchádza odklad;</item>
     /// <item>inak rozhoduje spúšťač a nastavený režim.</item>
     /// </list>
@@ -151,6 +152,8 @@ public static class UpdateScheduling
         // Nikdy neinštalovať verziu, ktorá ešte nie je pripravená.
         if (!staged) return new(false, "not-staged");
         if (blockers.Count > 0) return new(false, "busy:" + string.Join(",", blockers));
+        // Na výslovnú žiadosť používateľa sa pripravená verzia inštaluje hneď.
+        if (trigger == UpdateTrigger.User) return new(true, "user");
 
         bool forced = mandatory || ceilingReached;
 
