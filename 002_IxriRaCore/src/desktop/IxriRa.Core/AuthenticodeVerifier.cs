@@ -14,8 +14,8 @@ public static class AuthenticodeVerifier
 {
     /// <summary>
     /// Returns whether the file carries a valid Authenticode signature whose certificate
-    /// subject contains <paramref name="expectedSignerFlat"/> (pass a lower-case, letters/digits
-    /// only string, e.g. "broadcom"), and a human-readable reason.
+    /// organisation (O=) begins with the whole word(s) <paramref name="expectedSignerFlat"/> (pass a
+    /// lower-case, letters/digits only string, e.g. "broadcom"), and a human-readable reason.
     /// </summary>
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public static (bool IsSigned, string Detail) VerifySigner(string filePath, string expectedSignerFlat)
@@ -68,17 +68,25 @@ public static class AuthenticodeVerifier
 
             // Signature is valid; now check WHO signed it.
             string subject;
+            string[] orgWords;
             try
             {
                 using var cert = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(filePath);
                 subject = cert.Subject ?? "";
+                // Only the organisation names the publisher — not the CN, OU or any other field.
+                var org = new System.Security.Cryptography.X509Certificates.X500DistinguishedName(subject)
+                    .EnumerateRelativeDistinguishedNames()
+                    .FirstOrDefault(r => !r.HasMultipleElements && r.GetSingleElementType().Value == "2.5.4.10")
+                    ?.GetSingleElementValue() ?? "";
+                orgWords = org.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             }
             catch (Exception ex)
             {
                 return (false, $"the signer certificate could not be read ({ex.GetType().Name}).");
             }
 
-            return Flatten(subject).Contains(expectedSignerFlat)
+            // Whole leading words: "Broadcom Inc." matches "broadcom", "NotBroadcom Ltd" does not.
+            return Enumerable.Range(1, orgWords.Length).Any(n => Flatten(string.Concat(orgWords.Take(n))) == expectedSignerFlat)
                 ? (true,  $"signed by {subject}")
                 : (false, $"validly signed, but by the WRONG publisher: {subject}");
         }
