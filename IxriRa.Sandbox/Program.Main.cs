@@ -65,7 +65,7 @@ namespace IxriRa.Sandbox
         // ── One instance of each handler class; Main maps their methods ──
         static readonly AppState appState = new AppState();
         static readonly ServerState serverState = new ServerState();
-        static readonly ik ikState = new ik();
+        static readonly VersionState versionState = new VersionState();
         static readonly ServerScope serverScope = new ServerScope();
         static readonly EndpointHandlers endpointHandlers = new EndpointHandlers();
         static readonly ApiContext apiContext = new ApiContext();
@@ -280,7 +280,7 @@ namespace IxriRa.Sandbox
                 // The admin endpoint found last time, before the routes below take adminUrl.
                 try
                 {
-                    string cachedAdmin = File.Exists(ik.adminEndpointCache) ? File.ReadAllText(ik.adminEndpointCache).Trim() : "";
+                    string cachedAdmin = File.Exists(VersionState.adminEndpointCache) ? File.ReadAllText(VersionState.adminEndpointCache).Trim() : "";
                     if (cachedAdmin.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) adminUrl = cachedAdmin;
                 }
                 catch (Exception ex) { SLog("[ADMIN] Cached admin endpoint unreadable: " + ex.Message); }
@@ -758,7 +758,7 @@ namespace IxriRa.Sandbox
                 // Open by path: the document types search and the folder listing return, and .asice containers.
                 openByPathAllowed.UnionWith(new[] { ".pdf", ".docx", ".doc", ".txt", ".odt", ".xlsx", ".xls", ".asice" });
                 MapSearchEndpoints(app, dbPath, docMetaCache, embeddingCache);
-                app.MapGet("/api/documents", (string? path) => ikState.bis(path ?? ""));
+                app.MapGet("/api/documents", (string? path) => versionState.ListDocuments(path ?? ""));
                 app.MapPost("/api/ingest", (Delegate)serverState.IngestFolderAsync);
                 app.MapPost("/api/documents/embed", serverState.EmbedMissingAsync);
                 app.MapPost("/api/documents/{id}/open", serverState.OpenDocument);
@@ -789,8 +789,8 @@ namespace IxriRa.Sandbox
                 app.MapPost("/api/update/defer", appState.DeferUpdate);
                 app.MapPost("/api/update/timing", (Delegate)appState.SetUpdateTiming);
                 app.MapPost("/api/update/apply", (Delegate)appState.ApplyUpdate);
-                app.MapGet("/api/update/just-updated", ikState.bio);
-                app.MapPost("/api/update/changelog-acknowledged", ikState.bip);
+                app.MapGet("/api/update/just-updated", versionState.GetJustUpdatedAsync);
+                app.MapPost("/api/update/changelog-acknowledged", versionState.AcknowledgeChangelog);
                 app.MapGet("/api/licence/status", GetLicenceStatusView);
                 app.MapPost("/api/licence/refresh", serverScope.RefreshLicenceNowAsync);
                 app.MapPost("/api/licence/add-advocate", (Delegate)AddAdvocateSeatAsync);
@@ -848,7 +848,7 @@ namespace IxriRa.Sandbox
                 _ = Task.Run(() => appState.TryApplyScheduledUpdate(UpdateTrigger.Launch, Array.Empty<string>()));
                 _ = Task.Run(async () =>
                 {
-                    await ikState.bir();
+                    await versionState.DiscoverAdminEndpointAsync();
                     using var hbTimer = new PeriodicTimer(TimeSpan.FromMinutes(15));
                     try { do await SendHeartbeatAsync(); while (await hbTimer.WaitForNextTickAsync(app.Lifetime.ApplicationStopping)); }
                     catch (OperationCanceledException) { }

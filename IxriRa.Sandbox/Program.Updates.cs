@@ -88,7 +88,7 @@ internal partial class Program
             catch (Exception ex) { SLog($"[UPDATE] Could not persist {key}: {ex.Message}"); }
         }
 
-        internal Task<string?> FetchReleaseNotes(string? version) => ikState.bin(version);
+        internal Task<string?> FetchReleaseNotes(string? version) => versionState.FetchReleaseNotesAsync(version);
 
         // Deferrals of the pending version so far, as DeferUpdate counts them (db: the same database LoadSetting reads).
         int DeferralCount(string db) => int.TryParse(LoadSetting("update_deferral_count"), out var n) ? n : 0;

@@ -15,7 +15,7 @@ namespace IxriRa.Sandbox;
 
 internal partial class Program
 {
-    sealed partial class ik
+    sealed partial class VersionState
     {
         // ---------------------------------------------------------------------
         // Fetch release notes from the admin server (or GitHub fallback)
@@ -23,7 +23,7 @@ internal partial class Program
         // Tries the admin server first (includes beta/test builds), then falls back
         // to the GitHub Releases API.
         // ---------------------------------------------------------------------
-        internal async Task<string?> bin(string?version = null)
+        internal async Task<string?> FetchReleaseNotesAsync(string?version = null)
         {
             // version=null → current build; otherwise a specific release.
             var notesVersion = string.IsNullOrWhiteSpace(version) ? AppVersion : version!.TrimStart('v');
@@ -43,7 +43,7 @@ internal partial class Program
                         var resp = await http.GetAsync($"{adminUrl}/api/release-notes/{notesVersion}?channel={channel}");
                         if (resp.IsSuccessStatusCode)
                         {
-                            var md = awd(await resp.Content.ReadAsStringAsync());
+                            var md = ParseAdminReleaseNotes(await resp.Content.ReadAsStringAsync());
                             if (md != null)
                             {
                                 SLog($"[UPDATE] Release notes fetched from admin server (v={notesVersion}, channel={channel}).");
@@ -87,7 +87,7 @@ internal partial class Program
 
         // The admin server's release-notes answer: JSON with the markdown under "notes" (or
         // "markdown"/"body"), or the markdown itself. Null when there is none.
-        static string? awd(string json)
+        static string? ParseAdminReleaseNotes(string json)
         {
             string? md = json;
             try
@@ -103,11 +103,11 @@ internal partial class Program
             return string.IsNullOrWhiteSpace(md) ? null : md;
         }
 
-        // Where bir() keeps the discovered admin endpoint for the next start.
+        // Where DiscoverAdminEndpointAsync() keeps the discovered admin endpoint for the next start.
         internal static string adminEndpointCache => Path.Combine(appFolder, "admin-endpoint.txt");
 
         // Reports whether this is the first run after an update (until the changelog is marked as seen)
-        internal async Task<IResult> bio()
+        internal async Task<IResult> GetJustUpdatedAsync()
         {
             const string keyLastVersion = "last_known_version";
             const string keyChangelogShown = "changelog_shown";
@@ -145,7 +145,7 @@ internal partial class Program
                     var previousVersion = string.IsNullOrEmpty(changelogFrom) ? null : changelogFrom;
                     var notesVal = string.IsNullOrEmpty(cachedNotes) ? (string?)null : cachedNotes;
                     // Fetch again and refresh the cache if the notes changed.
-                    var freshNotes = UpdateScheduling.StripSeverityMarkers(await this.bin());
+                    var freshNotes = UpdateScheduling.StripSeverityMarkers(await this.FetchReleaseNotesAsync());
                     if (!string.IsNullOrEmpty(freshNotes) && freshNotes != cachedNotes)
                     {
                         using var upd = conn.CreateCommand();
@@ -165,7 +165,7 @@ internal partial class Program
 
                     // Fetch notes before the transaction so the network call
                     // completes before any DB write lock is acquired.
-                    var notes = UpdateScheduling.StripSeverityMarkers(await this.bin());
+                    var notes = UpdateScheduling.StripSeverityMarkers(await this.FetchReleaseNotesAsync());
 
                     using var tx = conn.BeginTransaction();
                     void Set(string k, string v)
@@ -195,7 +195,7 @@ internal partial class Program
         // ---------------------------------------------------------------------
         // Marks the changelog as shown
         // ---------------------------------------------------------------------
-        internal IResult bip()
+        internal IResult AcknowledgeChangelog()
         {
             try
             {
@@ -210,7 +210,7 @@ internal partial class Program
         }
 
         // Refreshes the admin endpoint from the discovery document in the releases repo.
-        internal async Task bir()
+        internal async Task DiscoverAdminEndpointAsync()
         {
             var discoveryUrl = "https://raw.githubusercontent.com/" + ReleasesRepo + "/main/admin-endpoint.json";
             var rng = new Random();
@@ -262,7 +262,7 @@ internal partial class Program
         }
 
         // Lists .pdf/.docx/.doc/.txt/.odt/.xlsx/.xls under the given folder, or the documents in the database when no folder is given
-    internal IResult bis(string path)
+    internal IResult ListDocuments(string path)
     {
         var folderPath = path;
         if (!string.IsNullOrWhiteSpace(folderPath))
