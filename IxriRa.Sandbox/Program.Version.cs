@@ -214,15 +214,14 @@ internal partial class Program
         {
             var discoveryUrl = "https://raw.githubusercontent.com/" + ReleasesRepo + "/main/admin-endpoint.json";
             var rng = new Random();
-            int MarkerAttempts = 3;
+            int maxAttempts = 3;
             int attempt = 1;
-            while (attempt <= MarkerAttempts)
+            while (attempt <= maxAttempts)
             {
                 try
                 {
                     using var http = adminHttp.CreateClient("release-notes");
-                    HttpResponseMessage dr;
-                    dr = await http.GetAsync(discoveryUrl);
+                    HttpResponseMessage dr = await http.GetAsync(discoveryUrl);
                     // No discovery document published — keep the current endpoint.
                     if (dr.StatusCode == HttpStatusCode.NotFound) { break; }
                     if (dr.IsSuccessStatusCode)
@@ -255,16 +254,15 @@ internal partial class Program
                     SLog($"[ADMIN] Endpoint discovery attempt {attempt} failed: {ex.GetType().Name}: {ex.Message}");
                     // Fall through to backoff retry below
                 }
-                if (attempt < MarkerAttempts)
+                if (attempt < maxAttempts)
                     await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(attempt * 2 + rng.Next(0, 4)));
                 attempt++;
             }
         }
 
         // Lists .pdf/.docx/.doc/.txt/.odt/.xlsx/.xls under the given folder, or the documents in the database when no folder is given
-    internal IResult ListDocuments(string path)
+    internal IResult ListDocuments(string folderPath)
     {
-        var folderPath = path;
         if (!string.IsNullOrWhiteSpace(folderPath))
         {
             if (!Directory.Exists(folderPath)) return Microsoft.AspNetCore.Http.Results.Ok(new List<object>());
