@@ -292,12 +292,12 @@ namespace IxriRa.Sandbox
                     try
                     {
                         DocumentLinkReport report = DocumentLinkGuardian.EnsureDocumentLinks(dbPath, SLog);
-                        SLog($"[STARTUP] STEP 2.51 — document links: {report}");
+                        SLog($"[STARTUP] Document links: {report}");
                         DocumentLinkGuardian.WriteNoticeFor(dbPath, report, SLog);
                     }
                     catch (Exception ex)
                     {
-                        SLog("[STARTUP] STEP 2.51 document link check failed (" + ex.GetType().Name + "): " + ex.Message);
+                        SLog("[STARTUP] Document link check failed (" + ex.GetType().Name + "): " + ex.Message);
                     }
                 });
 
