@@ -64,7 +64,7 @@ namespace IxriRa.Sandbox
                 Program.SLog($"[STARTUP] Kestrel online at {string.Join(", ", bindAddresses)}");
             }
 
-            // [INVÁZIA 2.0] /api/team/change-role — Owner demotes another
+            // /api/team/change-role — Owner demotes another
             // member of the same Company to 'trainee'. Promoting back to
             // 'advocate' is the reverse. We refuse the demotion if it would
             // leave the firm with zero non-Trainee accounts (someone has to
