@@ -23,8 +23,8 @@ internal partial class Program
 			}
 			List<object> steps = new List<object>();
 			void Step(string id, string status, string detail) => steps.Add(new { id, status, detail });
-			string firm = appState.LoadSetting("headscale_role") ?? "";
-			bool isHost = firm == "server" || (appState.LoadSetting("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true";
+			string role = appState.LoadSetting("headscale_role") ?? "";
+			bool isHost = role == "server" || (appState.LoadSetting("tailscale_host_mode") ?? "").Trim().ToLowerInvariant() == "true";
 			Step("key_present", Program.InternalKeyIsFallback ? "fail" : "ok", Program.InternalKeyIsFallback ? "This build has no licensing key (InternalKey) — enrollment cannot succeed. Update the app. [DA-KEY-MISSING]" : "");
 			bool adminConfigured = !string.IsNullOrWhiteSpace(adminUrl);
 			Step("admin_configured", adminConfigured ? "ok" : "fail", adminConfigured ? "" : "No activation-service URL is configured in this build.");
@@ -134,7 +134,7 @@ internal partial class Program
 				bool connected = await HeadscaleService.IsConnectedAsync(default(CancellationToken));
 				if (!connected)
 				{
-					Step("tailscale_running", string.IsNullOrEmpty(firm) ? "warn" : "fail", string.IsNullOrEmpty(firm) ? "Tailscale is installed but not connected — normal before the first enrollment." : "Tailscale is not connected — open Tailscale, or re-enroll in Settings → Remote access.");
+					Step("tailscale_running", string.IsNullOrEmpty(role) ? "warn" : "fail", string.IsNullOrEmpty(role) ? "Tailscale is installed but not connected — normal before the first enrollment." : "Tailscale is not connected — open Tailscale, or re-enroll in Settings → Remote access.");
 				}
 				else
 				{
@@ -153,7 +153,7 @@ internal partial class Program
 				bool firewallOk = Program.HostFirewallRuleExists();
 				Step("host_firewall", firewallOk ? "ok" : "fail", firewallOk ? "" : $"The inbound firewall rule is missing — devices cannot reach port {backendPort}. Re-enroll this computer as the Server.");
 			}
-			else if (firm == "device")
+			else if (role == "device")
 			{
 				string hostIp = appState.LoadSetting("headscale_server_ip") ?? "";
 				int hostPort = ((!int.TryParse(appState.LoadSetting("headscale_server_port"), out int storedPort) || storedPort <= 0) ? 7474 : storedPort);
@@ -178,7 +178,7 @@ internal partial class Program
 					}
 				}
 			}
-			return Results.Ok(new { role = isHost ? "server" : firm, steps });
+			return Results.Ok(new { role = isHost ? "server" : role, steps });
 		}
 
 		internal async Task<IResult> ForwardSeatRequest(string path, object payload)
@@ -368,8 +368,8 @@ internal partial class Program
 				using (JsonDocument jsonDocument = JsonDocument.Parse(body, default(JsonDocumentOptions)))
 				{
 					JsonElement root = jsonDocument.RootElement;
-					authKey = ((!root.TryGetProperty("authKey", out JsonElement element)) ? "" : (element.GetString() ?? ""));
-					loginServer = ((!root.TryGetProperty("loginServer", out JsonElement element2)) ? "" : (element2.GetString() ?? ""));
+					authKey = ((!root.TryGetProperty("authKey", out JsonElement authKeyElement)) ? "" : (authKeyElement.GetString() ?? ""));
+					loginServer = ((!root.TryGetProperty("loginServer", out JsonElement loginServerElement)) ? "" : (loginServerElement.GetString() ?? ""));
 					if (string.IsNullOrWhiteSpace(authKey) || string.IsNullOrWhiteSpace(loginServer))
 					{
 						return Results.Ok(new { success = false, message = "Admin service returned incomplete enrollment data." });
