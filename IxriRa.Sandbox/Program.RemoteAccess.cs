@@ -280,8 +280,7 @@ internal partial class Program
 					code = code,
 					loginCode = firmLoginCode
 				};
-				string s = JsonSerializer.Serialize(payload);
-				using StringContent content = new StringContent(s, Encoding.UTF8, "application/json");
+				using StringContent content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
 				HttpResponseMessage resp = await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/validate-code", content);
 				string body = await resp.Content.ReadAsStringAsync();
 				if (!resp.IsSuccessStatusCode)
@@ -355,8 +354,7 @@ internal partial class Program
 					loginCode = firmLoginCode,
 					machineName = Environment.MachineName
 				};
-				string s = JsonSerializer.Serialize(payload);
-				using StringContent content = new StringContent(s, Encoding.UTF8, "application/json");
+				using StringContent content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
 				HttpResponseMessage resp = await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/enroll-server", content);
 				string body = await resp.Content.ReadAsStringAsync();
 				if (!resp.IsSuccessStatusCode)
@@ -420,8 +418,7 @@ internal partial class Program
 						tailnetIp = selfIp,
 						port = backendPort
 					};
-					string s = JsonSerializer.Serialize(registration);
-					using StringContent content = new StringContent(s, Encoding.UTF8, "application/json");
+					using StringContent content = new StringContent(JsonSerializer.Serialize(registration), Encoding.UTF8, "application/json");
 					await http.PostAsync(adminUrl.TrimEnd('/') + "/api/headscale/register-server-ip", content);
 				}
 				catch (Exception ex2)
