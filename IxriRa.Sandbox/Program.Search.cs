@@ -175,13 +175,13 @@ internal partial class Program
                     try
                     {
                         using var ftsCmd = conn.CreateCommand();
-                        var pRopFts = PathTraversalProtection.BuildPathPredicate(ftsCmd, "d.FilePath", "fp");
+                        var ftsPathPredicate = PathTraversalProtection.BuildPathPredicate(ftsCmd, "d.FilePath", "fp");
                         ftsCmd.CommandText = @"
                                 SELECT d.Id, d.FileName, d.FilePath, d.LastModified, d.Category,
                                        SUBSTR(COALESCE(d.ExtractedText,''), 1, 4000)
                                 FROM   DocumentsFTS
                                 JOIN   Documents d ON d.Id = DocumentsFTS.rowid
-                                WHERE  DocumentsFTS MATCH @q" + pRopFts.Sql + @"
+                                WHERE  DocumentsFTS MATCH @q" + ftsPathPredicate.Sql + @"
                                 ORDER  BY rank
                                 LIMIT  @limit";
                         ftsCmd.Parameters.AddWithValue(
@@ -248,13 +248,13 @@ internal partial class Program
                             cmd.Parameters.AddWithValue("@qn", "%" + qn + "%");
                             docWhere = "LOWER(FileName) LIKE LOWER(@q) OR LOWER(FileName) LIKE LOWER(@qn)";
                         }
-                        var docPRop = PathTraversalProtection.BuildPathPredicate(cmd, "FilePath", "lp");
+                        var docPathPredicate = PathTraversalProtection.BuildPathPredicate(cmd, "FilePath", "lp");
 
                         cmd.CommandText = $@"
                                 SELECT Id, FileName, FilePath, LastModified, Category,
                                        SUBSTR(COALESCE(ExtractedText,''), 1, 4000)
                                 FROM   Documents
-                                WHERE  ({docWhere}){docPRop.Sql}
+                                WHERE  ({docWhere}){docPathPredicate.Sql}
                                 LIMIT  @limit;";
                         cmd.Parameters.AddWithValue("@limit", limit);
 
