@@ -576,7 +576,7 @@ internal partial class Program
                 using var r = cmd.ExecuteReader();
                 embeddingCache.Clear(); // a reload after a relink would otherwise add every chunk twice
                 while (r.Read())
-                    embeddingCache.GetOrAdd(r.GetInt32(0), _ => new List<(float[] Vector, string Path)>())
+                    embeddingCache.GetOrAdd(r.GetInt32(0), _ => new List<(float[] Vector, string Snippet)>())
                         .Add((BytesToFloats((byte[])r.GetValue(2)), r.GetString(1)));
             }
             SLog($"[STARTUP] Document caches loaded — {docMetaCache.Count} documents, {embeddingCache.Count} with embeddings");
