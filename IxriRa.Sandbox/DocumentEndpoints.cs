@@ -133,7 +133,7 @@ partial class Program
             return Results.Ok(new { text = excerpt });
         }
 
-        internal async Task<IResult> ReExt(int id)
+        internal async Task<IResult> ReExtractText(int id)
         {
             string? filePath = null;
             try
@@ -375,7 +375,7 @@ partial class Program
             }
         }
 
-        internal IResult LsRec()
+        internal IResult ListRecentFiles()
         {
             var items = new List<object>();
             try

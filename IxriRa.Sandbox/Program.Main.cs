@@ -764,9 +764,9 @@ namespace IxriRa.Sandbox
                 app.MapPost("/api/documents/{id}/open", serverState.OpenDocument);
                 app.MapPost("/api/documents/open-by-path", (Delegate)serverState.OpenByPathAsync);
                 app.MapPost("/api/documents/add-files", (Delegate)serverState.AddFilesAsync);
-                app.MapGet("/api/recent-files", endpointHandlers.LsRec);
+                app.MapGet("/api/recent-files", endpointHandlers.ListRecentFiles);
                 app.MapPost("/api/documents/{id}/ocr", endpointHandlers.OcrDoc);
-                app.MapPost("/api/documents/{id}/re-extract", endpointHandlers.ReExt);
+                app.MapPost("/api/documents/{id}/re-extract", endpointHandlers.ReExtractText);
                 app.MapGet("/api/system/documents/links", endpointHandlers.DocLinksEnsure);
                 app.MapPost("/api/system/documents/relink", (Delegate)endpointHandlers.DocLinksRelink);
                 app.MapPost("/api/system/repair", endpointHandlers.Repair);
