@@ -209,11 +209,11 @@ internal partial class Program
                 else
             {
                 using var busy = AppBusyTracker.Begin("backup-copy");
-                var (keyBytes, legacyPepperBytes, version) = key.Value;
+                var (keyBytes, salt, iterations) = key.Value;
                 result = BackupCopyWriter.Write(
                     s.Folder,
                     staging => CreateBackupZip(dbPath, appFolder, staging),
-                    keyBytes, legacyPepperBytes, version, DateTime.Now, SLog);
+                    keyBytes, salt, iterations, DateTime.Now, SLog);
             }
 
             // A second consecutive Unreachable on the daily trigger is not logged again.
