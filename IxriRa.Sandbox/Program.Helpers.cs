@@ -399,7 +399,7 @@ internal partial class Program
     // → 3.8) at or below 3.5B parameters.
     static bool IsSmallModel(string id)
     {
-        double min = -1;
+        double size = -1;
         foreach (System.Text.RegularExpressions.Match m in
                  System.Text.RegularExpressions.Regex.Matches(id, @"(\d+(?:\.\d+)?)\s*b\b",
                  System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -407,9 +407,9 @@ internal partial class Program
             if (double.TryParse(m.Groups[1].Value,
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out double v))
-                min = v;   // last match = parameter count, after quant designators
+                size = v;   // last match = parameter count, after quant designators
         }
-        return min > 0 && min <= 3.5;
+        return size > 0 && size <= 3.5;
     }
 
     // Robust extraction of a JSON array from a chat response. Local chat models
@@ -436,10 +436,10 @@ internal partial class Program
         }
         catch { }
 
-        int s1 = text.IndexOf('[');
-        int e1 = text.LastIndexOf(']');
-        if (s1 >= 0 && e1 > s1)
-            try { return JsonSerializer.Deserialize<List<JsonElement>>(text[s1..(e1 + 1)]); } catch { }
+        int start = text.IndexOf('[');
+        int end = text.LastIndexOf(']');
+        if (start >= 0 && end > start)
+            try { return JsonSerializer.Deserialize<List<JsonElement>>(text[start..(end + 1)]); } catch { }
 
         return null;
     }
