@@ -500,8 +500,7 @@ internal partial class Program
             // (one per input); since we always send a single input string we read
             // embeddings[0], mirroring the /v1/embeddings.data[0].embedding shape
             // below.
-            var bodyObj = new { model, input = text, keep_alive = "15m" };
-            var body = System.Text.Json.JsonSerializer.Serialize(bodyObj);
+            var body = System.Text.Json.JsonSerializer.Serialize(new { model, input = text, keep_alive = "15m" });
             using var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
             using var resp = await http.PostAsync(lmBase + "/api/embed", content, ct);
             if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -529,8 +528,7 @@ internal partial class Program
     {
         try
         {
-            var bodyObj = new { model, input = text };
-            var body = System.Text.Json.JsonSerializer.Serialize(bodyObj);
+            var body = System.Text.Json.JsonSerializer.Serialize(new { model, input = text });
             using var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
             using var resp = await http.PostAsync(lmBase + "/v1/embeddings", content, ct);
             if (!resp.IsSuccessStatusCode)
