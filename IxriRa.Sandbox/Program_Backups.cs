@@ -24,8 +24,8 @@ partial class Program
             string destFolder = AppPaths.BackupsManualFolder;
             try
             {
-                var body0 = await ParseBodyAsync(ctx);
-                if (body0.TryGetProperty("destFolder", out var df)
+                var body = await ParseBodyAsync(ctx);
+                if (body.TryGetProperty("destFolder", out var df)
                     && !string.IsNullOrWhiteSpace(df.GetString()))
                 {
                     // A chosen folder is a place on this machine: host only, and a full path.
@@ -91,7 +91,7 @@ partial class Program
         try
         {
             var salt = BackupCrypto.NewSalt();
-            var key = BackupCrypto.DeriveKey(pp.Trim(), salt, 310000);
+            var key = BackupCrypto.DeriveKey(pp.Trim(), salt, BackupCrypto.DefaultIterations);
             var wrapped = encSvc.Encrypt(Convert.ToBase64String(key), "BackupExport");
             using var conn = OpenDb(dbPath);
             using var tx = conn.BeginTransaction();
@@ -99,7 +99,7 @@ partial class Program
             {
                 ("backup_pp_key_wrapped", wrapped),
                 ("backup_pp_salt", Convert.ToBase64String(salt)),
-                ("backup_pp_iters", 310000.ToString()),
+                ("backup_pp_iters", BackupCrypto.DefaultIterations.ToString()),
                 ("backup_pp_set_at", DateTime.UtcNow.ToString("o")),
             })
             {
@@ -451,8 +451,7 @@ partial class Program
             return Results.NotFound(new { error = "Súbor zálohy nebol nájdený." });
 
         var passphrase = body.TryGetProperty("passphrase", out var pp) ? pp.GetString() : null;
-        var restoreResult = await DoRestoreFromBackupZip(zip, name, passphrase);
-        return restoreResult;
+        return await DoRestoreFromBackupZip(zip, name, passphrase);
     }
 
     // { path, passphrase? } — restore from a .zip or .dsbackup anywhere on the
