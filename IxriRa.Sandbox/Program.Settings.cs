@@ -258,7 +258,7 @@ namespace IxriRa.Sandbox
                     : Results.BadRequest(new { error });
             }
 
-            // ── [UPGRADE-118] POST /api/auth/backup-codes/generate ──────
+            // ── POST /api/auth/backup-codes/generate ──────
             // Requires valid Bearer token and the current password.
             // Generating new codes clears all previous codes.
             internal async Task<IResult> GenerateBackupCodesAsync(HttpContext ctx)
@@ -318,7 +318,7 @@ namespace IxriRa.Sandbox
                 }
             }
 
-            // ── [UPGRADE-118] GET /api/auth/backup-codes/status ──────
+            // ── GET /api/auth/backup-codes/status ──────
             // Returns count of unused backup codes for the authenticated user.
             internal IResult GetBackupCodesStatus(HttpContext ctx)
             {
@@ -346,7 +346,7 @@ namespace IxriRa.Sandbox
                 }
             }
 
-            // ── [UPGRADE-118] POST /api/auth/verify-backup-code ──────
+            // ── POST /api/auth/verify-backup-code ──────
             // Validates a backup code during 2FA login. On success marks the code used
             // and issues a full (non-partial) Bearer token.
             internal async Task<IResult> VerifyBackupCodeAsync(HttpContext ctx)
@@ -420,7 +420,7 @@ namespace IxriRa.Sandbox
                 }
             }
 
-            // ── [UPGRADE-118] POST /api/tailscale/host-mode ──────
+            // ── POST /api/tailscale/host-mode ──────
             // Persists the host-mode preference in AppSettings.
             internal async Task<IResult> SetTailscaleHostModeAsync(HttpContext ctx)
             {
@@ -551,7 +551,7 @@ namespace IxriRa.Sandbox
                 });
             }
 
-            // ── [UPGRADE-114 PATCH-HEADSCALE-001] GET /api/sandbox/headscale/status ─────────────────
+            // ── GET /api/sandbox/headscale/status ─────────────────
             // Lightweight check: is Tailscale installed/connected on this machine NOW?
             internal async Task<IResult> GetHeadscaleStatusAsync(HttpContext ctx)
             {
