@@ -36,7 +36,7 @@ namespace IxriRa.Sandbox;
 
 internal static class SupportRoutes
 {
-    const int MaxLocalLogBytes = 2 * 1024 * 1024;
+    const int MaxLocalLogChars = 2 * 1024 * 1024;
     const int MaxRelayLogChars = 256 * 1024;
 
     static string TruncateTail(string s, int maxChars)
@@ -454,7 +454,7 @@ internal static class SupportRoutes
 
                 var combinedLog = $"=== BACKEND LOG ==={Environment.NewLine}{backendLog}{Environment.NewLine}=== FRONTEND LOG ==={Environment.NewLine}{frontendLog}";
 
-                combinedLog = TruncateTail(combinedLog, MaxLocalLogBytes);
+                combinedLog = TruncateTail(combinedLog, MaxLocalLogChars);
 
                 // Save file attachments (skip frontendLog which is handled above)
                 var savedPaths  = new List<string>();
