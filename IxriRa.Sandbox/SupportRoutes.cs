@@ -165,7 +165,7 @@ internal static class SupportRoutes
                     catch (Exception repEx) { Program.SLog($"[SUPPORT] Repair-link skipped ({type}): {repEx.Message}"); }
                 }
 
-                var linked = new System.Collections.Generic.List<(long localId, string clientKey)>();
+                var linked = new System.Collections.Generic.List<(long adminId, string clientKey)>();
                 using (var cn = new SqliteConnection("Data Source=" + dbPath))
                 {
                     cn.Open();
@@ -184,13 +184,13 @@ internal static class SupportRoutes
                 var batchBody = JsonSerializer.Serialize(new
                 {
                     type,
-                    items = linkedWithKey.Select(x => new { aid = x.localId, key = x.clientKey }).ToArray()
+                    items = linkedWithKey.Select(x => new { aid = x.adminId, key = x.clientKey }).ToArray()
                 });
                 using var batchReq = new HttpRequestMessage(HttpMethod.Post, adminUrl.TrimEnd('/') + "/api/support/replies");
                 batchReq.Content = new StringContent(batchBody, System.Text.Encoding.UTF8, "application/json");
                 batchReq.Headers.TryAddWithoutValidation("X-Submission-Key", adminSubmitKey);
                 using var batchResp = await http.SendAsync(batchReq);
-                var legacyIds = linked.Where(x => x.clientKey.Length == 0).Select(x => x.localId).ToList();
+                var legacyIds = linked.Where(x => x.clientKey.Length == 0).Select(x => x.adminId).ToList();
 
                 var replies = new System.Collections.Generic.Dictionary<long, (string reply, string repliedAt)>();
                 if (batchResp.IsSuccessStatusCode)
@@ -201,10 +201,10 @@ internal static class SupportRoutes
                     {
                         if (row.TryGetProperty("id", out var idEl) && row.TryGetProperty("status", out var stEl))
                         {
-                            long localId = idEl.GetInt64();
+                            long adminId = idEl.GetInt64();
                             string st = stEl.GetString() ?? "";
-                            if (!string.IsNullOrEmpty(st)) result[localId] = st;
-                            replies[localId] = (
+                            if (!string.IsNullOrEmpty(st)) result[adminId] = st;
+                            replies[adminId] = (
                                 !row.TryGetProperty("reply", out var rEl) ? "" : (rEl.GetString() ?? ""),
                                 !row.TryGetProperty("repliedAt", out var rtEl) ? "" : (rtEl.GetString() ?? ""));
                         }
@@ -235,22 +235,22 @@ internal static class SupportRoutes
                 {
                     using var cn = new SqliteConnection("Data Source=" + dbPath);
                     cn.Open();
-                    foreach (var (localId, st) in result)
+                    foreach (var (adminId, st) in result)
                     {
                         using var upd = cn.CreateCommand();
                         upd.CommandText = $"UPDATE {table} SET Status = @s WHERE AdminId = @aid AND Status != @s";
                         upd.Parameters.AddWithValue("@s", st);
-                        upd.Parameters.AddWithValue("@aid", localId);
+                        upd.Parameters.AddWithValue("@aid", adminId);
                         upd.ExecuteNonQuery();
                     }
                     // Mirror the admin reply and its timestamp locally.
-                    foreach (var (localId, r) in replies)
+                    foreach (var (adminId, r) in replies)
                     {
                         using var upd = cn.CreateCommand();
                         upd.CommandText = $"UPDATE {table} SET Reply = @r, RepliedAt = @t WHERE AdminId = @aid AND COALESCE(Reply,'') != @r";
                         upd.Parameters.AddWithValue("@r", r.reply);
                         upd.Parameters.AddWithValue("@t", r.repliedAt);
-                        upd.Parameters.AddWithValue("@aid", localId);
+                        upd.Parameters.AddWithValue("@aid", adminId);
                         upd.ExecuteNonQuery();
                     }
                     Program.SLog($"[SUPPORT] Synced {result.Count} status update(s), {replies.Count(x => x.Value.reply.Length > 0)} reply(ies) from admin ({type}).");
