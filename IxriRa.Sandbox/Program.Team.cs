@@ -290,11 +290,11 @@ namespace IxriRa.Sandbox
                 foreach (var sql in new[] {
                         "DELETE FROM RememberTokens WHERE UserId = @id",
                         "DELETE FROM BackupCodes    WHERE UserId = @id" }) {
-                    using var sel = conn.CreateCommand();
-                    sel.Transaction = t;
-                    sel.CommandText = sql;
-                    sel.Parameters.AddWithValue("@id", id);
-                    sel.ExecuteNonQuery();
+                    using var del = conn.CreateCommand();
+                    del.Transaction = t;
+                    del.CommandText = sql;
+                    del.Parameters.AddWithValue("@id", id);
+                    del.ExecuteNonQuery();
                 }
                 t.Commit();
                 // Refresh the cached token version after COMMIT.
@@ -325,9 +325,8 @@ namespace IxriRa.Sandbox
 
                 // Refuse removal inside the emergency owner-claim protection window.
                 // Before the transaction: nothing is touched.
-                var removeWindow = DateTimeOffset.UtcNow;
                 string? lockoutRefusal = OwnerClaimProtection.Refuse(
-                    conn, null, owner.Value.companyId, owner.Value.userId, id, removeWindow, "be removed");
+                    conn, null, owner.Value.companyId, owner.Value.userId, id, DateTimeOffset.UtcNow, "be removed");
                 if (lockoutRefusal != null) {
                     SLog($"[TEAM] Owner {owner.Value.userId} was refused removal of user {id}: " +
                          "within the emergency owner-claim protection window.");
