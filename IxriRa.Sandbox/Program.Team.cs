@@ -268,7 +268,7 @@ namespace IxriRa.Sandbox
                          "within the emergency owner-claim protection window.");
                     return Results.Json(
                         new { error = lockoutRefusal, code = "team_err_claim_window_reset",
-                              isOwner = DescribeOwnerClaim(conn, owner.Value.companyId, id) },
+                              isOwner = IsCompanyOwner(conn, owner.Value.companyId, id) },
                         statusCode: 409);
                 }
 
@@ -332,7 +332,7 @@ namespace IxriRa.Sandbox
                          "within the emergency owner-claim protection window.");
                     return Results.Json(
                         new { error = lockoutRefusal, code = "team_err_claim_window_remove",
-                              isOwner = DescribeOwnerClaim(conn, owner.Value.companyId, id) },
+                              isOwner = IsCompanyOwner(conn, owner.Value.companyId, id) },
                         statusCode: 409);
                 }
 
@@ -386,7 +386,7 @@ namespace IxriRa.Sandbox
         }
 
         // Whether the profile a refused team action names is an owner (the UI words the refusal by it).
-        private static bool DescribeOwnerClaim(SqliteConnection conn, int companyId, int userId)
+        private static bool IsCompanyOwner(SqliteConnection conn, int companyId, int userId)
         {
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT IsOwner FROM Users WHERE Id = @id AND CompanyId = @cid";
