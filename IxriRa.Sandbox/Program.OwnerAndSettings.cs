@@ -141,7 +141,7 @@ internal partial class Program
                                            SteppedDown, TransferredAt, Kind
                                     FROM OwnerTransfers WHERE CompanyId = @cid
                                     ORDER BY Id DESC LIMIT 50";
-            cmd.Parameters.AddWithValue("@cid", owner.Value.Item2);
+            cmd.Parameters.AddWithValue("@cid", owner.Value.companyId);
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
@@ -268,7 +268,7 @@ internal partial class Program
                 SLog("[RESET] failed to write manifest: " + ex.Message);
                 return Results.Problem("Could not prepare the reset.");
             }
-            SLog($"[RESET] Installation reset queued by owner {owner.Value.Item1} (scopes={string.Join(",", scopes)}) — exiting to wipe on next launch.");
+            SLog($"[RESET] Installation reset queued by owner {owner.Value.userId} (scopes={string.Join(",", scopes)}) — exiting to wipe on next launch.");
             _ = Task.Run(async () =>
             {
                 await Task.Delay(1000);
@@ -383,7 +383,7 @@ internal partial class Program
         }
     }
 
-    internal static string UserName(SqliteConnection conn, int userId)
+    internal static string UserFullName(SqliteConnection conn, int userId)
     {
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT FullNameEncrypted FROM Users WHERE Id = @id";

@@ -207,7 +207,7 @@ namespace IxriRa.Sandbox
                 {
                     loginCode = firmCode,
                     activationCode,
-                    name = UserName(db, userId.Value),
+                    name = UserFullName(db, userId.Value),
                     lang
                 });
 
@@ -270,7 +270,7 @@ namespace IxriRa.Sandbox
                     return Results.Json(new { error = "This installation is not linked to a licence." }, statusCode: 503);
                 }
 
-                string name = UserName(db, userId.Value);
+                string name = UserFullName(db, userId.Value);
                 (int status, string json) = await PostToAdminAsync("/api/owner-claim/verify", new
                 {
                     loginCode = firmCode,
