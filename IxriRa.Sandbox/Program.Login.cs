@@ -402,9 +402,9 @@ app.MapPost("/api/login", async (HttpContext ctx) =>
                         {
                             try
                             {
-                                using var gc2 = new SqliteConnection($"Data Source={dbPath}");
-                                gc2.Open();
-                                var gcmd = gc2.CreateCommand();
+                                using var gc = new SqliteConnection($"Data Source={dbPath}");
+                                gc.Open();
+                                var gcmd = gc.CreateCommand();
                                 gcmd.CommandText = "INSERT OR IGNORE INTO AppSettings(Key, Value) VALUES ('HoldingCompanyName', '') ; UPDATE AppSettings SET Value = @v WHERE Key = 'HoldingCompanyName'";
                                 gcmd.Parameters.AddWithValue("@v", hcnEl.GetString()!);
                                 gcmd.ExecuteNonQuery();
@@ -416,9 +416,9 @@ app.MapPost("/api/login", async (HttpContext ctx) =>
                         {
                             try
                             {
-                                using var gc2 = new SqliteConnection($"Data Source={dbPath}");
-                                gc2.Open();
-                                var gcmd = gc2.CreateCommand();
+                                using var gc = new SqliteConnection($"Data Source={dbPath}");
+                                gc.Open();
+                                var gcmd = gc.CreateCommand();
                                 gcmd.CommandText = "INSERT OR IGNORE INTO AppSettings(Key, Value) VALUES ('MvaThreshold', '0') ; UPDATE AppSettings SET Value = @v WHERE Key = 'MvaThreshold'";
                                 gcmd.Parameters.AddWithValue("@v", mvaEl.GetInt32().ToString());
                                 gcmd.ExecuteNonQuery();
