@@ -59,7 +59,6 @@ internal static class InvoiceRoutes
                 var results = new List<string>();
                 while (rdr.Read())
                 {
-                    string dbId = rdr.GetInt32(0).ToString();
                     string payload = rdr.GetString(1).Trim();
                     string einvStatus = rdr.GetString(2);
                     if (payload.Length < 2) continue;
@@ -73,7 +72,7 @@ internal static class InvoiceRoutes
                             w.WriteStartObject();
                             foreach (var prop in doc.RootElement.EnumerateObject())
                                 prop.WriteTo(w);
-                            w.WriteNumber("dbId", int.Parse(dbId));
+                            w.WriteNumber("dbId", rdr.GetInt32(0));
                             if (einvStatus.Length > 0)
                                 w.WriteString("eInvoiceStatus", einvStatus);
                             w.WriteEndObject();
