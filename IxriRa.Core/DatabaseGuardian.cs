@@ -1195,7 +1195,7 @@ public static class DatabaseGuardian
         /// <summary>Schema version actually reached.</summary>
         public long SchemaVersion { get; set; }
 
-        public long TargetVersion { get; set; } = 17;
+        public long TargetVersion { get; set; } = DatabaseManager.CurrentSchemaVersion;
 
         public int ConsecutiveFailures { get; set; }
         public string? Error { get; set; }
@@ -1381,7 +1381,7 @@ public static class DatabaseGuardian
     /// </summary>
     private static string BuildBlockedDetail(bool structural, bool fatal, long have, string? error)
     {
-        var versions = $" (the database is at version {have}, this release needs {17}.)";
+        var versions = $" (the database is at version {have}, this release needs {DatabaseManager.CurrentSchemaVersion}.)";
         var reported = error == null ? "" : " Reported error: " + error;
         return fatal
             ? "The database could not be updated to the version this release needs, and no backup " +
@@ -1505,7 +1505,7 @@ public static class DatabaseGuardian
             }
         }
 
-        Log($"[GUARDIAN] Inspected {backups.Count} backup(s); none reaches schema v{17}.");
+        Log($"[GUARDIAN] Inspected {backups.Count} backup(s); none reaches schema v{DatabaseManager.CurrentSchemaVersion}.");
         return null;
     }
 
@@ -1529,7 +1529,7 @@ public static class DatabaseGuardian
             }
 
             new DatabaseManager(candidate).RunMigrations();
-            Log($"[GUARDIAN] Backup '{zip.Name}' migrates cleanly to v{17}.");
+            Log($"[GUARDIAN] Backup '{zip.Name}' migrates cleanly to v{DatabaseManager.CurrentSchemaVersion}.");
             return true;
         }
         catch (Exception ex)
@@ -1557,8 +1557,8 @@ public static class DatabaseGuardian
 
         // A change of target schema or of failure class starts a NEW episode. Counting a
         // different problem toward the first one's escalation would be a false report.
-        if (s.TargetVersion != 17 || s.LastClass != cls)
-            s = new MigrationState { TargetVersion = 17, LastClass = cls, FirstFailedAt = now };
+        if (s.TargetVersion != DatabaseManager.CurrentSchemaVersion || s.LastClass != cls)
+            s = new MigrationState { TargetVersion = DatabaseManager.CurrentSchemaVersion, LastClass = cls, FirstFailedAt = now };
 
         s.ConsecutiveFailures++;
         s.LastError = error;
