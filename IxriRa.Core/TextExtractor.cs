@@ -10,8 +10,7 @@ namespace IxriRa.Core
             try
             {
                 // .txt files are always UTF-8 for our purposes
-                string text = System.IO.File.ReadAllText(filePath);
-                return text;
+                return System.IO.File.ReadAllText(filePath);
             }
             catch (Exception ex)
             {
