@@ -80,13 +80,13 @@ public class IngestionOrchestrator
         {
             try
             {
-                if (storedTimestamps.TryGetValue(path, out var shortForm) && shortForm.Length > 0)
+                if (storedTimestamps.TryGetValue(path, out var storedStamp) && storedStamp.Length > 0)
                 {
                     // 'o' output is fixed-width ("2026-07-04T05:03:46.1339030+01:00"), so a
                     // string compare is exact and skips a per-row DateTime parse.  Truncated
                     // timestamps from a pre-round-trip save fail the compare and re-extract
                     // once.
-                    if (shortForm == File.GetLastWriteTime(path).ToString("o"))
+                    if (storedStamp == File.GetLastWriteTime(path).ToString("o"))
                     {
                         skipped++;
                         continue;
