@@ -5,7 +5,7 @@ namespace IxriRa.Core;
 /// yields the ordinary report (<c>Healthy</c>, <c>QuickCheck "ok"</c>,
 /// <c>Action</c> <c>none</c>); when the file was damaged, <c>Notice</c> is
 /// filled with everything the repair actually did so the caller/banner can
-/// be honest about it — the D14 transparency contract. Plain class so it
+/// be honest about it — the transparency contract. Plain class so it
 /// serializes with <c>System.Text.Json</c> for the <c>--health --json</c>
 /// line and reads naturally from C# too.
 /// </summary>

@@ -5,7 +5,7 @@ namespace IxriRa.Core;
 /// did it. The banner reads row counts from the
 /// <i>restored</i> database at display time (the backup's tables win after a
 /// restore), so the dictionaries snapshot the <i>lost</i> database only.
-/// D14 contract: "Databáza bola na tomto disku poškodená a obnovená zo zálohy
+/// Contract: "Databáza bola na tomto disku poškodená a obnovená zo zálohy
 /// [DD.MM.RRRR HH:MM] — stav: Klienti N, Služby M, … Poškodená kópia: X.
 /// Superseduje aj záznam v Nastavenia → Obnova dát."
 /// </summary>
@@ -16,7 +16,7 @@ public sealed class RecoveryNotice
     public string? QuickCheck { get; set; }         // First quick_check row, when applicable
     public string? QuarantinePath { get; set; }     // corrupt copy kept for the user
     public string? RestoredFromBackup { get; set; } // backup file chosen, or null
-    public string? BackupDate { get; set; }         // O14 caption date, or null
+    public string? BackupDate { get; set; }         // caption date, or null
     public Dictionary<string, long>? RowCountsBefore { get; set; } // the LOST database
     public Dictionary<string, long>? RowCountsAfter { get; set; }
     public long? SchemaVersion { get; set; }
