@@ -228,8 +228,8 @@ public static class EInvoiceValidator
         var whose = supplier ? "dodávateľa" : "odberateľa"; // genitív pre opisné fráze
         var where = supplier ? "v Nastaveniach" : "v paneli eFaktúra";
 
-        var ast   = UblInvoiceBuilder.SlovakDic(p);         // DIČ určené na vzorec 0245:
-        var suggested = UblInvoiceBuilder.IsDic(ast) ? "0245:" + ast : "0245:<DIČ>";
+        var dic   = UblInvoiceBuilder.SlovakDic(p);         // DIČ určené na vzorec 0245:
+        var suggested = UblInvoiceBuilder.IsDic(dic) ? "0245:" + dic : "0245:<DIČ>";
 
         switch (e.Problem)
         {
