@@ -67,7 +67,7 @@ public static class UblInvoiceBuilder
     {
         var ccy = Blank(inv.Meta.Currency) ? DefaultCurrency : inv.Meta.Currency.Trim().ToUpperInvariant();
         var totals = ComputeTotals(inv);
-        var awayFromTax = IsOutOfScopeOnly(inv);
+        var outOfScopeOnly = IsOutOfScopeOnly(inv);
 
         var invoice = new XElement(Inv + "Invoice",
             new XAttribute(XNamespace.Xmlns + "cac", Cac.NamespaceName),
@@ -83,7 +83,7 @@ public static class UblInvoiceBuilder
             Party(Cac + "AccountingSupplierParty", inv.Supplier,
                   vatId: SellerVatId(inv), taxRegistrationId: SellerTaxRegistrationId(inv)),
             Party(Cac + "AccountingCustomerParty", inv.Client,
-                  vatId: awayFromTax || Blank(inv.Client.IcDph) ? null : inv.Client.IcDph.Trim(),
+                  vatId: outOfScopeOnly || Blank(inv.Client.IcDph) ? null : inv.Client.IcDph.Trim(),
                   taxRegistrationId: null),
             PaymentMeans(inv),
             TaxTotal(totals, ccy),
