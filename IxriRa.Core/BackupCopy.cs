@@ -44,7 +44,7 @@ public sealed record BackupCopyState(bool Enabled, string Folder, DateTime? Enab
 
     internal static DateTime? ParseUtc(string? v) =>
         DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var dt)
-            ? dt.ToUniversalTime() : (DateTime?)null;
+            ? dt.ToUniversalTime() : null;
 
     public static bool IsSameVolume(string folder, string appFolder)
     {
@@ -87,7 +87,7 @@ public static class BackupCopyWriter
 
         var name = BackupCopyNaming.FileNameFor(nowLocal);
         var final = Path.Combine(targetFolder, name);
-        var part = final + ".part";
+        var part = final + BackupCopyNaming.PartSuffix;
         var staging = Path.Combine(Path.GetTempPath(), "ds_copy_" + Guid.NewGuid().ToString("N"));
         try
         {

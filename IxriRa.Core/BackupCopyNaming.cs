@@ -14,7 +14,7 @@ public static class BackupCopyNaming
     public const string PartSuffix = ".part";
 
     public static string FileNameFor(DateTime localTime) =>
-        Prefix + localTime.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".dsbackup";
+        Prefix + localTime.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + BackupCrypto.FileExtension;
 
     public static DateTime? TryParse(string? fileName) => Parse(Final, fileName);
 
