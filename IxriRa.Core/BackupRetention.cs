@@ -107,8 +107,7 @@ public static class BackupRetention
     /// file's own time for any other name.</summary>
     public static DateTime TimestampOf(FileInfo file)
     {
-        DateTime? stamped = ParseStampedName(file.Name);
-        return stamped ?? file.LastWriteTime;
+        return ParseStampedName(file.Name) ?? file.LastWriteTime;
     }
 
     /// <summary>null when the name carries no yyyyMMdd_HHmmss timestamp.</summary>
