@@ -102,8 +102,8 @@ namespace IxriRa.Core
             object accountObj = cmd.ExecuteScalar();
             if (accountObj == null || accountObj == DBNull.Value) return null;
             string accountCreatedAt = accountObj as string;
-            DateTimeOffset? protectorCreatedAt = string.IsNullOrWhiteSpace(accountCreatedAt)
-                ? (DateTimeOffset?)null
+            DateTimeOffset? targetCreatedAt = string.IsNullOrWhiteSpace(accountCreatedAt)
+                ? null
                 : ParseUtc(accountCreatedAt);
 
             // Collect the firm's emergency claims first, then evaluate them once the reader
@@ -129,7 +129,7 @@ namespace IxriRa.Core
             {
                 DateTimeOffset emergencyAt = ParseUtc(ts) ?? nowUtc;
                 // The target must have existed at the emergency claim.
-                if (protectorCreatedAt.HasValue && protectorCreatedAt.Value > emergencyAt) continue;
+                if (targetCreatedAt.HasValue && targetCreatedAt.Value > emergencyAt) continue;
                 // The latest qualifying claim anchors the window.
                 if (chosenStamp.HasValue && !(emergencyAt > chosenStamp.Value)) continue;
                 chosenStamp = emergencyAt;
@@ -137,9 +137,8 @@ namespace IxriRa.Core
 
             if (!chosenStamp.HasValue) return null;
 
-            DateTimeOffset latest = chosenStamp.Value;
-            DateTimeOffset until = latest.AddDays(WindowDays);
-            return until > nowUtc ? until : (DateTimeOffset?)null;
+            DateTimeOffset until = chosenStamp.Value.AddDays(WindowDays);
+            return until > nowUtc ? until : null;
         }
 
         /// <summary>
