@@ -101,10 +101,9 @@ public static class UpdateScheduling
         var parts = mark.Split('|');
         if (parts.Length != 2) return false;
         if (!string.Equals(parts[0], stagedVersion, StringComparison.OrdinalIgnoreCase)) return false;
-        var when = ParseInstant(parts[1]);
-        if (when is not { } pivot) return false;
-        lastAttemptUtc = pivot;
-        var age = nowUtc - pivot;
+        if (ParseInstant(parts[1]) is not { } attemptUtc) return false;
+        lastAttemptUtc = attemptUtc;
+        var age = nowUtc - attemptUtc;
         return age >= TimeSpan.Zero
                && age < TimeSpan.FromHours(LaunchAttemptCooldownHours);
     }
