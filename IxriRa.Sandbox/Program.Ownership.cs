@@ -23,14 +23,14 @@ namespace IxriRa.Sandbox
         {
             internal async Task<IResult> RefreshLicenceNowAsync()
             {
-                long das = DateTime.UtcNow.Ticks;
-                long dat = Interlocked.Read(ref lastLicenceRefreshTicks);
+                long nowTicks = DateTime.UtcNow.Ticks;
+                long lastTicks = Interlocked.Read(ref lastLicenceRefreshTicks);
                 bool ran = false;
                 // Interlocked.Read + the CompareExchange below claim the slot
                 // atomically: two simultaneous opens of "Manage licence"
                 // cannot both run a refresh or double-log it.
-                if (TimeSpan.FromTicks(das - dat).TotalSeconds >= 30d
-                    && Interlocked.CompareExchange(ref lastLicenceRefreshTicks, das, dat) == dat)
+                if (TimeSpan.FromTicks(nowTicks - lastTicks).TotalSeconds >= 30d
+                    && Interlocked.CompareExchange(ref lastLicenceRefreshTicks, nowTicks, lastTicks) == lastTicks)
                 {
                     try
                     {
@@ -42,13 +42,13 @@ namespace IxriRa.Sandbox
                         Program.SLog($"[LICENCE] Manual refresh failed ({ex.GetType().Name}): {ex.Message}");
                     }
                 }
-                LicenceEndingState er = ReadOnlyMode.Current();
+                LicenceEndingState ending = ReadOnlyMode.Current();
                 return Results.Ok(new
                 {
                     refreshed = ran,
-                    mode = LicenceEnding.WireName(er.Mode),
-                    paidUntil = er.PaidUntil.HasValue ? LicenceEnding.Format(er.PaidUntil.Value) : null,
-                    readOnlyFrom = er.ReadOnlyFrom.HasValue ? LicenceEnding.Format(er.ReadOnlyFrom.Value) : null
+                    mode = LicenceEnding.WireName(ending.Mode),
+                    paidUntil = ending.PaidUntil.HasValue ? LicenceEnding.Format(ending.PaidUntil.Value) : null,
+                    readOnlyFrom = ending.ReadOnlyFrom.HasValue ? LicenceEnding.Format(ending.ReadOnlyFrom.Value) : null
                 });
             }
 

@@ -2,7 +2,7 @@ namespace IxriRa.Sandbox;
 
 internal partial class Program
 {
-    // ── Record 型別 ───────────────────────────────────────────────────────────
+    // ── Record types ───────────────────────────────────────────────────────────
 
     internal record TaskBody(
         string Title, string? Description,
